@@ -1,0 +1,8 @@
+namespace QcMain.Models
+{
+    public enum QcDashboardStatusMode
+    {
+        Operational = 0,
+        Period = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace QcMain.Models
+{
+    public enum QcLisReceiveMode
+    {
+        DirectDevice = 0,
+        LabJournal = 1
+    }
+}

@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace QcMain.Theme
+{
+    public interface IFigmaSurface
+    {
+        Color SurfaceColor { get; }
+    }
+}
