@@ -97,7 +97,7 @@ namespace Facad
             return DLSQLC.DLSQLC.ErrorHandle();
         }
 
-        private static string Key = "ENCRYPTION_KEY_PLACEHOLDER";
+        internal static string Key = "ENCRYPTION_KEY_PLACEHOLDER";
         static string token = "";
 
         private static string Coder(string ComCoder)
