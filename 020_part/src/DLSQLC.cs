@@ -444,6 +444,19 @@ namespace DLSQLC
         }
 
         /// <summary>
+        /// رشته اتصال سرور برای پایگاه داده catalog با همان روش ورود رشته اتصال جاری (حساب ویندوز یا کاربر SQL)
+        /// </summary>
+        private static string ServerConnection(string catalog)
+        {
+            if (string.IsNullOrEmpty(Conection))
+                return string.Format("Server={0};initial catalog={1};Integrated Security=SSPI;", server, catalog);
+            SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(Conection);
+            csb.AttachDBFilename = "";
+            csb.InitialCatalog = catalog;
+            return csb.ConnectionString;
+        }
+
+        /// <summary>
         /// بستن ارتباط با دیتا بیس
         /// </summary>
         public static void closeConection()
@@ -850,10 +863,10 @@ namespace DLSQLC
                 IDbCommand com;
                 try
                 {
-                    conection = new System.Data.SqlClient.SqlConnection(string.Format("Server={1};initial catalog={0};Integrated Security=SSPI", dbName, server));
+                    conection = new System.Data.SqlClient.SqlConnection(ServerConnection(dbName));
                     conection.Open();
                     com = conection.CreateCommand();
-                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(filename2) + "' WITH FORMAT";
+                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(backupdirectory == "" ? filename : filename2) + "' WITH FORMAT";
                     com.ExecuteNonQuery();
                 }
                 catch
@@ -873,7 +886,11 @@ namespace DLSQLC
                 }
 
 
-                if (File.Exists(backupdirectory + "\\" + filename2))
+                if (backupdirectory == "")
+                {
+                    // بدون پوشه پشتیبان سرور در رجیستری، پشتیبان در همان مسیر خواسته‌شده نوشته شده است
+                }
+                else if (File.Exists(backupdirectory + "\\" + filename2))
                 {
                     File.Copy(backupdirectory + "\\" + filename2, filename, true);
                     File.Delete(backupdirectory + "\\" + filename2);
@@ -930,7 +947,7 @@ namespace DLSQLC
 
 
             var dbname = GetDatabaseName();
-            IDbConnection conection = new System.Data.SqlClient.SqlConnection(string.Format("Server={1};initial catalog={0};Integrated Security=SSPI", dbname, server));
+            IDbConnection conection = new System.Data.SqlClient.SqlConnection(ServerConnection(dbname));
 
             try
             {
@@ -942,7 +959,7 @@ namespace DLSQLC
             IDbCommand com = conection.CreateCommand();
 
             string currentdatabasename = conection.Database;
-            string restorefilename = backupdirectory + "\\" + filename2;
+            string restorefilename = backupdirectory == "" ? filename : backupdirectory + "\\" + filename2;
 
             try
             {
@@ -951,14 +968,14 @@ namespace DLSQLC
                 string sqlstring = "ALTER DATABASE " + QuoteName(dbname) + " SET SINGLE_USER with ROLLBACK IMMEDIATE";
                 com.CommandText = sqlstring;
                 com.ExecuteNonQuery();
-                File.Copy(filename, restorefilename, true);
+                if (restorefilename != filename) File.Copy(filename, restorefilename, true);
                 conection.ChangeDatabase("master");
                 com.CommandText = "RESTORE DATABASE " + QuoteName(currentdatabasename) + " FROM DISK=N'" + QuoteString(restorefilename) + "' WITH REPLACE";
                 com.ExecuteNonQuery();
 
                 //--باز گشایی مجدد دیتا بیس فعلی
                 conection.ChangeDatabase(currentdatabasename);
-                File.Delete(restorefilename);
+                if (restorefilename != filename) File.Delete(restorefilename);
 
                 //باز گشایی دیتا بیس برای کاربران
                 sqlstring = "ALTER DATABASE " + QuoteName(dbname) + " SET MULTI_USER";
@@ -1073,7 +1090,7 @@ namespace DLSQLC
             bool result = false;
             try
             {
-                System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog=master;Integrated Security=SSPI;", server));
+                System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(ServerConnection("master"));
                 con.Open();
                 System.Data.SqlClient.SqlCommand command = con.CreateCommand();
                 command.CommandText = "CREATE DATABASE " + QuoteName(Database_Name);
@@ -1212,7 +1229,7 @@ namespace DLSQLC
             bool res = false;
             try
             {
-                SqlConnection con = new SqlConnection(string.Format("Data Source={0};Initial Catalog={1};Integrated Security=True", server, DataBaseName));
+                SqlConnection con = new SqlConnection(ServerConnection(DataBaseName));
                 if (con.State != ConnectionState.Open)
                 {
                     con.Open();
