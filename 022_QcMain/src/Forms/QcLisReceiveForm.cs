@@ -69,7 +69,7 @@ namespace QcMain.Forms
             _txtPatient = new TextBox { Width = 180, Font = FigmaWindowsTheme.Font(9.5f), BorderStyle = BorderStyle.FixedSingle, RightToLeft = RightToLeft.Yes };
             _txtPatient.Leave += delegate { RebuildBatches(); };
             _txtPatient.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) RebuildBatches(); };
-            if (_profile.PatientRule == QcLisPatientRule.CommonCodeFromProfile)
+            if (_profile.PatientRule == QcLisPatientRule.SavedCode)
             {
                 _txtPatient.Text = _profile.PatientCode ?? "";
                 _txtPatient.ReadOnly = true;

@@ -29,7 +29,7 @@ namespace QcMain.Lis
             }
             else
             {
-                string code = profile.PatientRule == QcLisPatientRule.FixedPatientCode ? profile.PatientCode : patientCode;
+                string code = profile.PatientRule == QcLisPatientRule.SavedCode ? profile.PatientCode : patientCode;
                 candidates = source.Where(m => m.MatchesCode(code));
             }
 

@@ -170,7 +170,7 @@ namespace QcMain.Models
         {
             get
             {
-                if (IsProgram || Kind == QcControlKind.Incontrol)
+                if (IsProgram || Kind == QcControlKind.AnalyteControl)
                     return string.IsNullOrWhiteSpace(Name) ? KindTitle ?? QcControlTypeCatalogSafeTitle() : Name.Trim();
                 return KindTitle ?? QcControlTypeCatalogSafeTitle();
             }

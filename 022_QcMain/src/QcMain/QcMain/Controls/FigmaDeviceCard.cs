@@ -251,7 +251,7 @@ namespace QcMain.Controls
             if (_dueBadge == null)
                 return;
             string t = QcControlSchedule.DueStatusText(status);
-            if (string.IsNullOrEmpty(t) || status == QcControlDueStatus.NotConfigured)
+            if (string.IsNullOrEmpty(t) || status == QcControlDueStatus.None)
             {
                 ClearDueBadge();
                 return;
