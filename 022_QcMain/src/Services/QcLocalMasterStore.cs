@@ -25,11 +25,11 @@ namespace QcMain.Services
         public SyncPersistResult PersistWorkGroupPersonel(
             string workGroupCode,
             IList<WebWorkGroupPersonelDto> items,
-            bool serverListValid,
-            SyncPersistResult into = null)
+            bool replaceAll,
+            SyncPersistResult counts = null)
         {
             Facad.Facad.SetSyncWriteMode(true);
-            try { return PersistWorkGroupPersonelCore(workGroupCode, items, serverListValid, into); }
+            try { return PersistWorkGroupPersonelCore(workGroupCode, items, replaceAll, counts); }
             finally { Facad.Facad.SetSyncWriteMode(false); }
         }
 
@@ -99,16 +99,16 @@ namespace QcMain.Services
         /// <summary>Hub-driven add/update; overwriteExisting replaces matching local registrations.</summary>
         public SyncPersistResult UpsertSerumInLabFromHub(
             WebSerumDto item,
-            bool overwriteExisting,
-            SyncPersistResult into = null)
+            bool forceUpdate,
+            SyncPersistResult counts = null)
         {
             Facad.Facad.SetSyncWriteMode(true);
             try
             {
                 return PersistSerumInLabRegistrationsCore(
                     item == null ? new WebSerumDto[0] : new[] { item },
-                    into,
-                    overwriteExisting);
+                    counts,
+                    forceUpdate);
             }
             finally { Facad.Facad.SetSyncWriteMode(false); }
         }
@@ -183,7 +183,7 @@ namespace QcMain.Services
         private SyncPersistResult PersistWorkGroupPersonelCore(
             string workGroupCode,
             IList<WebWorkGroupPersonelDto> items,
-            bool serverListValid,
+            bool replaceAll,
             SyncPersistResult into)
         {
             var result = into ?? new SyncPersistResult();
@@ -192,8 +192,6 @@ namespace QcMain.Services
                 result.WorkGroupPersonelSkipped++;
                 return result;
             }
-            if (!serverListValid)
-                return result;
 
             var lab = SafeLab();
             var code = workGroupCode.Trim();
@@ -261,7 +259,7 @@ namespace QcMain.Services
 
             foreach (var meli in localCodes)
             {
-                if (serverCodes.Contains(meli))
+                if (!replaceAll || serverCodes.Contains(meli))
                     continue;
                 var deleted = false;
                 try { deleted = Facad.Facad.WorkGroupPersonelDelete(code, meli, lab); } catch { }

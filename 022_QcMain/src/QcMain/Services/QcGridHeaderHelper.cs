@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using System.Drawing;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace QcMain.Services
@@ -9,9 +11,30 @@ namespace QcMain.Services
     /// </summary>
     internal static class QcGridHeaderHelper
     {
-        public static void Apply(DataGridView grid, bool full, bool applyWidths = true)
+        /// <param name="useDataArrays">عنوان، عرض و نمایش ستون‌ها از آرایه‌های SetHeader</param>
+        /// <param name="datePersian">تاریخ‌های میلادی سلول‌ها به شمسی نمایش داده شوند</param>
+        /// <param name="colorFilter">سلول‌های دارای عبارت فیلتر جستجو رنگی شوند</param>
+        /// <param name="showRowNumbers">شماره ردیف در سرستون ردیف‌ها</param>
+        /// <param name="useLocId">ستون‌های بالاتر از سطح آزمایشگاه (Rate) پنهان شوند</param>
+        public static void Apply(DataGridView grid, bool full = false, bool applyWidths = true, bool useDataArrays = true,
+            bool datePersian = false, bool colorFilter = false, bool showRowNumbers = false, bool useLocId = true)
         {
             if (grid == null)
+                return;
+
+            grid.CellFormatting -= FormatPersianDate;
+            grid.CellFormatting -= ColorFilterMatch;
+            grid.RowPostPaint -= PaintRowNumber;
+            if (datePersian)
+                grid.CellFormatting += FormatPersianDate;
+            if (colorFilter)
+                grid.CellFormatting += ColorFilterMatch;
+            if (showRowNumbers)
+            {
+                grid.RowHeadersVisible = true;
+                grid.RowPostPaint += PaintRowNumber;
+            }
+            if (!useDataArrays)
                 return;
 
             DataSet headerDs;
@@ -49,7 +72,7 @@ namespace QcMain.Services
                     if (!full && d.Length >= 3 && d[2] == "0")
                         col.Visible = false;
                     int minRate;
-                    if (d.Length >= 4 &&
+                    if (useLocId && d.Length >= 4 &&
                         int.TryParse(d[3], out minRate) &&
                         int.TryParse(labRate, out int lr) &&
                         minRate < lr)
@@ -57,6 +80,31 @@ namespace QcMain.Services
                 }
                 catch { }
             }
+        }
+
+        private static void FormatPersianDate(object sender, DataGridViewCellFormattingEventArgs e)
+        {
+            if (!(e.Value is DateTime))
+                return;
+            e.Value = Facad.Facad.GetDateTimeNowFA((DateTime)e.Value);
+            e.FormattingApplied = true;
+        }
+
+        private static void ColorFilterMatch(object sender, DataGridViewCellFormattingEventArgs e)
+        {
+            var view = ((DataGridView)sender).DataSource as DataView;
+            Match term = Regex.Match(view != null ? view.RowFilter ?? "" : "", "LIKE '%(.+?)%'");
+            if (term.Success && Convert.ToString(e.Value).IndexOf(term.Groups[1].Value, StringComparison.OrdinalIgnoreCase) >= 0)
+                e.CellStyle.BackColor = Color.FromArgb(255, 243, 196);
+        }
+
+        private static void PaintRowNumber(object sender, DataGridViewRowPostPaintEventArgs e)
+        {
+            var grid = (DataGridView)sender;
+            int x = grid.RightToLeft == RightToLeft.Yes ? e.RowBounds.Right - grid.RowHeadersWidth : e.RowBounds.Left;
+            TextRenderer.DrawText(e.Graphics, (e.RowIndex + 1).ToString(), grid.Font,
+                new Rectangle(x, e.RowBounds.Top, grid.RowHeadersWidth, e.RowBounds.Height), grid.ForeColor,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
         /// <summary>

@@ -14,9 +14,9 @@ namespace QcMain.Services
     /// </summary>
     public sealed class QcIControlSyncStore
     {
-        public SyncPersistResult UpsertFromHub(WebInstrumentControlDto item, bool overwriteExisting, SyncPersistResult into = null)
+        public SyncPersistResult UpsertFromHub(WebInstrumentControlDto item, bool forceUpdate, SyncPersistResult counts = null)
         {
-            SyncPersistResult result = into ?? new SyncPersistResult();
+            SyncPersistResult result = counts ?? new SyncPersistResult();
             if (item == null || string.IsNullOrWhiteSpace(item.Code))
             {
                 result.IControlsSkipped++;
@@ -27,9 +27,9 @@ namespace QcMain.Services
             try
             {
                 if (QcIControlSyncSnapshotStore.IsProgram(item.EntityKind))
-                    UpsertProgram(item, overwriteExisting, result);
+                    UpsertProgram(item, forceUpdate, result);
                 else
-                    UpsertLegacy(item, overwriteExisting, result);
+                    UpsertLegacy(item, forceUpdate, result);
             }
             finally
             {
