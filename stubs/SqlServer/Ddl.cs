@@ -119,7 +119,7 @@ sealed partial class Session
 
     void MakeTable(string name, List<Def> defs, string createAs = null)
     {
-        Sqlite($"CREATE {(name.StartsWith('#') ? "TEMP " : "")}TABLE {Q(createAs ?? name)} (\n  " + string.Join(",\n  ", defs.Where(d => d != null && d.DefaultFor == null).Select(Emit)) + "\n)");
+        Sqlite($"CREATE {(name.StartsWith('#') ? "TEMP " : "")}TABLE {Q(createAs ?? name)} (\n  " + string.Join(",\n  ", defs.Where(d => d != null && d.DefaultFor == null).OrderBy(d => d.Constraint != null).Select(Emit)) + "\n)");
         if (createAs == null) IdentityTrigger(name, defs);
     }
 
@@ -130,7 +130,7 @@ sealed partial class Session
         if (id == null || name.StartsWith('#')) return;
         string t = Q(name), c = Q(id.Name);
         Sqlite($"CREATE TRIGGER {Q(name + "$identity")} AFTER INSERT ON {t} FOR EACH ROW WHEN NEW.{c} IS NULL BEGIN " +
-               $"UPDATE {t} SET {c} = (SELECT ifnull(max({c}), {id.Seed - id.Incr}) + {id.Incr} FROM {t}) WHERE rowid = NEW.rowid; END");
+               $"UPDATE {t} SET {c} = (SELECT ifnull(max({c}), {id.Seed - id.Incr}) + {id.Incr} FROM {t}) WHERE _rowid_ = NEW._rowid_; END");
     }
 
     void Create(List<Tok> s)
@@ -245,7 +245,7 @@ sealed partial class Session
         edit(defs);
         string common = string.Join(", ", defs.Where(d => d.Name != null && d.Computed == null && old.Contains(d.Name, StringComparer.OrdinalIgnoreCase)).Select(d => Q(d.Name)));
         var indexes = Query($"SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = {Translator.Lit(name)} AND sql IS NOT NULL").Rows.Select(r => (string)r[0]).ToList();
-        Sqlite("PRAGMA legacy_alter_table = ON");
+        Sqlite("SAVEPOINT rebuild; PRAGMA legacy_alter_table = ON");
         try
         {
             MakeTable(name, defs, name + "$new");
@@ -254,7 +254,9 @@ sealed partial class Session
             Sqlite($"ALTER TABLE {Q(name + "$new")} RENAME TO {Q(name)}");
             IdentityTrigger(name, defs);
             foreach (var ix in indexes) try { Sqlite(ix); } catch (SqliteException) { } // an index on a dropped column goes with it
+            Sqlite("RELEASE rebuild");
         }
+        catch { Sqlite("ROLLBACK TO rebuild; RELEASE rebuild"); throw; }
         finally { Sqlite("PRAGMA legacy_alter_table = OFF"); }
     }
 

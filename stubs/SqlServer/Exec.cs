@@ -63,7 +63,7 @@ sealed partial class Session
             if (head == "WITH") { head = u; continue; }
             if (u == "SELECT" && !select && (head == "INSERT" && !values || head is "CREATE" or "ALTER" && second == "VIEW")) { select = true; continue; }
             if (u == "SET" && head is "UPDATE" or "ALTER") continue;
-            if (u == "DROP" && head == "ALTER" || u == "IF" && head is "DROP" or "CREATE" || u is "EXEC" or "EXECUTE" && head == "INSERT") continue;
+            if (u is "DROP" or "ALTER" && head == "ALTER" || u == "IF" && head is "DROP" or "CREATE" || u is "EXEC" or "EXECUTE" && head == "INSERT") continue;
             return i;
         }
         return t.Count;
@@ -171,7 +171,7 @@ sealed partial class Session
         var r = Query(Tr.Sql(s));
         LastRowCount = r.Changes;
         if (table != null && Columns(table)?.FirstOrDefault(c => c.Type.Contains("identity", StringComparison.OrdinalIgnoreCase)) is { Name: not null } id)
-            LastIdentity = Query($"SELECT {new Tok(T.QWord, id.Name)} FROM {new Tok(T.QWord, table)} WHERE rowid = last_insert_rowid()").Rows.FirstOrDefault()?[0] as long?;
+            LastIdentity = Query($"SELECT {new Tok(T.QWord, id.Name)} FROM {new Tok(T.QWord, table)} WHERE _rowid_ = last_insert_rowid()").Rows.FirstOrDefault()?[0] as long?;
         Done(s[0].U switch { "INSERT" => 0xC3, "DELETE" => 0xC4, _ => 0xC5 }, r.Changes);
     }
 

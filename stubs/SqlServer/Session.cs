@@ -149,9 +149,9 @@ sealed partial class Session(TcpClient client)
         rpc = isRpc; returned = false; vars.Clear(); textVars.Clear();
         bool failed = false;
         try { body(); }
-        catch (Exception e) when (e is SqlError or SqliteException)
+        catch (Exception e)
         {
-            var err = e as SqlError ?? Map((SqliteException)e);
+            var err = e as SqlError ?? (e is SqliteException se ? Map(se) : new SqlError(50000, "The stand-in failed: " + e.Message));
             Console.Error.WriteLine($"session {Id} ({Db}): error {err.Number}: {err.Message}");
             w.Error(err); failed = true;
         }

@@ -47,6 +47,8 @@ sealed record Col(string Name, K Kind, byte Prec = 18, byte Scale = 0, bool Max 
             long => new(name, values.All(x => x is not long l || l is >= int.MinValue and <= int.MaxValue) ? K.Int : K.BigInt),
             double => new(name, K.Float),
             byte[] => new(name, K.VarBinary),
+            // a date and time as this stand-in writes them (GETDATE(), CONVERT(datetime, …)) is a datetime
+            string when values.All(x => x is null || x is string t && t.Length == 23 && DateTime.TryParseExact(t, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)) => new(name, K.DateTime),
             _ => new(name, K.NVarChar),
         };
     }
