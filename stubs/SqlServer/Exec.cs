@@ -168,6 +168,19 @@ sealed partial class Session
                 s.Insert(3, new Tok(T.Raw, "(" + string.Join(", ", cols.Where(c => !c.Type.Contains("identity", StringComparison.OrdinalIgnoreCase)).Select(c => new Tok(T.QWord, c.Name))) + ")"));
             }
         }
+        if (table != null && Columns(table) is { } tcols && s[3].Is('(') && s[Lexer.Close(s, 3) + 1].Is("VALUES"))
+        {
+            // the literals of VALUES as the columns' types take them
+            var names = Lexer.SplitCommas(s, 4, Lexer.Close(s, 3)).Select(x => x[^1].S).ToList();
+            for (int i = Lexer.Close(s, 3) + 2, depth = 0, item = 0; i < s.Count; i++)
+            {
+                if (s[i].Is('(')) { if (++depth == 1) item = 0; }
+                else if (s[i].Is(')')) depth--;
+                else if (depth == 1 && s[i].Is(',')) item++;
+                else if (depth == 1 && s[i].K == T.Str && item < names.Count && s[i - 1].S is "(" or "," && s[i + 1].S is ")" or ",")
+                    s[i] = Translator.Literal(s[i], tcols.FirstOrDefault(c => Same(c.Name, names[item])).Type);
+            }
+        }
         var r = Query(Tr.Sql(s));
         LastRowCount = r.Changes;
         if (table != null && Columns(table)?.FirstOrDefault(c => c.Type.Contains("identity", StringComparison.OrdinalIgnoreCase)) is { Name: not null } id)

@@ -230,7 +230,30 @@ sealed class Translator(Session ses)
         }
         if (limit != null) { o.Add(new Tok(T.Word, "LIMIT")); o.AddRange(limit); }
         Plus(o);
+        // a string compared with or set to a bit or datetime column is converted, as SQL Server converts it
+        for (int k = 0; k < o.Count; k++)
+        {
+            if (o[k].K != T.Str) continue;
+            if (k >= 2 && Comparison(o[k - 1]) && o[k - 2].IsName) o[k] = Literal(o[k], ses.ColumnType(o[k - 2].S));
+            else if (k + 2 < o.Count && Comparison(o[k + 1]) && o[k + 2].IsName && !(k + 3 < o.Count && (o[k + 3].Is('(') || o[k + 3].Is('.'))))
+                o[k] = Literal(o[k], ses.ColumnType(o[k + 2].S));
+        }
         return o;
+    }
+
+    static bool Comparison(Tok t) => t.K == T.Sym && t.S is "=" or "<>" or "!=" or "<" or ">" or "<=" or ">=";
+
+    /// <summary>A string literal as the column type takes it: 'True' and 'False' for bit, dates in the form datetime values are kept in.</summary>
+    public static Tok Literal(Tok lit, string type)
+    {
+        if (type == null) return lit;
+        string text = lit.S[1..^1].Replace("''", "'").Trim(), b = Types.Split(type).b;
+        if (b == "bit" && bool.TryParse(text, out var v)) return new Tok(T.Num, v ? "1" : "0");
+        if (b is "datetime" or "datetime2" or "smalldatetime" or "date")
+        {
+            try { return new Tok(T.Str, Lit((string)Types.Convert2(type, text))); } catch (SqlError) { }
+        }
+        return lit;
     }
 
     static void Fn(List<Tok> o, string name, params List<Tok>[] args)
