@@ -23,11 +23,11 @@ sealed partial class Session
     Def ParseDef(List<Tok> d)
     {
         if (d.Count == 0) return null;
-        if (d[0].K == T.Word && d[0].U is "CONSTRAINT" or "PRIMARY" or "UNIQUE" or "FOREIGN" or "CHECK" or "INDEX")
+        if (d[0].K == T.Word && d[0].U is "CONSTRAINT" or "PRIMARY" or "UNIQUE" or "FOREIGN" or "CHECK" or "INDEX" or "DEFAULT")
         {
             string cname = d[0].Is("CONSTRAINT") ? d[1].S : null;
             var rest = d.Skip(cname != null ? 2 : 0).ToList();
-            if (rest.Count == 0 || rest[0].Is("INDEX")) return null;
+            if (rest.Count == 0 || rest[0].Is("INDEX") || rest[0].Is("FOREIGN")) return null; // foreign keys are not kept (SQLite would not enforce them)
             if (rest[0].Is("DEFAULT"))
             {
                 int f = rest.FindLastIndex(x => x.Is("FOR"));

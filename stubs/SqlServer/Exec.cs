@@ -226,6 +226,7 @@ sealed partial class Session
                         : $"ALTER TABLE {parts[^1]} RENAME TO {new Tok(T.QWord, Arg(1))}");
                     schema = null; break;
                 }
+            case "sp_addextendedproperty": case "sp_updateextendedproperty": case "sp_dropextendedproperty": break; // descriptions only
             default: throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
         }
         Done(0, -1);

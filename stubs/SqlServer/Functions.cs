@@ -9,8 +9,8 @@ static class Functions
     public static void Register(SqliteConnection c, Session ses)
     {
         void F(string name, Func<object[], object> f) => c.CreateFunction(name, (object[] a) => f(a.Select(x => x is DBNull ? null : x).ToArray()));
-        F("tsql_convert", a => Types.Convert2((string)a[0], a[1]));
-        F("tsql_tryconvert", a => { try { return Types.Convert2((string)a[0], a[1]); } catch (SqlError) { return null; } });
+        F("tsql_convert", a => Types.Convert2((string)a[0], a[1], a.Length > 2 ? Types.ToLong(a[2]) : 0));
+        F("tsql_tryconvert", a => { try { return Types.Convert2((string)a[0], a[1], a.Length > 2 ? Types.ToLong(a[2]) : 0); } catch (SqlError) { return null; } });
         F("tsql_len", a => a[0] == null ? null : (long)Types.ToText(a[0]).TrimEnd().Length);
         F("charindex", a => a[0] == null || a[1] == null ? null : (long)Types.ToText(a[1]).IndexOf(Types.ToText(a[0]), a.Length > 2 ? Math.Max(0, (int)Types.ToLong(a[2]) - 1) : 0, StringComparison.OrdinalIgnoreCase) + 1);
         F("tsql_left", a => a[0] == null ? null : new string(Types.ToText(a[0]).Take((int)Types.ToLong(a[1])).ToArray()));

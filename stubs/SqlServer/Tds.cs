@@ -131,10 +131,14 @@ static class Types
     };
 
     /// <summary>CONVERT / CAST: a value to the SQLite storage of a SQL Server type.</summary>
-    public static object Convert2(string type, object v)
+    public static object Convert2(string type, object v, long style = 0)
     {
         if (v == null) return null;
         var (b, a1, a2) = Split(type);
+        // CONVERT(nvarchar, datetime, style): the styles that format dates
+        string format = style switch { 23 or 120 or 121 => "yyyy-MM-dd HH:mm:ss", 111 => "yyyy/MM/dd", 112 => "yyyyMMdd", 103 => "dd/MM/yyyy", 101 => "MM/dd/yyyy", 108 => "HH:mm:ss", _ => null };
+        if (format != null && IsText(type) && v is string ds && DateTime.TryParse(ds, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dv))
+            v = dv.ToString(style == 23 ? "yyyy-MM-dd" : style == 121 ? "yyyy-MM-dd HH:mm:ss.fff" : format, CultureInfo.InvariantCulture);
         switch (Col.FromDecl("", type).Kind)
         {
             case K.Int: case K.BigInt: case K.SmallInt: case K.TinyInt:

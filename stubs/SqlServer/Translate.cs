@@ -139,6 +139,7 @@ sealed class Translator(Session ses)
             "CASE WHEN p.\"notnull\" OR p.pk OR tsql_isidentity(p.type) THEN 0 ELSE 1 END AS is_nullable, tsql_isidentity(p.type) AS is_identity, 0 AS is_computed FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view'))",
         "SYS.DATABASES" => "(" + string.Join(" UNION ALL ", Server.Databases().Select((d, i) => $"SELECT {Lit(d)} AS name, {i + 1} AS database_id, {i + 1} AS dbid, 'ONLINE' AS state_desc, {Lit(Server.FileOf(d))} AS filename")) + ")",
         "SYS.DATABASE_FILES" => $"(SELECT 1 AS file_id, 0 AS type, 'ROWS' AS type_desc, {Lit(ses.Db)} AS name, {Lit(Server.FileOf(ses.Db))} AS physical_name, 'ONLINE' AS state_desc)",
+        "SYS.INDEXES" => "(SELECT t.rowid AS object_id, substr(i.name, length(t.name) + 2) AS name, 2 AS type, CASE WHEN i.sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique FROM sqlite_master i JOIN sqlite_master t ON t.type = 'table' AND t.name = i.tbl_name WHERE i.type = 'index' AND i.sql IS NOT NULL)",
         "SYS.SCHEMAS" => "(SELECT 'dbo' AS name, 1 AS schema_id)",
         _ => null,
     };
@@ -180,7 +181,7 @@ sealed class Translator(Session ses)
                     case "DB_NAME" when args[0].Count == 0: o.Add(new Tok(T.Str, Lit(ses.Db))); i = j; continue;
                     case "SCOPE_IDENTITY": case "IDENT_CURRENT": o.Add(new Tok(T.Raw, Global("@@IDENTITY"))); i = j; continue;
                     case "CONVERT": case "TRY_CONVERT":
-                        Fn(o, t.U == "CONVERT" ? "tsql_convert" : "tsql_tryconvert", [new Tok(T.Str, Lit(Lexer.Emit(args[0])))], Tx(args[1]));
+                        Fn(o, t.U == "CONVERT" ? "tsql_convert" : "tsql_tryconvert", [new Tok(T.Str, Lit(Lexer.Emit(args[0])))], Tx(args[1]), args.Count > 2 ? Tx(args[2]) : [new Tok(T.Num, "0")]);
                         i = j; continue;
                     case "CAST": case "TRY_CAST":
                         {
