@@ -82,15 +82,16 @@ sealed partial class Session
 
     void Simple(List<Tok> s)
     {
+        if (schema != null && SchemaVersion() != schemaVersion) schema = null;
         s = Tr.Names(s);
         switch (s[0].U)
         {
             case "SELECT": case "WITH": Select(s); break;
             case "INSERT": case "UPDATE": case "DELETE": case "MERGE": Dml(s); break;
             case "TRUNCATE": Dml(new List<Tok> { new(T.Word, "DELETE"), new(T.Word, "FROM"), s[2] }); break;
-            case "CREATE": Create(s); schema = null; Done(0, -1); break;
-            case "ALTER": Alter(s); schema = null; Done(0, -1); break;
-            case "DROP": Drop(s); schema = null; Done(0, -1); break;
+            case "CREATE": Create(s); Done(0, -1); break;
+            case "ALTER": Alter(s); Done(0, -1); break;
+            case "DROP": Drop(s); Done(0, -1); break;
             case "USE": Use(Name(s[1])); Done(0, -1); break;
             case "DECLARE":
                 foreach (var d in Lexer.SplitCommas(s, 1, s.Count))
@@ -224,7 +225,7 @@ sealed partial class Session
                     Sqlite(args.Count > 2 && Arg(2).Equals("COLUMN", StringComparison.OrdinalIgnoreCase)
                         ? $"ALTER TABLE {parts[^2]} RENAME COLUMN {parts[^1]} TO {new Tok(T.QWord, Arg(1))}"
                         : $"ALTER TABLE {parts[^1]} RENAME TO {new Tok(T.QWord, Arg(1))}");
-                    schema = null; break;
+                    break;
                 }
             case "sp_addextendedproperty": case "sp_updateextendedproperty": case "sp_dropextendedproperty": break; // descriptions only
             default: throw new SqlError(2812, $"Could not find stored procedure '{name}'.");

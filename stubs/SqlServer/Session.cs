@@ -25,6 +25,7 @@ sealed partial class Session(TcpClient client)
     TdsWriter w;
     Dictionary<string, List<(string Name, string Type)>> schema;
     Dictionary<string, string> colTypes;
+    long schemaVersion;
 
     public void Run()
     {
@@ -259,6 +260,7 @@ sealed partial class Session(TcpClient client)
     {
         if (schema == null)
         {
+            schemaVersion = SchemaVersion();
             schema = new(StringComparer.OrdinalIgnoreCase); colTypes = new(StringComparer.OrdinalIgnoreCase);
             foreach (var row in Query("SELECT m.name, p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') ORDER BY m.type, p.cid").Rows)
             {
@@ -269,6 +271,9 @@ sealed partial class Session(TcpClient client)
         }
         return table != null && schema.TryGetValue(table, out var cols) ? cols : null;
     }
+
+    /// <summary>SQLite's count of schema changes: another session's DDL (or a restore) makes the cached columns stale.</summary>
+    long SchemaVersion() => (long)Query("PRAGMA schema_version").Rows[0][0];
 
     public string ColumnType(string column) { Columns(null); return colTypes.TryGetValue(column, out var t) ? t : null; }
 
