@@ -29,16 +29,29 @@ sealed partial class Session
             int q = p; while (q < t.Count && t[q].Is(';')) q++;
             return q < t.Count && t[q].Is("ELSE") ? Stmt(t, q + 1, exec && !c) : p;
         }
-        if (h.Is("BEGIN") && !(p + 1 < t.Count && t[p + 1].U is "TRAN" or "TRANSACTION" or "DISTRIBUTED"))
+        if (h.Is("BEGIN") && p + 1 < t.Count && t[p + 1].Is("TRY"))
         {
-            bool tryBlock = p + 1 < t.Count && t[p + 1].Is("TRY"), catchBlock = p + 1 < t.Count && t[p + 1].Is("CATCH");
-            p += tryBlock || catchBlock ? 2 : 1;
-            while (p < t.Count && !t[p].Is("END") && !returned) p = t[p].Is(';') ? p + 1 : Stmt(t, p, exec && !catchBlock);
-            return p + (tryBlock || catchBlock ? 2 : 1);
+            // BEGIN TRY … END TRY BEGIN CATCH … END CATCH: the catch block runs when the try block fails
+            int tryEnd = Block(t, p + 2, false); bool failed = false;
+            if (exec)
+            {
+                try { Block(t, p + 2, true); }
+                catch (Exception e) when (e is SqlError or Microsoft.Data.Sqlite.SqliteException) { failed = true; }
+            }
+            p = tryEnd + 2; while (p < t.Count && t[p].Is(';')) p++;
+            return p + 1 < t.Count && t[p].Is("BEGIN") && t[p + 1].Is("CATCH") ? Block(t, p + 2, exec && failed) + 2 : p;
         }
+        if (h.Is("BEGIN") && !(p + 1 < t.Count && t[p + 1].U is "TRAN" or "TRANSACTION" or "DISTRIBUTED")) return Block(t, p + 1, exec) + 1;
         int end = End(t, p, false);
         if (exec && !returned) Simple(Lexer.Sub(t, p, end));
         return end;
+    }
+
+    /// <summary>Runs the statements of a BEGIN … END block; returns the position of its END.</summary>
+    int Block(List<Tok> t, int p, bool exec)
+    {
+        while (p < t.Count && !t[p].Is("END") && !returned) p = t[p].Is(';') ? p + 1 : Stmt(t, p, exec);
+        return p;
     }
 
     /// <summary>Where the statement (or IF condition) that starts at p ends: T-SQL needs no semicolons between statements.</summary>

@@ -138,7 +138,9 @@ sealed class Translator(Session ses)
             "(SELECT m.rowid AS object_id, m.rowid AS id, p.name AS name, p.cid + 1 AS column_id, p.cid + 1 AS colid, tsql_typeid(p.type) AS system_type_id, tsql_typeid(p.type) AS user_type_id, tsql_typeid(p.type) AS xtype, tsql_maxlen(p.type) AS max_length, tsql_maxlen(p.type) AS length, " +
             "CASE WHEN p.\"notnull\" OR p.pk OR tsql_isidentity(p.type) THEN 0 ELSE 1 END AS is_nullable, tsql_isidentity(p.type) AS is_identity, 0 AS is_computed FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view'))",
         "SYS.DATABASES" => "(" + string.Join(" UNION ALL ", Server.Databases().Select((d, i) => $"SELECT {Lit(d)} AS name, {i + 1} AS database_id, {i + 1} AS dbid, 'ONLINE' AS state_desc, {Lit(Server.FileOf(d))} AS filename")) + ")",
-        "SYS.DATABASE_FILES" => $"(SELECT 1 AS file_id, 0 AS type, 'ROWS' AS type_desc, {Lit(ses.Db)} AS name, {Lit(Server.FileOf(ses.Db))} AS physical_name, 'ONLINE' AS state_desc)",
+        // the data file, and SQLite's rollback journal where SQL Server has its log
+        "SYS.DATABASE_FILES" => $"(SELECT 1 AS file_id, 0 AS type, 'ROWS' AS type_desc, {Lit(ses.Db)} AS name, {Lit(Server.FileOf(ses.Db))} AS physical_name, 'ONLINE' AS state_desc " +
+            $"UNION ALL SELECT 2, 1, 'LOG', {Lit(ses.Db + "_log")}, {Lit(Server.FileOf(ses.Db) + "-journal")}, 'ONLINE')",
         "SYS.INDEXES" => "(SELECT t.rowid AS object_id, substr(i.name, length(t.name) + 2) AS name, 2 AS type, CASE WHEN i.sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique FROM sqlite_master i JOIN sqlite_master t ON t.type = 'table' AND t.name = i.tbl_name WHERE i.type = 'index' AND i.sql IS NOT NULL)",
         "SYS.SCHEMAS" => "(SELECT 'dbo' AS name, 1 AS schema_id)",
         _ => null,
