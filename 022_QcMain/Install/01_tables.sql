@@ -964,7 +964,7 @@ CREATE TABLE SerumControlTest (
     SerumControlTest_2SD nvarchar(max) NULL,
     SerumControlTest_CV nvarchar(max) NULL,
     SerumControlTest_Bias nvarchar(max) NULL,
-    SerumControlTest_Active nvarchar(50) NULL,
+    SerumControlTest_Active bit NULL,
     SerumControlTest_Order int NULL,
     PRIMARY KEY (SerumControlTest_id)
 )
@@ -1003,7 +1003,7 @@ CREATE TABLE SerumControlInLabTest (
     SerumControlInLabTest_2SD nvarchar(max) NULL,
     SerumControlInLabTest_CV nvarchar(max) NULL,
     SerumControlInLabTest_Bias nvarchar(max) NULL,
-    SerumControlInLabTest_Active nvarchar(50) NULL
+    SerumControlInLabTest_Active bit NULL
 )
 GO
 
