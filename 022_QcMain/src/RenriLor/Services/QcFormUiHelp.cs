@@ -177,7 +177,7 @@ namespace QcMain.Services
             return "اجرای دستور «" + t + "».";
         }
 
-        private static void ShowForActiveContext()
+        internal static void ShowForActiveContext()
         {
             if (_helpOpen) return;
             Form af = Form.ActiveForm;
