@@ -32,12 +32,12 @@ namespace QcMain
         readonly Label _actions = new Label { Dock = DockStyle.Top, Height = 64, ForeColor = FigmaWindowsTheme.WarningText };
         readonly FlowLayoutPanel _cards = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, RightToLeft = RightToLeft.Yes };
         readonly Label _title = new Label { Dock = DockStyle.Top, Height = 36 };
-        readonly FigmaSearchField _search = new FigmaSearchField { Cue = "جستجوی دستگاه یا کنترل", Width = 220, Height = 36 };
-        readonly FigmaComboBox _cboDept = new FigmaComboBox { Width = 170, Height = 36 };
-        readonly FigmaComboBox _cboStatus = new FigmaComboBox { Width = 150, Height = 36 };
-        readonly FigmaComboBox _cboPeriod = new FigmaComboBox { Width = 130, Height = 36 };
-        readonly FigmaRoundedButton _btnView = new FigmaRoundedButton { Width = 130, Height = 36 };
-        readonly FigmaRoundedButton _btnBack = new FigmaRoundedButton { Text = "بازگشت", Width = 100, Height = 36, Visible = false };
+        readonly FigmaSearchField _search = new FigmaSearchField { Cue = "جستجوی دستگاه یا کنترل", Width = 200, Height = 36 };
+        readonly FigmaComboBox _cboDept = new FigmaComboBox { Width = 150, Height = 36 };
+        readonly FigmaComboBox _cboStatus = new FigmaComboBox { Width = 140, Height = 36 };
+        readonly FigmaComboBox _cboPeriod = new FigmaComboBox { Width = 120, Height = 36 };
+        readonly FigmaRoundedButton _btnView = new FigmaRoundedButton { Width = 120, Height = 36 };
+        readonly FigmaRoundedButton _btnBack = new FigmaRoundedButton { Text = "بازگشت", Width = 90, Height = 36, Visible = false };
         readonly FigmaStatCard[] _statCards = { new FigmaStatCard(), new FigmaStatCard(), new FigmaStatCard() };
         List<QcModuleSummary> _modules = new List<QcModuleSummary>();
         List<QcDeviceSummary> _devices = new List<QcDeviceSummary>();
@@ -120,7 +120,7 @@ namespace QcMain
             _search.Text = _state.SearchText ?? "";
             FigmaWindowsTheme.ApplyGhostButton(_btnView);
             FigmaWindowsTheme.ApplyGhostButton(_btnBack);
-            var btnAdd = new FigmaRoundedButton { Text = "افزودن کنترل", Width = 130, Height = 36 };
+            var btnAdd = new FigmaRoundedButton { Text = "افزودن کنترل", Width = 120, Height = 36 };
             FigmaWindowsTheme.ApplyPrimaryButton(btnAdd);
 
             _search.TextChanged += delegate { _state.SearchText = _search.Text; BindCards(); };
