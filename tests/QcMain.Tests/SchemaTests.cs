@@ -25,12 +25,13 @@ namespace QcMain.Tests
             Created = DbInstaller.Create(Connection, out version, out detail);
             Version = version;
             Detail = detail;
-            Facad.Facad.Initapp();
+            // InitDb alone: Initapp and InitDb each save Facad's settings file on a background task, and two saves at once leave it empty
             Facad.Facad.InitDb(Connection);
         }
     }
 
-    [CollectionDefinition("SqlServer")]
+    /// <summary>Runs alone: DLSQLC holds one static connection, and Facad saves the settings file that the web API tests also save.</summary>
+    [CollectionDefinition("SqlServer", DisableParallelization = true)]
     public class SqlServerCollection : ICollectionFixture<InstalledDatabase>
     {
     }
@@ -73,9 +74,10 @@ namespace QcMain.Tests
             Assert.Equal("2.0.1.2", _db.Version);
             Assert.Equal("2.0.1.2", Facad.Facad.getDbVer());
             string server, database, detail;
-            Assert.Equal(DatabaseProbeResult.Connected, DbInstaller.Probe(_db.Connection, out server, out database, out detail));
             SqlConnectionStringBuilder missing = new SqlConnectionStringBuilder(_db.Connection) { InitialCatalog = "QcMissing" + Guid.NewGuid().ToString("N").Substring(0, 8) };
             Assert.Equal(DatabaseProbeResult.DatabaseMissing, DbInstaller.Probe(missing.ConnectionString, out server, out database, out detail));
+            // Probe leaves DLSQLC on the connection it was given: the installed database last, for the tests after this one
+            Assert.Equal(DatabaseProbeResult.Connected, DbInstaller.Probe(_db.Connection, out server, out database, out detail));
         }
 
         [Fact]
@@ -127,7 +129,9 @@ namespace QcMain.Tests
             Assert.True(Instrument("14040301", "Chemistry", true));
             Assert.Equal("Chemistry", Cell(Facad.Facad.InstrumentGetKhastListByCode("14040301", Lab), "Instrument_Name"));
             Assert.True(Facad.Facad.IControlinsert("14040302", "14040301", "Incontrol", "1", "daily", "", "1", "", "1"));
+            Assert.Equal("daily", Cell(Facad.Facad.IControlGetInsList("14040301"), "IControl_Interval"));
             Assert.True(Facad.Facad.IControlDelete("14040302"));
+            Assert.False(Facad.Facad.IsIControl("14040302"));
             Assert.True(Facad.Facad.InstrumentDelete("14040301"));
             Assert.Equal(0, T(Facad.Facad.InstrumentGetKhastListByCode("14040301", Lab)).Rows.Count);
         }
@@ -228,7 +232,9 @@ namespace QcMain.Tests
         [Fact]
         public void ReminderAppointments()
         {
-            Assert.Equal(0, T(Facad.Facad.ReminderGetAppointmentbyId("1")).Rows.Count);
+            Assert.True(DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Appointments (ReminderInfo, CustomField1, CustomField2) VALUES (N'یادآوری', N'admin', N'14041601')"));
+            string id = Cell(Facad.Facad.ReminderGetAppointmentbySourceId("14041601"), "UniqueId");
+            Assert.Equal("یادآوری", Cell(Facad.Facad.ReminderGetAppointmentbyId(id), "ReminderInfo"));
         }
 
         [Fact]
@@ -261,6 +267,7 @@ namespace QcMain.Tests
             Assert.True(Facad.Facad.QCTestInsert("14041401", "1001", "CLIA", "Chemistry", "Glucose", "GLU", "", "1", "2", "3", "4", "5", "6", "7"));
             Assert.Equal("Glucose", Cell(Facad.Facad.QCTestGetKhastList("14041401"), "QCTest_Analyte"));
             Assert.True(Facad.Facad.QCTestDelete("14041401"));
+            Assert.Equal(0, T(Facad.Facad.QCTestGetKhastList("14041401")).Rows.Count);
         }
 
         [Fact]
@@ -279,10 +286,13 @@ namespace QcMain.Tests
             Assert.True(Facad.Facad.WorkGroupInsert("14041501", Lab, "بیوشیمی"));
             Assert.True(Facad.Facad.WorkGroupUpdate("14041501", Lab, "هماتولوژی", "14041501"));
             Assert.True(Facad.Facad.WorkGroupPersonelInsert("14041501", "0011111111", Lab, "مسئول بخش"));
+            Assert.Equal("مسئول بخش", Cell(Facad.Facad.WorkGroupGetPersonelList("14041501", Lab), "WGPersonel_Semat"));
             DataTable groups = T(Facad.Facad.workgroupGetAllList(Lab));
             Assert.Equal("هماتولوژی", groups.Select("WG_Code = '14041501'")[0]["WG_Name"].ToString());
             Assert.True(Facad.Facad.WorkGroupPersonelDeleteAll("14041501", Lab));
+            Assert.Equal(0, T(Facad.Facad.WorkGroupGetPersonelCodes("14041501", Lab)).Rows.Count);
             Assert.True(Facad.Facad.WorkGroupDeleteLogical("14041501", Lab));
+            Assert.StartsWith("حذف شده", T(Facad.Facad.workgroupGetAllList(Lab)).Select("WG_Code = '14041501'")[0]["DeleteDescribtion"].ToString());
         }
 
         [Fact]
