@@ -874,11 +874,15 @@ SELECT t.SerumControlInLabTest_SCCode,
        s.SerumControl_Type,
        s.SerumControl_SD,
        s.SerumControl_Description,
-       c.Company_Name
+       c.Company_Name,
+       mn.TestMetudeName_Name,
+       q.QCTest_ShortName
 FROM SerumControlInLabTest t
 INNER JOIN SerumControlInLab i ON i.SerumControlInLab_Serial = t.SerumControlInLabTest_SCCode AND i.SerumControlInLab_Company = t.SerumControlInLabTest_Company AND i.SerumControlInLab_LabCode = t.SerumControlInLabTest_LabCode
 LEFT JOIN SerumControl s ON s.SerumControl_Serial = i.SerumControlInLab_Serial AND s.SerumControl_Company = i.SerumControlInLab_Company AND s.SerumControl_LabCode = i.SerumControlInLab_LabCode
 LEFT JOIN Company c ON c.Company_ID = i.SerumControlInLab_Company
+LEFT JOIN TestMetudeName mn ON mn.TestMetudeName_Id = t.SerumControlInLabTest_Metude
+LEFT JOIN QCCILATest q ON q.QCTest_Id = (SELECT MIN(q2.QCTest_Id) FROM QCCILATest q2 WHERE q2.QCTest_TestCode = t.SerumControlInLabTest_TestCode)
 GO
 
 -- Daily analyte QC runs with the serum, company and instrument.

@@ -68,7 +68,6 @@ namespace QcMain.Lis
                 Handshake = Handshake.None,
                 DtrEnable = true,
                 RtsEnable = true,
-                ReceivedBytesThreshold = 1,
                 ReadTimeout = 500,
                 WriteTimeout = 500
             };
@@ -79,6 +78,10 @@ namespace QcMain.Lis
                     _port.Write(new[] { b }, 0, 1);
             };
             _port.Open();
+            // Mono raises no DataReceived (and has no ReceivedBytesThreshold, 1 by default): a background reader polls the port
+            var polled = _port;
+            if (Type.GetType("Mono.Runtime") != null)
+                new System.Threading.Thread(() => { while (_port == polled) { Port_DataReceived(null, null); System.Threading.Thread.Sleep(20); } }) { IsBackground = true }.Start();
             _engine.Reset();
             Raise(Trace, "درگاه " + _comPort + " با سرعت " + _port.BaudRate + " باز شد (" + _profile.DisplayName + ")");
         }
