@@ -47,6 +47,46 @@ namespace QcMain.Tests
             Assert.Equal("13.2", got.Results.Single().Value);
         }
 
+        [Fact]
+        public void TcpHostReceivesAControlSampleThatBecomesTheDaysBatch()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            // the receive form's start: the saved profile's model and port, a fixed control code
+            var profile = QcMain.Models.QcLisProfile.CreateDefault("14041101");
+            profile.DeviceProfileId = "mindray-bc6200";
+            profile.TcpPort = port;
+            profile.PatientRule = QcMain.Models.QcLisPatientRule.SavedCode;
+            profile.PatientCode = "QC1";
+            var received = new System.Collections.Concurrent.BlockingCollection<LabMessage>();
+            using (ILisHost host = LisHostFactory.Create(QcLisDeviceCatalog.Find(profile.DeviceProfileId), profile))
+            {
+                Assert.IsType<AstmTcpHost>(host);
+                host.MessageReceived += received.Add;
+                host.Start();
+                using (var device = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                {
+                    var stream = device.GetStream();
+                    foreach (string body in new[] { "P|1||P7\rO|1|^S-1\rR|1|^^^GLU|88|mg/dL||||F||||20260512080000\r",
+                                                    "P|1||QC1\rO|1|^L-55\rR|1|^^^GLU|104|mg/dL||||F||||20260512093000\rR|2|^^^CHOL|215|mg/dL||||F||||20260512093000\r" })
+                    {
+                        var bytes = new[] { (byte)0x05 }.Concat(Frame("1H|\\^&\r" + body + "L|1|N\r")).Concat(new byte[] { 0x04 }).ToArray();
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                    var messages = new System.Collections.Generic.List<LabMessage>();
+                    LabMessage m;
+                    while (messages.Count < 2 && received.TryTake(out m, 5000)) messages.Add(m);
+                    var batch = Assert.Single(QcLisBatchBuilder.Build(messages, profile, null));
+                    Assert.Equal("QC1", batch.SampleCode);
+                    Assert.Equal("L-55", batch.LotCandidate);
+                    Assert.Equal("1405/02/22", batch.ShamsiDate);
+                    Assert.Equal(new[] { "104", "215" }, batch.Message.Results.Select(r => r.Value).ToArray());
+                }
+            }
+        }
+
         static byte[] Frame(string body)
         {
             var bytes = Encoding.ASCII.GetBytes(body + "\x03");
