@@ -104,7 +104,7 @@ namespace QcMain.Services
             if (packed.Count == 0)
                 return outcome;
 
-            // Settings before their values, updates before deletes.
+            // Settings before their values, deletes before updates (a saved run deletes its rows, then writes them again).
             packed = packed.OrderBy(p => SortRank(p.Table, p.Op)).ThenBy(p => p.EventLogId).ToList();
 
             for (var offset = 0; offset < packed.Count; offset += ChunkSize)
@@ -266,11 +266,11 @@ namespace QcMain.Services
         }
 
         /// <summary>Upserts order: settings (10) → results (20) → value rows (30).
-        /// Deletes run in reverse so values go before their settings.</summary>
+        /// Deletes run first, in reverse so values go before their settings.</summary>
         private static int SortRank(string table, string op)
         {
             var layer = TableLayer(table);
-            return string.Equals(op, "d", StringComparison.OrdinalIgnoreCase) ? 100 - layer : layer;
+            return string.Equals(op, "d", StringComparison.OrdinalIgnoreCase) ? -layer : layer;
         }
 
         private static int TableLayer(string table)
