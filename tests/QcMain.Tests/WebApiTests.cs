@@ -79,6 +79,13 @@ namespace QcMain.Tests
                     Assert.Equal(file.Hash, BitConverter.ToString(sha.ComputeHash(content)).Replace("-", "").ToLowerInvariant());
             }
             Assert.Null(Facad.Facad.WSDownloadUpdateFile(version, "missing.dll"));
+
+            // QcAppUpdateForm's download: the package's files staged beside the program for the updater
+            var stage = typeof(QcMainFormFigma).Assembly.GetType("QcMain.Services.QcAppUpdater").GetMethod("Stage");
+            Assert.Equal(2, stage.Invoke(null, new object[] { package, new Action<int, int, string>((done, total, name) => { }) }));
+            string staged = Path.Combine(System.Windows.Forms.Application.StartupPath, "Update", "staging", version);
+            foreach (var file in package.Files)
+                Assert.Equal(File.ReadAllBytes(Path.Combine(dir, file.FileName)), File.ReadAllBytes(Path.Combine(staged, file.FileName)));
         }
     }
 }

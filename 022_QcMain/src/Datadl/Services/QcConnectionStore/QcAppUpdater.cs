@@ -300,11 +300,11 @@ namespace QcMain.Services
         /// <summary>مسیر نسبی سالم؛ هیچ انحرافی از پوشه ریشه مجاز نیست.</summary>
         private static string SafePath(string root, string relative)
         {
-            string rel = (relative ?? "").Replace('/', '\\').Trim();
+            string rel = (relative ?? "").Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar).Trim();
             if (rel.Length == 0 || Path.IsPathRooted(rel))
                 throw new InvalidOperationException("مسیر فایل نامعتبر است: " + relative);
             string full = Path.GetFullPath(Path.Combine(root, rel));
-            if (!full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("مسیر فایل خارج از پوشه برنامه است: " + relative);
             return full;
         }
