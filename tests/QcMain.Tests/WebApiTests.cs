@@ -57,6 +57,41 @@ namespace QcMain.Tests
         }
 
         [Fact]
+        public async Task ReviewChartDataGoesToTheAiAndItsAnalysisIsRead()
+        {
+            // the review chart's level: four runs on a serum with target 100, fixed data mean 100 and SD 10
+            var level = new QcMain.Models.QcReviewLevelSeries(1) { SerumSerial = "L-1", SerumName = "Lyphochek", Target = 100 };
+            level.FixedValues.AddRange(new double[] { 90, 110, 90, 110, 100 });
+            double[] values = { 101, 98, 135, 102 };
+            for (int i = 0; i < values.Length; i++)
+                level.Points.Add(new QcMain.Models.QcReviewPoint { Level = 1, Date = "1405/01/0" + (i + 1), SortDate = new DateTime(2026, 3, 21 + i), Run = "1", Value = values[i] });
+            QcReviewStatistics.Compute(level, QcMain.Models.QcReviewBasis.FixedData);
+            var westgard = QcWestgardEvaluator.Evaluate(new[] { level });
+
+            // QcReviewChartForm.RunVkAssistanteAsync: the prompt, AI/Complete, the parsed analysis for VkAssistanteResultForm
+            string prompt = VkAssistanteQcPrompt.BuildUserPrompt("1000", "بیوشیمی", "14041101", "BS-200", "1001", "Glucose", "1405/01/01", "1405/01/04",
+                "FixedData", "داده‌های تثبیت‌شده", new[] { level }, westgard);
+            using (var api = new LordetroWebApiClient())
+            {
+                string meli = NewMeli();
+                Assert.True((await api.SignUpAsync("نرگس", "رضایی", meli, "09120000000", "pass-1", "")).Ok);
+                Assert.True((await api.SignInDetailedAsync(meli, "pass-1")).Ok);
+                var result = await api.CompleteAiAsync(new QcMain.Models.AiCompleteRequest
+                {
+                    SystemPrompt = VkAssistanteQcPrompt.SystemPrompt,
+                    Prompt = prompt,
+                    Options = new QcMain.Models.AiCompleteOptions { Temperature = 0.2, MaxTokens = VkAssistanteQcPrompt.MaxTokens, Language = "fa", ResponseFormat = "json" }
+                });
+                Assert.True(result.Ok, result.Message);
+                var analysis = VkAssistanteQcPrompt.Parse(result);
+                Assert.Equal("Reject", analysis.OverallStatus);
+                var metric = Assert.Single(analysis.MetricsCommentary);
+                Assert.Equal("L1", metric.Level);
+                Assert.Contains("میانگین=109", metric.Comment);
+            }
+        }
+
+        [Fact]
         public async Task UpdatePackageIsListedAndDownloaded()
         {
             string version = "99.0.0.1", dir = Path.Combine(Data, "updates", version);
