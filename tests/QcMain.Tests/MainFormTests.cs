@@ -38,6 +38,7 @@ namespace QcMain.Tests
             // the connection the program runs on, as Program.Main leaves it in QcConnectionStore
             typeof(QcMainFormFigma).Assembly.GetType("QcMain.Services.QcConnectionStore").GetProperty("Current").SetValue(null, _db.Connection);
             var devices = new QcDashboardService(_db.Connection).GetDeviceSummaries();
+            QcSessionAccess.SetOrganizationManager(true); // a manager sees every device, whoever the tests left signed in
             using (var form = new QcMainFormFigma(new string[0]))
             {
                 var cards = All(form).OfType<FigmaDeviceCard>().ToList();
@@ -48,6 +49,7 @@ namespace QcMain.Tests
                 Assert.Contains(FigmaDigits(devices.Sum(d => d.StableCount)), shown[0]);
                 Assert.Contains(FigmaDigits(devices.Sum(d => d.OutOfControlCount)), shown[2]);
             }
+            QcSessionAccess.Clear();
         }
 
         static string FigmaDigits(int n)
