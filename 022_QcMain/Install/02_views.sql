@@ -823,7 +823,8 @@ LEFT JOIN SerumControl s ON s.SerumControl_Serial = i.SerumControlInLab_Serial A
 LEFT JOIN Company c ON c.Company_ID = i.SerumControlInLab_Company
 GO
 
--- The tests of the control serums registered in a laboratory, under the SerumControlTest names that the QC forms read.
+-- The tests of the control serums registered in a laboratory, under the SerumControlTest names that the QC forms read,
+-- with the TEa of the CILA test that the laboratory has active for the test (0 when none).
 CREATE VIEW VSerumControlinlabTest AS
 SELECT t.SerumControlInLabTest_SCCode,
        t.SerumControlInLabTest_Company,
@@ -874,7 +875,10 @@ SELECT t.SerumControlInLabTest_SCCode,
        s.SerumControl_Type,
        s.SerumControl_SD,
        s.SerumControl_Description,
-       c.Company_Name
+       c.Company_Name,
+       ISNULL((SELECT TOP 1 q.QCTest_TE FROM QCCILATestInLab a INNER JOIN QCCILATest q ON q.QCTest_Id = a.QCCILATestInLab_QCTestId
+               WHERE a.QCCILATestInLab_LabCode = i.SerumControlInLab_LabCode AND q.QCTest_TestCode = t.SerumControlInLabTest_TestCode
+                 AND (a.QCCILATestInLab_EndDate IS NULL OR a.QCCILATestInLab_EndDate = N'') ORDER BY a.QCCILATestInLab_StartDate DESC), N'0') AS QCTest_TE
 FROM SerumControlInLabTest t
 INNER JOIN SerumControlInLab i ON i.SerumControlInLab_Serial = t.SerumControlInLabTest_SCCode AND i.SerumControlInLab_Company = t.SerumControlInLabTest_Company AND i.SerumControlInLab_LabCode = t.SerumControlInLabTest_LabCode
 LEFT JOIN SerumControl s ON s.SerumControl_Serial = i.SerumControlInLab_Serial AND s.SerumControl_Company = i.SerumControlInLab_Company AND s.SerumControl_LabCode = i.SerumControlInLab_LabCode
@@ -914,7 +918,8 @@ LEFT JOIN Instrument i ON i.Instrument_Code = b.QCBio_InsSerial AND i.Instrument
 LEFT JOIN InsType it ON it.InsType_Code = i.Instrument_Type
 GO
 
--- The test values of the daily QC runs with the run, serum, method name and analyte.
+-- The test values of the daily QC runs with the run, serum, method name and analyte; Test_Name is "analyte # method_method name"
+-- and serumCompany the serum's serial, as the review chart and the fixed-data form split them.
 CREATE VIEW VQBioTest AS
 SELECT t.QCBioTest_Id,
        t.QCBio_LabCode,
@@ -950,7 +955,11 @@ SELECT t.QCBioTest_Id,
        ts.Test_ShortName,
        ts.Test_FullName,
        q.QCTest_Analyte,
-       q.QCTest_ShortName
+       q.QCTest_ShortName,
+       q.QCTEST_VITest,
+       q.QCTest_TE,
+       ISNULL(q.QCTest_Analyte, t.QCBio_Test) + N'  #   ' + t.QCBio_TestMetude + N'_' + ISNULL(mn.TestMetudeName_Name, N'') AS Test_Name,
+       b.QCBio_Serum AS serumCompany
 FROM QCBioTest t
 INNER JOIN VQCBio b ON b.QCBio_Id = t.QCBioTest_QCID AND b.QCBio_LabCode = t.QCBio_LabCode
 LEFT JOIN TestMetudeName mn ON mn.TestMetudeName_Id = t.QCBio_TestMetude

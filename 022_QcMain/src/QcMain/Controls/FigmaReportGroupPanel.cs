@@ -166,7 +166,7 @@ namespace QcMain.Controls
             int left = band.Right, right = band.Left;
             foreach (DataGridViewColumn c in _grid.Columns)
             {
-                Rectangle r = c.Visible ? _grid.GetColumnDisplayRectangle(c.Index, false) : Rectangle.Empty;
+                Rectangle r = c.Visible ? _grid.GetColumnDisplayRectangle(c.Index, true) : Rectangle.Empty;
                 if (r.Width == 0) continue;
                 left = Math.Min(left, r.Left);
                 right = Math.Max(right, r.Right);

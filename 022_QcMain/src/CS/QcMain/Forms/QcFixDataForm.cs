@@ -225,6 +225,7 @@ namespace QcMain.Forms
                 ColumnHeadersHeight = 36,
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
+                    Font = FigmaWindowsTheme.Font(9f),
                     BackColor = FigmaWindowsTheme.Paper,
                     ForeColor = FigmaWindowsTheme.TextPrimary,
                     SelectionBackColor = FigmaWindowsTheme.PrimarySoft,
