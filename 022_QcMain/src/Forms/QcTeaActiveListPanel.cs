@@ -176,6 +176,7 @@ namespace QcMain.Forms
                     OpenEditTest();
             };
             _grid.CellFormatting += Grid_CellFormatting;
+            _grid.HandleCreated += delegate { _grid.BeginInvoke(new Action(ApplyFilter)); };
             _grid.DataBindingComplete += delegate
             {
                 ScheduleApplyFrozenColumns();
