@@ -140,6 +140,7 @@ namespace QcMain.Forms
                 RightToLeft = RightToLeft.Yes,
                 BackColor = Color.Transparent
             };
+            table.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             for (int i = 0; i < cells.Length; i++)
             {
                 table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / cells.Length));
