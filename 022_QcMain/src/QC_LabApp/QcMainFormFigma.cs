@@ -177,6 +177,8 @@ namespace QcMain
             }
             panel.Dock = DockStyle.Fill;
             _host.Controls.Add(panel);
+            // Mono keeps the keyboard on a focused control that left the form (the card's gear): the new page takes it
+            panel.Focus();
         }
 
         void ShowDashboard()
