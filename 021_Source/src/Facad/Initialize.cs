@@ -11,7 +11,7 @@ namespace Initialize
     public class Initialize
     {
         const string DataFile = "init.dmc";
-        const string HeaderFile = "header.dmc";
+        static readonly string HeaderFile = Path.Combine(Path.GetDirectoryName(typeof(Initialize).Assembly.Location), "header.dmc");
         // An installation that was never activated: laboratory 1000, one lab (rate 4), not registered.
         const string NewInstall = "0|1000|0|0|4|0|False||1.0.0.0|2.0.0.0";
 
