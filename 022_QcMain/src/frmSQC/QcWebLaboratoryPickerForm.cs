@@ -127,6 +127,7 @@ namespace QcMain.Forms
                 SelectionForeColor = FigmaWindowsTheme.TextPrimary,
                 Alignment = DataGridViewContentAlignment.MiddleCenter
             };
+            _grid.DefaultCellStyle.Font = _grid.Font;
             _grid.GridColor = FigmaWindowsTheme.Border;
             _grid.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
             {

@@ -181,6 +181,8 @@ namespace QcMain.Services
         {
             if (_helpOpen) return;
             Form af = Form.ActiveForm;
+            // Mono without a window manager reports no active form: the last one opened is the one in front
+            if (af == null && Application.OpenForms.Count > 0) af = Application.OpenForms[Application.OpenForms.Count - 1];
             if (af is QcHelpForm) return; // Help روی Help
             Control focused = null;
             if (af != null)
