@@ -278,6 +278,10 @@ namespace QcMain.Tests
             Assert.Equal("10001", Cell(Facad.Facad.RoleGetUserRoleList("0098765432"), "Role_id"));
             Assert.True(Facad.Facad.UserUpdate("u1", "0098765432", Lab, "pass5678", "true", "false", "false", new[] { "10001" }, Lab, "0098765432"));
             Assert.True(Facad.Facad.UserLogin("0098765432", "pass5678"));
+            Assert.Equal("10001", ((DataRow)Assert.Single(T(Facad.Facad.RoleGetUserRoleList("0098765432")).Rows))["Role_id"]);
+            Assert.True(Facad.Facad.RoleInsert("14041202", "کاربر آزمایشگاه", "1"));
+            Assert.True(Facad.Facad.UserUpdate("u1", "0098765432", Lab, "pass5678", "true", "false", "false", new[] { "14041202" }, Lab, "0098765432"));
+            Assert.Equal("14041202", ((DataRow)Assert.Single(T(Facad.Facad.RoleGetUserRoleList("0098765432")).Rows))["Role_id"]);
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace BLUser
             eventname = "";
         }
 
-        public bool Insert ( string OnlineUser,string UserName, string LabCode, string RoleId) {
+        public bool Insert ( string OnlineUser,string UserName, string LabCode, string RoleId, bool replacing = false) {
             try
             {
                 eventname = "اضافه شدن  به کد :" + UserName.ToString();
@@ -22,7 +22,7 @@ namespace BLUser
                 command = new System.Data.SqlClient.SqlCommand[3];
                 string code;
                 code = UserName + LabCode + RoleId;
-                if (!IsUserInRole(LabCode, RoleId, UserName))
+                if (replacing || !IsUserInRole(LabCode, RoleId, UserName))
                 {
                     command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO UserInRole "
                     + "(UserRole_Id,UserRole_UserName,UserRole_LabCode,UserRole_RoleId) VALUES "

@@ -135,7 +135,7 @@ namespace BLUser
                     for (int i = 0; i < Role.Length; i++)
                     {
                         string[] rolename = Role[i].Split('|');
-                        can = u.Insert(OnlineUser, Username, LabCode, rolename[0]);
+                        can = u.Insert(OnlineUser, Username, LabCode, rolename[0], true);
                         if (!can) { return false; }
                     }
                 }
