@@ -96,6 +96,29 @@ namespace QcMain.Tests
             Assert.Equal("1.63", Facad.Facad.tbrittinGetTBRStatus(code, Facad.Facad.GetLabCode(), "Hb").Tables[0].Rows[0]["TBRStatus_Value"]);
         }
 
+        /// <summary>ESR reader: a run is judged and saved against the ESR reader's own bias limit, not the bilirubinometer's.</summary>
+        [Fact]
+        public void EsrFormJudgesARunAgainstTheEsrReadersBiasLimit()
+        {
+            Instrument("14044301", "ESR-3000", "43", "Hematology");
+            Assert.True(Facad.Facad.QCESRReaderSettingUpdate("10"));
+            Assert.True(Facad.Facad.QCBilirubinometerSettingUpdate("5"));
+            using (Form form = QcControlFormFactory.Create(QcControlKind.EsrReader, "14044301", "ESR-3000", ""))
+            {
+                form.Show();
+                DataGridView grid = All(form).OfType<DataGridView>().Single();
+                DataGridViewRow row = grid.Rows[grid.Rows.Add()];
+                row.Cells["value1"].Value = "93.02";
+                row.Cells["value2"].Value = "100";
+                Click(form, "ثبت کنترل");
+                Assert.Equal(DialogResult.OK, form.DialogResult);
+            }
+            DataRow saved = Facad.Facad.QCESRReaderGetAllList().Tables[0].Select("QCESRReader_InsCode = '14044301'").Single();
+            DataRow value = Facad.Facad.QCESRReaderValueGetList(saved["QCESRReader_Id"].ToString()).Tables[0].Rows.Cast<DataRow>().Single();
+            Assert.Equal("6.98", value["QCESRReaderValue_Bias"]);
+            Assert.Equal("Ok", value["QCESRReaderValue_Status"]);
+        }
+
         /// <summary>The statistics row of the precision form shows its values: every cell of an entry row is as tall as the row.</summary>
         [Fact]
         public void PrecisionFormShowsMeanSdAndCvInItsRow()

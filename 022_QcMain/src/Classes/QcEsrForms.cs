@@ -57,9 +57,9 @@ namespace QcMain.Forms
             try { _date.DateValue = Facad.Facad.GetDateTimeNow(); } catch { }
             try
             {
-                var ds = Facad.Facad.QCBilirubinometerSettingGetAllList();
+                var ds = Facad.Facad.QCESRReaderSettingGetAllList();
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-                    double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCBilirubinometerSetting_Bias"]), out _biasLimit);
+                    double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCESRReaderSetting_Bias"]), out _biasLimit);
             }
             catch
             {
