@@ -262,7 +262,6 @@ namespace QcMain.Tests
         [Fact]
         public void TestCatalog()
         {
-            Assert.Equal(0, T(Facad.Facad.TestGetAllList("")).Rows.Count);
             Assert.Equal(0, T(Facad.Facad.TSendGetAllList()).Rows.Count);
             Assert.True(Facad.Facad.QCTestInsert("14041401", "1001", "CLIA", "Chemistry", "Glucose", "GLU", "", "1", "2", "3", "4", "5", "6", "7"));
             Assert.Equal("Glucose", Cell(Facad.Facad.QCTestGetKhastList("14041401"), "QCTest_Analyte"));

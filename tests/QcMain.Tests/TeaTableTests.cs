@@ -21,25 +21,36 @@ namespace QcMain.Tests
         [Fact]
         public void DefinedCilaTestGivesTheLabItsTeaOnceActivated()
         {
+            // the code comes from the test picker, which lists the catalog that a new database ships with
+            string code;
+            using (var picker = new QcTestPickerForm())
+            {
+                picker.Show();
+                Application.DoEvents();
+                DataGridView list = All(picker).OfType<DataGridView>().Single();
+                list.CurrentCell = list.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Test_ShortName"].Value == "CREA").Cells["Test_Code"];
+                All(picker).OfType<FigmaRoundedButton>().Single(b => b.Text == "انتخاب").PerformClick();
+                Assert.Equal("کراتینین", picker.SelectedFullName);
+                code = picker.SelectedTestCode;
+            }
             using (var edit = new QcCilaTestEditForm(""))
             {
                 edit.Show();
-                // the code comes from the test picker; the rest as typed
-                Field(edit, "_txtTestCode").Text = "9801";
+                Field(edit, "_txtTestCode").Text = code;
                 Field(edit, "_cboAnalyteType").Text = "Serum";
-                Field(edit, "_txtAnalyte").Text = "Glucose";
-                Field(edit, "_txtShortName").Text = "GLU";
+                Field(edit, "_txtAnalyte").Text = "Creatinine";
+                Field(edit, "_txtShortName").Text = "CREA";
                 Field(edit, "_txtTE").Text = "10/5";
                 All(edit).OfType<FigmaRoundedButton>().Single(b => b.Text == "ثبت").PerformClick();
                 Assert.Equal(DialogResult.OK, edit.DialogResult);
             }
-            DataRow test = Facad.Facad.QCCILATestGetAllList().Tables[0].Rows.Cast<DataRow>().Single(r => r["QCTest_TestCode"].ToString() == "9801");
+            DataRow test = Facad.Facad.QCCILATestGetAllList().Tables[0].Rows.Cast<DataRow>().Single(r => r["QCTest_TestCode"].ToString() == code);
             Assert.Equal("CILA", test["QCTest_Standard"]);
-            Assert.Empty(Facad.Facad.QCCILATestGetForLabAsOf("9801", Facad.Facad.GetDateTimeNow()).Tables[0].Rows);
+            Assert.Empty(Facad.Facad.QCCILATestGetForLabAsOf(code, Facad.Facad.GetDateTimeNow()).Tables[0].Rows);
 
             // the activation dialog's start date, then the call the list makes
             Assert.True(Facad.Facad.QCCILATestInLabActivate(test["QCTest_Id"].ToString(), Facad.Facad.GetDateTimeNow()));
-            Assert.Equal("10.5", Facad.Facad.QCCILATestGetForLabAsOf("9801", Facad.Facad.GetDateTimeNow()).Tables[0].Rows[0]["QCTest_TE"]);
+            Assert.Equal("10.5", Facad.Facad.QCCILATestGetForLabAsOf(code, Facad.Facad.GetDateTimeNow()).Tables[0].Rows[0]["QCTest_TE"]);
 
             using (var host = new Form())
             {
@@ -47,7 +58,7 @@ namespace QcMain.Tests
                 host.Show();
                 Application.DoEvents();
                 DataGridView grid = All(host).OfType<DataGridView>().Single();
-                DataGridViewRow shown = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["QCTest_TestCode"].Value == "9801");
+                DataGridViewRow shown = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["QCTest_TestCode"].Value == code);
                 Assert.Equal("فعال", shown.Cells["StatusLabel"].Value);
                 Assert.False(grid.Columns["QCTest_Id"].Visible);
             }
