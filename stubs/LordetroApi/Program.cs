@@ -71,7 +71,7 @@ class Hub
                 {
                     string meli = S(b, "Meli");
                     if (meli == "" || S(b, "Password") == "") return Fail(400, "کد ملی و رمز عبور لازم است.");
-                    if (Find(users, "Person_MeliCode", meli) != null) return Fail(409, "این کد ملی قبلاً ثبت شده است.");
+                    if (Find(users, "Person_MeliCode", meli) != null) return Fail(409, "Dublicate: این کد ملی قبلاً ثبت شده است.");
                     var u = new JsonObject
                     {
                         ["Person_MeliCode"] = meli, ["Person_Name"] = S(b, "FirstName"), ["Person_LName"] = S(b, "LastName"),

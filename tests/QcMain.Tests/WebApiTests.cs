@@ -22,6 +22,10 @@ namespace QcMain.Tests
             using (var api = new LordetroWebApiClient())
             {
                 Assert.True((await api.SignUpAsync("سارا", "احمدی", meli, "09120000000", "pass-1", "")).Ok);
+                // a second sign-up of the same user: the answer that the login form offers «بررسی از وب» on
+                var again = await api.SignUpAsync("سارا", "احمدی", meli, "09120000000", "pass-1", "");
+                Assert.False(again.Ok);
+                Assert.Contains("Dublicate", again.Message);
 
                 var wrong = await api.SignInDetailedAsync(meli, "pass-2");
                 Assert.False(wrong.Ok);
