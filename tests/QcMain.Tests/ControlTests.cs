@@ -100,10 +100,10 @@ namespace QcMain.Tests
         [Fact]
         public void EsrFormJudgesARunAgainstTheEsrReadersBiasLimit()
         {
-            Instrument("14044301", "ESR-3000", "43", "Hematology");
+            Instrument("14044401", "ESR-3000", "44", "Hematology");
             Assert.True(Facad.Facad.QCESRReaderSettingUpdate("10"));
             Assert.True(Facad.Facad.QCBilirubinometerSettingUpdate("5"));
-            using (Form form = QcControlFormFactory.Create(QcControlKind.EsrReader, "14044301", "ESR-3000", ""))
+            using (Form form = QcControlFormFactory.Create(QcControlKind.EsrReader, "14044401", "ESR-3000", ""))
             {
                 form.Show();
                 DataGridView grid = All(form).OfType<DataGridView>().Single();
@@ -113,7 +113,7 @@ namespace QcMain.Tests
                 Click(form, "ثبت کنترل");
                 Assert.Equal(DialogResult.OK, form.DialogResult);
             }
-            DataRow saved = Facad.Facad.QCESRReaderGetAllList().Tables[0].Select("QCESRReader_InsCode = '14044301'").Single();
+            DataRow saved = Facad.Facad.QCESRReaderGetAllList().Tables[0].Select("QCESRReader_InsCode = '14044401'").Single();
             DataRow value = Facad.Facad.QCESRReaderValueGetList(saved["QCESRReader_Id"].ToString()).Tables[0].Rows.Cast<DataRow>().Single();
             Assert.Equal("6.98", value["QCESRReaderValue_Bias"]);
             Assert.Equal("Ok", value["QCESRReaderValue_Status"]);

@@ -1,12 +1,20 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using DBUpdate;
 using Newtonsoft.Json.Linq;
+using QcMain.Controls;
+using QcMain.Forms;
 using QcMain.Services;
 using Xunit;
 
@@ -64,6 +72,121 @@ namespace QcMain.Tests
             finally
             {
                 DLSQLC.DLSQLC.init(_db.Connection);
+            }
+        }
+
+        /// <summary>The side menu's sync, after the web: a saved role reaches the hub and its EventLog row is marked sent;
+        /// a company that the hub's journal holds for this laboratory comes in and is counted in the report.</summary>
+        [Fact]
+        public void SideMenuSyncExchangesTheEventLogWithTheHub()
+        {
+            var own = new SqlConnectionStringBuilder(_db.Connection) { InitialCatalog = "QcHub" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            string version, detail;
+            Assert.True(DbInstaller.Create(own.ConnectionString, out version, out detail), detail);
+            var store = typeof(QcMainFormFigma).Assembly.GetType("QcMain.Services.QcConnectionStore").GetProperty("Current");
+            var context = SynchronizationContext.Current;
+            try
+            {
+                string lab = Facad.Facad.GetLabCode(), meli = new Random().Next(100000000, 999999999) + "0";
+                Assert.True(Facad.Facad.RoleInsert("14047001", "پذیرش", "1"));
+                Table("UserRole", new JObject { ["UserRole_UserName"] = meli, ["UserRole_RoleId"] = "1", ["UserRole_LabCode"] = lab });
+                string journalFile = Path.Combine(Data, "journal.json");
+                var journal = File.Exists(journalFile) ? JArray.Parse(File.ReadAllText(journalFile)) : new JArray();
+                journal.Add(new JObject
+                {
+                    ["eventLogId"] = journal.Count + 1, ["table"] = "Laboratory", ["op"] = "i", ["labCode"] = "2000", ["receiver"] = lab,
+                    ["key"] = "Where (Laboratory_Code=N'14047002')",
+                    ["values"] = new JObject { ["Laboratory_Code"] = "14047002", ["Laboratory_Name"] = "پارس آزما", ["Laboratory_Type"] = "شرکت" }
+                });
+                File.WriteAllText(journalFile, journal.ToString());
+                using (var api = new LordetroWebApiClient())
+                {
+                    Assert.True(api.SignUpAsync("مینا", "صالحی", meli, "09120000000", "pass-1", "").GetAwaiter().GetResult().Ok);
+                    Assert.True(api.SignInDetailedAsync(meli, "pass-1").GetAwaiter().GetResult().Ok);
+                    Assert.True(api.UpdateClaimAsync(lab).GetAwaiter().GetResult().Ok);
+                }
+
+                // the program's UI thread: its await continuations and the progress forms' workers post to it, and the loop below runs
+                // what they post (Mono's own context, which each new control installs, posts to the thread that first used it)
+                var loop = new LoopContext();
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(loop);
+                store.SetValue(null, own.ConnectionString);
+                List<string> shown = null;
+                using (var form = new QcMainFormFigma(new string[0]))
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += delegate
+                    {
+                        Form report = Application.OpenForms.OfType<QcSyncReportForm>().FirstOrDefault();
+                        if (report == null) return;
+                        timer.Stop();
+                        shown = Shown(report).ToList();
+                        report.Close();
+                    };
+                    timer.Start();
+                    form.Show();
+                    All(form).OfType<FigmaRoundedButton>().Single(b => b.Text == "همگام‌سازی").PerformClick();
+                    for (DateTime until = DateTime.Now.AddMinutes(2); shown == null && DateTime.Now < until; Thread.Sleep(20))
+                    {
+                        Application.DoEvents();
+                        Action posted;
+                        while (loop.Posted.TryDequeue(out posted)) posted();
+                    }
+                }
+                Assert.NotNull(shown);
+                Assert.Contains("ارسال و دریافت با مرکز", shown);
+                Assert.Contains("۱ اعمال شد", shown);
+
+                Assert.Equal("پارس آزما", Facad.Facad.getcompanyName("14047002"));
+                var hub = JArray.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "tables")).Single(f => Path.GetFileName(f) == "Role.json")));
+                Assert.Contains(hub, r => (string)r["Role_id"] == "14047001" && (string)r["Role_Name"] == "پذیرش");
+                Assert.Equal("1", DLSQLC.DLSQLC.sqlselect("SELECT EventStatus FROM EventLog WHERE EventTableName='Role' AND EventColumnKey LIKE '%14047001%'").Tables[0].Rows[0][0].ToString());
+            }
+            finally
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = true;
+                SynchronizationContext.SetSynchronizationContext(context);
+                store.SetValue(null, _db.Connection);
+                DLSQLC.DLSQLC.init(_db.Connection);
+            }
+        }
+
+        sealed class LoopContext : SynchronizationContext
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<Action> Posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) { Posted.Enqueue(() => d(state)); }
+            public override SynchronizationContext CreateCopy() { return this; }
+        }
+
+        /// <summary>The texts of a form: its labels, and what its cards paint (the strings and pills that their Paint handlers draw;
+        /// Mono keeps the handlers under Control.PaintEvent).</summary>
+        static IEnumerable<string> Shown(Control root)
+        {
+            object paint = typeof(Control).GetField("PaintEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            PropertyInfo events = typeof(Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (Control c in All(root))
+            {
+                yield return c.Text;
+                object drawer = ((EventHandlerList)events.GetValue(c))[paint]?.Target;
+                if (drawer == null) continue;
+                foreach (FieldInfo f in drawer.GetType().GetFields())
+                {
+                    object v = f.GetValue(drawer);
+                    if (v is string) yield return (string)v;
+                    else if (v is IList)
+                        foreach (object pill in (IList)v)
+                            yield return Convert.ToString(pill.GetType().GetField("Text")?.GetValue(pill));
+                }
+            }
+        }
+
+        static IEnumerable<Control> All(Control c)
+        {
+            foreach (Control k in c.Controls)
+            {
+                yield return k;
+                foreach (Control d in All(k)) yield return d;
             }
         }
 

@@ -125,6 +125,8 @@ namespace QcMain.Tests
             string staged = Path.Combine(System.Windows.Forms.Application.StartupPath, "Update", "staging", version);
             foreach (var file in package.Files)
                 Assert.Equal(File.ReadAllBytes(Path.Combine(dir, file.FileName)), File.ReadAllBytes(Path.Combine(staged, file.FileName)));
+            // the package leaves the hub, so a main form that the other tests open finds no update at its start
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using QcMain.Controls;
 using QcMain.Forms;
@@ -362,9 +363,53 @@ namespace QcMain
                     report = await service.SyncMasterDataAsync(m => BeginInvoke((Action)(() => { if (!progress.IsDisposed) progress.AppendLogLine(m); })));
                     progress.Finish();
                 }
+                if (report.Completed) await ExchangeWithHubAsync(report);
                 QcSyncReportForm.ShowReport(this, report);
             }
             ReloadDashboard();
+        }
+
+        /// <summary>
+        /// تبادل EventLog با مرکز پس از همگام‌سازی وب: بررسی اتصال، دریافت ردیف‌های منتظر، ارسال رویدادهای ارسال‌نشده.
+        /// </summary>
+        async Task ExchangeWithHubAsync(QcSyncReport report)
+        {
+            Facad.Facad.WSClear();
+            await HubStepAsync("CC", "بررسی ارتباط با مرکز", Facad.Facad.CheckConnection);
+            string result = Facad.Facad.WSGetReturnResult();
+            if (result != "1" && result != "5")
+            {
+                report.Warnings.Add("ارتباط با مرکز برقرار نشد؛ تبادل با مرکز انجام نشد.");
+                return;
+            }
+            report.IncludeHubSection = true;
+            if (result == "5")
+            {
+                await HubStepAsync("CU", "دریافت اطلاعات از مرکز", Facad.Facad.ClientUpdate);
+                report.HubReceivedQueued = WSConnector.WSConnector.LastClientUpdateQueued;
+                report.HubReceivedOk = WSConnector.WSConnector.LastClientUpdateApplied;
+                report.HubReceivedFailed = WSConnector.WSConnector.LastClientUpdateFailed;
+            }
+            var tables = DLSQLC.DLSQLC.sqlselect("SELECT DISTINCT EventTableName FROM EventLog WHERE EventStatus='0'").Tables[0].Rows
+                .Cast<System.Data.DataRow>().Select(r => "'" + Convert.ToString(r[0]).Replace("'", "''") + "'").ToArray();
+            if (tables.Length == 0) return;
+            Facad.Facad.WSSetTL(string.Join(",", tables));
+            await HubStepAsync("SCD", "ارسال اطلاعات به مرکز", () => Facad.Facad.SendClientData(0, 0));
+        }
+
+        /// <summary>یک مرحله تبادل با مرکز؛ کارگر فرم پیشرفت آن را تا پایان دنبال می‌کند.</summary>
+        async Task HubStepAsync(string function, string title, Action start)
+        {
+            using (var progress = new QcSyncProgressForm("SR", function, title))
+            {
+                var done = new TaskCompletionSource<bool>();
+                progress.Completed += delegate { done.TrySetResult(true); };
+                progress.Show(this);
+                start();
+                progress.BeginWork();
+                await done.Task;
+                progress.Finish();
+            }
         }
     }
 }
