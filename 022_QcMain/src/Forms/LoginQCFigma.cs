@@ -687,6 +687,7 @@ namespace QcMain.Forms
         private void BuildRegisterPanel()
         {
             _pnlRegister = NewCard();
+            _pnlRegister.AutoScroll = true;
 
             _txtRegFname = new LoginField("نام", "نام");
             _txtRegLname = new LoginField("نام خانوادگی", "نام خانوادگی");
