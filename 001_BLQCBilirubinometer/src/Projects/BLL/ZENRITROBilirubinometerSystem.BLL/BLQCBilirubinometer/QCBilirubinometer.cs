@@ -92,7 +92,7 @@ namespace BLQCBilirubinometer
                     {
                         return false;
                     }
-                    if (!QCBV.Delete(OnlineUser,LabCode, Id))
+                    if (!QCBV.Delete(OnlineUser,LabCode2, Id2))
                     { return false; }
                     for (int i = 0; i < value.Length; i++)
                     {
@@ -488,7 +488,7 @@ namespace BLQCBilirubinometer
                 command[1].Parameters.AddWithValue("@EventDate", System.DateTime.Now.ToShortDateString());
                 command[1].Parameters.AddWithValue("@EventTime", System.DateTime.Now.ToShortTimeString());
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBilirubinometerSetting',@EventColumnKey,'i')");
-                command[2].Parameters.AddWithValue("@EventColumnKey", "where QCBilirubinometerSetting=N'" + Literal(LabCode) + "'");
+                command[2].Parameters.AddWithValue("@EventColumnKey", "where QCBilirubinometerSetting_LabCode=N'" + Literal(LabCode) + "'");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -505,7 +505,7 @@ namespace BLQCBilirubinometer
                 eventname = "ویرایش  تنظیمات QCBilirubinometer";
                 if (!IsQCBilirubinometerSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!Delete(LabCode))
                     {
                         return false;
                     }
@@ -551,6 +551,22 @@ namespace BLQCBilirubinometer
             }
         }
         #endregion
+        private bool Delete(string LabCode)
+        {
+            try
+            {
+                eventname = "حذف  تنظیمات QCBilirubinometer";
+                command = new SqlCommand[1];
+
+                command[0] = new SqlCommand("DELETE  FROM QCBilirubinometerSetting where QCBilirubinometerSetting_LabCode=@LabCode");
+                command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                return DLSQLC.DLSQLC.ExecuteSql(command);
+            }
+            catch
+            {
+                return false;
+            }
+        }
         #region Show
         public DataSet GetAllList(string OnlineUser, string LabCode)
         {
@@ -558,7 +574,7 @@ namespace BLQCBilirubinometer
             {
                 if (!IsQCBilirubinometerSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!Delete(LabCode))
                     {
                         return null;
                     }
