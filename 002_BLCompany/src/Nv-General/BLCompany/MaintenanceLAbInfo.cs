@@ -203,7 +203,7 @@ namespace BLCompany
             try
             {
 
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM MaintenanceLabInfo Where (MaintenanceLabInfo_LabInsID=N'" + SqlText(ID2) + "' and MaintenanceLabInfo_LabCode='" + SqlText(LabCode2) + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM MaintenanceLabInfo Where (MaintenanceLabInfo_ID=N'" + SqlText(ID2) + "' and MaintenanceLabInfo_LabCode='" + SqlText(LabCode2) + "')");
 
 
             }
