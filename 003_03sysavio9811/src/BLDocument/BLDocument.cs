@@ -261,8 +261,8 @@ namespace BLDocument
 
                 while (i < count)
                 {
-                    command = new SqlCommand[3];
-                    command[i++] = new SqlCommand("UPDATE       DocContent SET                DContent_DocId = N'" + Escape(DocID) + "', DContent_Title = N'" + Escape(title[i]) + "', DContent_Body = N'" + Escape(body[i]) + "', DContent_Position = " + i.ToString() + " WHERE        (DContent_Id = N'" + Escape(ID[i]) + "')");
+                    int k = i / 3;
+                    command[i++] = new SqlCommand("UPDATE       DocContent SET                DContent_DocId = N'" + Escape(DocID) + "', DContent_Title = N'" + Escape(title[k]) + "', DContent_Body = N'" + Escape(body[k]) + "', DContent_Position = " + k.ToString() + " WHERE        (DContent_Id = N'" + Escape(ID[k]) + "')");
                     command[i++] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Escape(eventname) + "', N'" + Escape(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
                     command[i++] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'DocContent','','u')");
                 }
@@ -296,7 +296,7 @@ namespace BLDocument
 
                 command[0] = new SqlCommand("DELETE FROM DocContent WHERE        (DContent_DocId = N'" + Escape(ID) + "')");
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Escape(eventname) + "', N'" + Escape(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'DocContent','','u')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'DocContent','','d')");
 
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
