@@ -94,14 +94,22 @@ namespace BLDocument
                     command = new SqlCommand[3];
                     command[0] = new SqlCommand("UPDATE doc SET Document_ID=N'"+Escape(ID)+ "',Document_SubID=N'" + Escape(SubID) + "',Document_LabCode='" + Escape(LabCode) + "',Document_Group=N'" + Escape(Group) + "',Document_SubGroup=N'" + Escape(SubGroup) + "',Document_SourceCode=N'" + Escape(SourceCode) + "',Document_DesCribtion=N'" + Escape(DesCribtion) + "',Document_CreateDate=N'" + Escape(CreateDate) + "',Document_RepaetDate=N'" + Escape(RepaetDate) + "',Document_Mtozie=N'" + Escape(Mtozie) + "',Document_Permision=N'" + Escape(Permision) + "',Document_UpdateActive='" + Escape(UpdateActive) + "',Document_Title='" + Escape(FileType) + "',UpdateDescribtion=N'"+ Escape(Updatedescribtion) + "',Document_SRCode='0' Where (Document_ID=N'" + Escape(ID2) + "'and Document_SubID=N'" + Escape(SubID) + "' and Document_LabCode='" + Escape(LabCode2) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Escape(eventname) + "', N'" + Escape(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'doc',' Where (Document_ID=N''" + Escape(Escape(ID2)) + "'' and Document_SubID=N''" + Escape(Escape(SubID)) + "'' and Document_LabCode=''" + Escape(Escape(LabCode2)) + "'')','u')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'doc',' Where (Document_ID=N''" + Escape(Escape(ID)) + "'' and Document_SubID=N''" + Escape(Escape(SubID)) + "'' and Document_LabCode=''" + Escape(Escape(LabCode)) + "'')','" + (ID != ID2 ? "i" : "u") + "')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
                     }
                     if(ID!=ID2)
                     {
-                        Delete(OnlineUser, ID2, SubID, LabCode);
+                        eventname = "حذف  به کد:" + ID2.ToString();
+                        command = new SqlCommand[3];
+                        command[0] = new SqlCommand("DELETE  FROM doc Where (Document_ID=N'" + Escape(ID2) + "' and Document_SubID=N'" + Escape(SubID) + "' and Document_LabCode='" + Escape(LabCode2) +"')");
+                        command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Escape(eventname) + "', N'" + Escape(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                        command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'doc',' Where (Document_ID=N''" + Escape(Escape(ID2)) + "'' and Document_SubID=N''" + Escape(Escape(SubID)) + "'' and Document_LabCode=''" + Escape(Escape(LabCode2)) + "'')','d')");
+                        if (!DLSQLC.DLSQLC.ExecuteSql(command))
+                        {
+                            return false;
+                        }
                     }
                 }
 
