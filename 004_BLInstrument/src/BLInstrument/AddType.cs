@@ -92,6 +92,11 @@ namespace BLInstrument
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("DELETE  FROM SabtType Where (SabtType_Code=N'" + (Code ?? "").Replace("'", "''") + "' and SabtType_LabCode=N'" + (LabCode ?? "").Replace("'", "''") + "')");
 
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (@Name, @User, @Date, @Time)");
+                command[1].Parameters.AddWithValue("@Name", eventname);
+                command[1].Parameters.AddWithValue("@User", OnlineUser ?? "");
+                command[1].Parameters.AddWithValue("@Date", DateTime.Now.ToShortDateString());
+                command[1].Parameters.AddWithValue("@Time", DateTime.Now.ToShortTimeString());
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName) VALUES        (@com,0,0,'Personel')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
 
