@@ -219,14 +219,15 @@ namespace BLInstrument
                     command[1].Parameters.AddWithValue("@User", OnlineUser ?? "");
                     command[1].Parameters.AddWithValue("@Date", DateTime.Now.ToShortDateString());
                     command[1].Parameters.AddWithValue("@Time", DateTime.Now.ToShortTimeString());
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Instrument',@Key,'u')");
-                    command[2].Parameters.AddWithValue("@Key", " WHERE        (Instrument_Code = N'" + (Code2 ?? "").Replace("'", "''") + "' and Instrument_LabCode=N'" + (Labcode ?? "").Replace("'", "''") + "')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Instrument',@Key,'" + (Code != Code2 ? "i" : "u") + "')");
+                    command[2].Parameters.AddWithValue("@Key", " WHERE        (Instrument_Code = N'" + (Code ?? "").Replace("'", "''") + "' and Instrument_LabCode=N'" + (Labcode ?? "").Replace("'", "''") + "')");
 
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                         return false;
 
                     if (Code != Code2)
-                        Delete(OnlineUser, Code2, Labcode);
+                        if (!Delete(OnlineUser, Code2, Labcode))
+                            return false;
                 }
 
                 return DLSQLC.DLSQLC.EndTransaction();
