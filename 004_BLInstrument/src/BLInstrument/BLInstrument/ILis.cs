@@ -180,7 +180,7 @@ namespace BLInstrument
 
         private static SqlCommand ILisEventLog(string code, string labCode, string cmdIndex)
         {
-            string key = "WHERE        (ILis_Code = N''" + Esc(code) + "'' and ILis_LabCode=N''" + Esc(labCode) + "'')";
+            string key = "WHERE        (ILis_Code = N''" + Esc(Esc(code)) + "'' and ILis_LabCode=N''" + Esc(Esc(labCode)) + "'')";
             return new SqlCommand(
                 "INSERT INTO EventLog (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES (0,0,'ILis',N'" +
                 key + "',N'" + cmdIndex + "')");
