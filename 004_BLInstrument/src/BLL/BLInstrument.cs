@@ -512,7 +512,7 @@ namespace BLInstrument
             try
             {
                 string eventName = "ویرایش برنامه کنترل دستگاه " + iCode + " نام " + name;
-                var command = new System.Data.SqlClient.SqlCommand[3];
+                var command = new System.Data.SqlClient.SqlCommand[4];
                 command[0] = new System.Data.SqlClient.SqlCommand(
                     "UPDATE IControlProgram SET IControlProgram_Code=@code,IControlProgram_ICode=@icode,IControlProgram_Name=@name,IControlProgram_ControlKind=@kind,IControlProgram_Interval=@interval,IControlProgram_Executor=@executor,IControlProgram_Active=@active,IControlProgram_Note=@note,IControlProgram_Order=@ord " +
                     "WHERE (IControlProgram_Code=@old AND IControlProgram_LabCode=@lab)");
@@ -520,6 +520,10 @@ namespace BLInstrument
                 command[0].Parameters.AddWithValue("@old", oldCode ?? "");
                 command[1] = EventCmd(onlineUser, eventName);
                 command[2] = EventLogCmd(oldCode, labCode, "u");
+                command[3] = new System.Data.SqlClient.SqlCommand("UPDATE IControlProgramLevel SET IControlProgramLevel_ProgramCode=@code WHERE (IControlProgramLevel_ProgramCode=@old AND IControlProgramLevel_LabCode=@lab)");
+                command[3].Parameters.AddWithValue("@code", code ?? "");
+                command[3].Parameters.AddWithValue("@old", oldCode ?? "");
+                command[3].Parameters.AddWithValue("@lab", labCode ?? "");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
