@@ -39,7 +39,7 @@ namespace BLLaboratory
 					command = new System.Data.SqlClient.SqlCommand[3];
 					command[0] = new System.Data.SqlClient.SqlCommand("UPDATE LabSettingWorkingTime SET LabSettingWorkingTime_LabCode='" + SqlText(LabCode) + "',LabSetting_WorkingDay=N'" + SqlText(WorkingDay) + "',LabSetting_WorkingMTime=N'" + SqlText(WorkingMTime) + "',LabSetting_WorkingATime=N'" + SqlText(WorkingATime) + "',LabSetting_WorkingMPazireshTime=N'" + SqlText(WorkingMPazireshTime) + "',LabSetting_WorkingAPazireshTime=N'" + SqlText(WorkingAPazireshTime) + "',LabSetting_NemonegirCount='" + SqlText(NemonegirCount) + "',LabSetting_NeoneGiriTime='" + SqlText(NeoneGiriTime) + "' Where (LabSetting_WorkingDay=N'" + SqlText(WorkingDay2) + "' and LabSettingWorkingTime_LabCode='" + SqlText(LabCode2) + "')");
 					command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlText(eventname) + "', N'" + SqlText(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-					command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'LabSettingWorkingTime',' Where (LabSetting_WorkingDay=N''" + SqlText(SqlText(WorkingDay2)) + "'' and LabSettingWorkingTime_LabCode=''" + SqlText(SqlText(LabCode2)) + "'')','i')");
+					command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'LabSettingWorkingTime',' Where (LabSetting_WorkingDay=N''" + SqlText(SqlText(WorkingDay2)) + "'' and LabSettingWorkingTime_LabCode=''" + SqlText(SqlText(LabCode2)) + "'')','u')");
 					return DLSQLC.DLSQLC.ExecuteSql(command);
 				}
 				catch
@@ -55,7 +55,7 @@ namespace BLLaboratory
 					command = new System.Data.SqlClient.SqlCommand[3];
 					command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM LabSettingWorkingTime Where (LabSetting_WorkingDay=N'" + SqlText(WorkingDay2) + "' and LabSettingWorkingTime_LabCode='" + SqlText(LabCode2) + "')");
 					command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlText(eventname) + "', N'" + SqlText(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-					command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'LabSettingWorkingTime',' Where (LabSetting_WorkingDay=N''" + SqlText(SqlText(WorkingDay2)) + "'' and LabSettingWorkingTime_LabCode=''" + SqlText(SqlText(LabCode2)) + "'')','i')");
+					command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'LabSettingWorkingTime',' Where (LabSetting_WorkingDay=N''" + SqlText(SqlText(WorkingDay2)) + "'' and LabSettingWorkingTime_LabCode=''" + SqlText(SqlText(LabCode2)) + "'')','d')");
 					return DLSQLC.DLSQLC.ExecuteSql(command);
 				}
 				catch
@@ -336,7 +336,7 @@ namespace BLLaboratory
 				command = new System.Data.SqlClient.SqlCommand[3];
 				command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO DefaultCost (GharbalDCost_id,GharbalDCost_LabCode,GharbalDCost_Des,GharbalDCost_Cost) VALUES ('" + SqlText(id) + "','" + SqlText(LabCode) + "',N'" + SqlText(Des) + "','" + SqlText(Cost) + "')");
 				command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlText(eventname) + "', N'" + SqlText(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-				command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'DefaultCost',' Where (GharbalDCost_id=''" + SqlText(SqlText(id)) + "'' and GharbalDCost_LabCode=''" + SqlText(SqlText(LabCode)) + "'')','di')");
+				command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'DefaultCost',' Where (GharbalDCost_id=''" + SqlText(SqlText(id)) + "'' and GharbalDCost_LabCode=''" + SqlText(SqlText(LabCode)) + "'')','i')");
 				return DLSQLC.DLSQLC.ExecuteSql(command);
 			}
 			catch
