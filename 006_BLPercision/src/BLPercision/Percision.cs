@@ -78,9 +78,16 @@ namespace BLPercision
                             return false;
                         }
                     }
-                    if (Code != Code2)
+                    if (Code != Code2 || LabCode != LabCode2)
                     {
-                        Delete(OnlineUser, Code2, LabCode);
+                        if (!Delete(OnlineUser, Code2, LabCode2))
+                        {
+                            return false;
+                        }
+                        if (!DeleteValue(OnlineUser, LabCode2, Code2))
+                        {
+                            return false;
+                        }
                     }
                 }
                 return (DLSQLC.DLSQLC.EndTransaction());
