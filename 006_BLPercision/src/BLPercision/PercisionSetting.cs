@@ -36,9 +36,14 @@ namespace BLPercision
             try
             {
                 eventname = "ویرایش  تنظیمات TBRittin:";
-                if (!IsPercisionSetting(LabCode))
+                bool? exists = PercisionSettingState(LabCode);
+                if (exists == null)
                 {
-                    if (!Delete() )
+                    return false;
+                }
+                if (!exists.Value)
+                {
+                    if (!DeleteLab(LabCode) )
                     {
                         return false;
                     }
@@ -77,9 +82,14 @@ namespace BLPercision
         {
             try
             {
-                if (!IsPercisionSetting(LabCode))
+                bool? exists = PercisionSettingState(LabCode);
+                if (exists == null)
                 {
-                    if (!Delete())
+                    return null;
+                }
+                if (!exists.Value)
+                {
+                    if (!DeleteLab(LabCode))
                     {
                         return null;
                     }
@@ -95,6 +105,29 @@ namespace BLPercision
             {
                 return null;
             }
+        }
+        private bool DeleteLab(string LabCode)
+        {
+            try
+            {
+                eventname = "حذف  تنظیمات TBRittin:";
+                command = new SqlCommand[1];
+                command[0] = new SqlCommand("DELETE  FROM PercisionSetting where PercisionSetting_LabCode=N'" + Escape(LabCode) + "'");
+                return DLSQLC.DLSQLC.ExecuteSql(command);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        private bool? PercisionSettingState(string LabCode)
+        {
+            System.Data.DataSet ds = GetAllList(LabCode);
+            if (ds == null || ds.Tables.Count == 0)
+            {
+                return null;
+            }
+            return ds.Tables[0].Rows.Count == 1;
         }
         private System.Data.DataSet GetAllList(string LabCode)// به صورت محلی
         {
