@@ -47,11 +47,12 @@ namespace BLPersonel
         public bool Update(string OnlineUser, string ID, string LabCode, string PersonelCode, string VaccineCode, string Type, string Date, string RepeatDate, string ID2)
         {
 
-           
+            bool began = false;
             try
             {
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                      
                     eventname = "ویرایش واکسنی به کد " + ID2.ToString()  ;
 
@@ -61,7 +62,11 @@ namespace BLPersonel
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Vaccine','WHERE        (Vaccine_ID = N''" + Esc(Esc(ID2)) + "'' and Vaccine_LabCode = N''" + Esc(Esc(LabCode)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
+                    {
+                        began = false;
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
+                    }
 
                 
                     if (ID!=ID2)
@@ -69,13 +74,15 @@ namespace BLPersonel
                     
                 }
 
+                began = false;
                 return DLSQLC.DLSQLC.EndTransaction();
 
                
             }
             catch
             {
-           
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false ;
             }                
           
