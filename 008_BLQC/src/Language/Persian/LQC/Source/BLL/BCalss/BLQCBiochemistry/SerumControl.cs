@@ -23,7 +23,7 @@ namespace BLQCBiochemistry
                 command = new SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    File.WriteAllText("sqlcommand.txt", "");
+                    try { File.WriteAllText("sqlcommand.txt", ""); } catch { }
                     #region code
                     command[0] = new SqlCommand("INSERT INTO SerumControl (SerumControl_Serial," +
                         "SerumControl_LabCode," +
@@ -44,7 +44,7 @@ namespace BLQCBiochemistry
                         SqlN(Form) + "',N'" +
                         SqlN(des) + 
                         "')");
-                    File.AppendAllText("sqlcommand.txt", "\n\r" + command[0].CommandText);
+                    try { File.AppendAllText("sqlcommand.txt", "\n\r" + command[0].CommandText); } catch { }
 
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" +
                             SqlN(eventname) + "', N'" +
@@ -108,10 +108,6 @@ namespace BLQCBiochemistry
                             DateTime.Now.ToShortTimeString() +
                             "')");
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'SerumControl',' Where (SerumControl_Serial=N''" + SqlN(Serial2) + "'' and SerumControl_Company=N''" + SqlN(Company) + "'')','u')");
-                    if (!DLSQLC.DLSQLC.ExecuteSql(command))
-                    {
-                        return false;
-                    }
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -250,12 +246,13 @@ namespace BLQCBiochemistry
                 var cvSql = SqlN(cv);
                 var biasSql = SqlN(bias);
                 var activeSql = SqlN(Active);
+                var orderSql = SqlN(order);
 
                 command[0] = new SqlCommand("IF EXISTS (SELECT 1 FROM SerumControlTest WHERE SerumControlTest_SCCode=N'" + scCodeSql + "' AND SerumControlTest_LabCode=N'" + labCodeSql + "' AND SerumControlTest_TestCode=N'" + testNameSql + "' AND SerumControlTest_Metude=N'" + metudeSql + "') " +
-                    "UPDATE SerumControlTest SET SerumControlTest_Company=N'" + companySql + "',SerumControlTest_Unit=N'" + unitSql + "',SerumControlTest_Target=N'" + targetSql + "',SerumControlTest_Min=N'" + minSql + "',SerumControlTest_Max=N'" + maxSql + "',SerumControlTest_2SD=N'" + sdSql + "',SerumControlTest_CV=N'" + cvSql + "',SerumControlTest_Bias=N'" + biasSql + "',SerumControlTest_Active=N'" + activeSql + "' " +
+                    "UPDATE SerumControlTest SET SerumControlTest_Company=N'" + companySql + "',SerumControlTest_Unit=N'" + unitSql + "',SerumControlTest_Target=N'" + targetSql + "',SerumControlTest_Min=N'" + minSql + "',SerumControlTest_Max=N'" + maxSql + "',SerumControlTest_2SD=N'" + sdSql + "',SerumControlTest_CV=N'" + cvSql + "',SerumControlTest_Bias=N'" + biasSql + "',SerumControlTest_Active=N'" + activeSql + "',SerumControlTest_Order=N'" + orderSql + "' " +
                     "WHERE SerumControlTest_SCCode=N'" + scCodeSql + "' AND SerumControlTest_LabCode=N'" + labCodeSql + "' AND SerumControlTest_TestCode=N'" + testNameSql + "' AND SerumControlTest_Metude=N'" + metudeSql + "' " +
-                    "ELSE INSERT INTO SerumControlTest (SerumControlTest_SCCode,SerumControlTest_LabCode,SerumControlTest_TestCode,SerumControlTest_Metude,SerumControlTest_Company,SerumControlTest_Unit,SerumControlTest_Target,SerumControlTest_Min,SerumControlTest_Max,SerumControlTest_2SD,SerumControlTest_CV,SerumControlTest_Bias,SerumControlTest_Active) " +
-                    "VALUES (N'" + scCodeSql + "',N'" + labCodeSql + "',N'" + testNameSql + "',N'" + metudeSql + "',N'" + companySql + "',N'" + unitSql + "',N'" + targetSql + "',N'" + minSql + "',N'" + maxSql + "',N'" + sdSql + "',N'" + cvSql + "',N'" + biasSql + "',N'" + activeSql + "')");
+                    "ELSE INSERT INTO SerumControlTest (SerumControlTest_SCCode,SerumControlTest_LabCode,SerumControlTest_TestCode,SerumControlTest_Metude,SerumControlTest_Company,SerumControlTest_Unit,SerumControlTest_Target,SerumControlTest_Min,SerumControlTest_Max,SerumControlTest_2SD,SerumControlTest_CV,SerumControlTest_Bias,SerumControlTest_Active,SerumControlTest_Order) " +
+                    "VALUES (N'" + scCodeSql + "',N'" + labCodeSql + "',N'" + testNameSql + "',N'" + metudeSql + "',N'" + companySql + "',N'" + unitSql + "',N'" + targetSql + "',N'" + minSql + "',N'" + maxSql + "',N'" + sdSql + "',N'" + cvSql + "',N'" + biasSql + "',N'" + activeSql + "',N'" + orderSql + "')");
                 try
                 {
                     File.AppendAllText("sqlcommand.txt", "\n\r" + command[0].CommandText);
