@@ -26,12 +26,14 @@ namespace BLQCBiochemistry
         public bool Insert(string OnlineUser, string OnlineUserName, string Id, string LabCode, string InsSerial, string Date, string[] Test, string Serum, string serumCompany, string KitCode, string Run,string Form)
         {
 
+            bool began = false;
             try
             {
                 eventname = "اضافه شدن  به کد :" + Id.ToString();
                 command = new SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
 
                     if (!IsQCBiochemistry(Id, LabCode,Form))
                     {
@@ -41,11 +43,13 @@ namespace BLQCBiochemistry
                         command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode)) + "'')','i')");
                         if (!DLSQLC.DLSQLC.ExecuteSql(command))
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
                     }
                     if (!DeleteTest(OnlineUser, LabCode, Id))
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
                     for (int i = 0; i < Test.Length; i++)
@@ -54,27 +58,35 @@ namespace BLQCBiochemistry
                         
                         if (!InsertTest(OnlineUser,i.ToString(), LabCode, Id, dd[1], dd[2], dd[0]))
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
                     }
 
                 }
+                began = false;
                 return DLSQLC.DLSQLC.EndTransaction();
             }
             catch
             {
+                if (began)
+                {
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                }
                 return false;
             }
         }
 
         public bool Update(string OnlineUser, string OnlineUserName, string Id, string LabCode, string InsSerial, string Date, string CurrentDate, string[] Test, string Serum, string serumCompany, string KitCode, string Run,string Form, string Id2, string LabCode2)
         {
+            bool began = false;
             try
             {
                 eventname = "ویرایش  به کد:" + Id.ToString();
                 command = new SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     string UpDes = "ویرایش شده توسط " + OnlineUserName;
                     command[0] = new SqlCommand("UPDATE QCBiochemistry SET QCBio_Id=N'" + SqlValue(Id) + "',QCBio_LabCode='" + SqlValue(LabCode) + "',QCBio_InsSerial='" + SqlValue(InsSerial) + "',QCBio_Date=N'" + SqlValue(Date) + "',QCBio_Serum=N'" + SqlValue(Serum) + "',QCBio_SerumCompany=N'" + SqlValue(serumCompany)  + "',QCBio_Run=N'" + SqlValue(Run)+ "',QCBio_KitCode=N'" + SqlValue(KitCode) + "',QCBio_Form=N'" + SqlValue(Form) + "',UpdateDescribtion=N'" + SqlValue(UpDes) + "' Where (QCBio_Id=N'" + SqlValue(Id2) + "' and QCBio_LabCode='" + SqlValue(LabCode2) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlValue(eventname) + "', N'" + SqlValue(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
@@ -107,15 +119,15 @@ namespace BLQCBiochemistry
                     }
 
                 }
+                began = false;
                 return DLSQLC.DLSQLC.EndTransaction();
             }
             catch
             {
-                try
+                if (began)
                 {
                     DLSQLC.DLSQLC.EndTransaction(false);
                 }
-                catch { }
                 return false;
             }
         }
@@ -123,25 +135,33 @@ namespace BLQCBiochemistry
         public bool DeleteLogical(string OnlineUser,string Id2, string LabCode2)
         {
 
+            bool began = false;
             try
             {
                 eventname = "حذف  به کد:" + Id2.ToString();
                 command = new SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     command[0] = new SqlCommand("UPDATE QCBiochemistry SET DeleteDescribtion = N'حذف شده توسط " + SqlValue(OnlineUser) + "' Where (QCBio_Id=N'" + SqlValue(Id2) + "' and QCBio_LabCode='" + SqlValue(LabCode2) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlValue(eventname) + "', N'" + SqlValue(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id2)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode2)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
                 }
+                began = false;
                 return DLSQLC.DLSQLC.EndTransaction();
             }
             catch
             {
+                if (began)
+                {
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                }
                 return false;
             }
         }
@@ -149,28 +169,37 @@ namespace BLQCBiochemistry
         public bool Delete(string OnlineUser,string Id2, string LabCode2)
         {
 
+            bool began = false;
             try
             {
                 eventname = "حذف  به کد:" + Id2.ToString();
                 command = new SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     command[0] = new SqlCommand("DELETE  FROM QCBiochemistry Where (QCBio_Id=N'" + SqlValue(Id2) + "' and QCBio_LabCode='" + SqlValue(LabCode2) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlValue(eventname) + "', N'" + SqlValue(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id2)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode2)) + "'')','i')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id2)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode2)) + "'')','d')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
                     if (!DeleteTest(OnlineUser, LabCode2, Id2))
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
                 }
+                began = false;
                 return DLSQLC.DLSQLC.EndTransaction();
             }
             catch
             {
+                if (began)
+                {
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                }
                 return false;
             }
         }
