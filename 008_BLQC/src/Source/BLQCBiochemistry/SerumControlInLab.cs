@@ -58,11 +58,11 @@ namespace BLQCBiochemistry
                     command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO SerumControlinlab "
                         + "(SerumControlInLab_Serial,SerumControlInLab_LabCode,SerumControlInLab_Company,"
                         + "SerumControlInLab_StartDate,SerumControlInLab_EndDate,SerumControlInLab_Defualt,"
-                        + "SerumControlInLab_form,SerumControlInLab_State) "
+                        + "SerumControlInLab_form,SerumControlInLab_State,SerumControlInLab_Description) "
                         + "VALUES (N'" + SqlN(Serial) + "','" + SqlN(LabCode) + "',N'" + SqlN(Company) + "',"
                         + "N'" + SqlN(StartDate) + "',N'" + SqlN(EndDate) + "',"
                         + "'" + SqlN(Defualt) + "',"
-                        + "'" + SqlN(Form) + "',N'" + serumState + "')");
+                        + "'" + SqlN(Form) + "',N'" + serumState + "',N'" + SqlN(Des) + "')");
 
                     command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event "
                          + "  (EventName, EventUser, EventDate, EventTime) VALUES "
@@ -150,7 +150,7 @@ namespace BLQCBiochemistry
                         return false;
                     }
 
-                    if (!DeleteTest(OnlineUser, LabCode2, Serial2, Company))
+                    if (!DeleteTest(OnlineUser, LabCode2, Serial2, Company2))
                     {
                         return false;
                     }
@@ -179,7 +179,7 @@ namespace BLQCBiochemistry
                     }
                     if (Serial != Serial2)
                     {
-                        Delete(OnlineUser, LabCode, Serial2, Company);
+                        Delete(OnlineUser, LabCode2, Serial2, Company2);
                     }
                 }
                 return DLSQLC.DLSQLC.EndTransaction();
@@ -198,8 +198,8 @@ namespace BLQCBiochemistry
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE Test "
-                            + "SET SerumControlinlab = N'حذف شده توسط "
+                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE SerumControlinlab "
+                            + "SET SerumControlInLab_State=N'Stopped', SerumControlInLab_Description = N'حذف شده توسط "
                             + SqlN(OnlineUser) + "' "
                             + " Where (SerumControlInLab_LabCode='" + SqlN(LabCode2) + "' and SerumControlInLab_Serial=N'" + SqlN(Serial2) + "'  and SerumControlInLab_Company='" + SqlN(Company) + "')");
 
@@ -508,7 +508,7 @@ namespace BLQCBiochemistry
                 command = new System.Data.SqlClient.SqlCommand[3];
                 command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM SerumControlinlabTest "
                         + " Where (SerumControlInLabTest_LabCode='" + SqlN(LabCode2) + "' and SerumControlInLabTest_SCCode=N'" + SqlN(SCCode2) + "' and "
-                        + "SerumControlInLabTest_TestName=N'" + SqlN(TestCode2) + "' and SerumControlInLabTest_Company=N'" + SqlN(Company) + "')");
+                        + "SerumControlInLabTest_TestCode=N'" + SqlN(TestCode2) + "' and SerumControlInLabTest_Company=N'" + SqlN(Company) + "' and SerumControlInLabTest_Metude=N'" + SqlN(Metude) + "')");
 
                 command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event "
                         + "  (EventName, EventUser, EventDate, EventTime) VALUES "
@@ -519,7 +519,7 @@ namespace BLQCBiochemistry
                         + "  (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES "
                         + "       (0,0,'SerumControlinlabTest',' Where (SerumControlInLabTest_SCCode=''" + SqlN(SCCode2) + "'' and "
                         + "SerumControlInLabTest_LabCode=''" + SqlN(LabCode2) + "'' and SerumControlInLabTest_TestCode=''" + SqlN(TestCode2) + "'' and "
-                        + "SerumControlInLabTest_Company=N''" + SqlN(Company) + "'' and SerumControlInLabTest_Metude=''" + SqlN(Metude) + "'' )','u')"
+                        + "SerumControlInLabTest_Company=N''" + SqlN(Company) + "'' and SerumControlInLabTest_Metude=''" + SqlN(Metude) + "'' )','d')"
 
                         );
 
@@ -705,13 +705,13 @@ namespace BLQCBiochemistry
                 {
                     dr = DLSQLC.DLSQLC.sqlselect("SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name " +
                         "FROM( " +
-                        "    SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name, " +
+                        "    SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name, QCBio_Id, " +
                         "           ROW_NUMBER() OVER(PARTITION BY QCBio_Serum, SerumControl_Company,company_name,serumControl_Name ORDER BY QCBio_Id DESC) AS rn " +
                         "    FROM VQCBio " +
                         "    WHERE Laboratory_Code = '" + SqlN(LabCode) + "' " +
                         "      AND SerumControl_Level = N'" + SqlN(Level) + "' " +
                         "      AND QCBio_Form = N'" + SqlN(Form) + "') t " +
-                        "WHERE rn = 1;").Tables[0];
+                        "WHERE rn = 1 ORDER BY QCBio_Id DESC;").Tables[0];
                     if (Serum == dr.Rows[0]["QCBio_Serum"].ToString())
                     {
                         if (dr.Rows.Count > 1)
@@ -734,14 +734,14 @@ namespace BLQCBiochemistry
                 {
                     dr = DLSQLC.DLSQLC.sqlselect("SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name " +
                         "FROM( " +
-                        "    SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name, " +
+                        "    SELECT QCBio_Serum, SerumControl_Company,company_name,serumControl_Name, QCBio_Id, " +
                         "           ROW_NUMBER() OVER(PARTITION BY QCBio_Serum, SerumControl_Company,company_name,serumControl_Name ORDER BY QCBio_Id DESC) AS rn " +
                         "    FROM VQCBio " +
                         "    WHERE Laboratory_Code = '" + SqlN(LabCode) + "' " +
                         "      AND SerumControl_Level = N'" + SqlN(Level) + "' " +
                         "      AND QCBio_InsSerial = N'" + SqlN(InsCode) + "' " +
                         "      AND QCBio_Form = N'" + SqlN(Form) + "') t " +
-                        "WHERE rn = 1;").Tables[0];
+                        "WHERE rn = 1 ORDER BY QCBio_Id DESC;").Tables[0];
                     if (Serum == dr.Rows[0]["QCBio_Serum"].ToString())
                     {
                         if (dr.Rows.Count > 1)
