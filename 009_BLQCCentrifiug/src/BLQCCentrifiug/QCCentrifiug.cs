@@ -15,6 +15,11 @@ namespace BLQCCentrifiug
             eventname = "";
         }
 
+        private static string Sql(string s)
+        {
+            return s == null ? null : s.Replace("'", "''");
+        }
+
         public bool Insert(string OnlineUser, string Id, string LabCode, string Date, string InsCode, string QCForm, string[] value)
         {
             try
@@ -24,9 +29,9 @@ namespace BLQCCentrifiug
                 QCCentrifiugValue qcb = new QCCentrifiugValue();
                 if ((DLSQLC.DLSQLC.BeginTransaction()))
                 {
-                    command[0] = new SqlCommand("INSERT INTO QCCentrifiug (QCCentrifiug_Id,QCCentrifiug_LabCode,QCCentrifiug_Date,QCCentrifiug_InsCode,QCCentrifiug_Form) VALUES ('" + Id + "','" + LabCode + "',N'" + Date + "',N'" + InsCode + "',N'" + QCForm + "')");
-                    command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Id + "'' and QCCentrifiug_LabCode=''" + LabCode + "'')','i')");
+                    command[0] = new SqlCommand("INSERT INTO QCCentrifiug (QCCentrifiug_Id,QCCentrifiug_LabCode,QCCentrifiug_Date,QCCentrifiug_InsCode,QCCentrifiug_Form) VALUES ('" + Sql(Id) + "','" + Sql(LabCode) + "',N'" + Sql(Date) + "',N'" + Sql(InsCode) + "',N'" + Sql(QCForm) + "')");
+                    command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Sql(eventname) + "', N'" + Sql(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Sql(Sql(Id)) + "'' and QCCentrifiug_LabCode=''" + Sql(Sql(LabCode)) + "'')','i')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -61,14 +66,14 @@ namespace BLQCCentrifiug
                 QCCentrifiugValue qcb = new QCCentrifiugValue();
                 if ((DLSQLC.DLSQLC.BeginTransaction()))
                 {
-                    command[0] = new SqlCommand("UPDATE QCCentrifiug SET QCCentrifiug_Id='" + Id + "',QCCentrifiug_LabCode='" + LabCode + "',QCCentrifiug_Date=N'" + Date + "',QCCentrifiug_InsCode=N'" + InsCode + "',QCCentrifiug_Form=N'" + QCForm + "' Where (QCCentrifiug_Id='" + Id2 + "' and QCCentrifiug_LabCode='" + LabCode2 + "')");
-                    command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Id2 + "'' and QCCentrifiug_LabCode=''" + LabCode2 + "'')','u')");
+                    command[0] = new SqlCommand("UPDATE QCCentrifiug SET QCCentrifiug_Id='" + Sql(Id) + "',QCCentrifiug_LabCode='" + Sql(LabCode) + "',QCCentrifiug_Date=N'" + Sql(Date) + "',QCCentrifiug_InsCode=N'" + Sql(InsCode) + "',QCCentrifiug_Form=N'" + Sql(QCForm) + "' Where (QCCentrifiug_Id='" + Sql(Id2) + "' and QCCentrifiug_LabCode='" + Sql(LabCode2) + "')");
+                    command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Sql(eventname) + "', N'" + Sql(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Sql(Sql(Id2)) + "'' and QCCentrifiug_LabCode=''" + Sql(Sql(LabCode2)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
                     }
-                    if (!qcb.Delete(OnlineUser, LabCode, Id))
+                    if (!qcb.Delete(OnlineUser, LabCode2, Id2))
                     {
                         return false;
                     }
@@ -95,9 +100,9 @@ namespace BLQCCentrifiug
             {
                 eventname = "حذف  به کد:" + Id2;
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM QCCentrifiug Where (QCCentrifiug_Id='" + Id2 + "' and QCCentrifiug_LabCode='" + LabCode2 + "')");
-                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Id2 + "'' and QCCentrifiug_LabCode=''" + LabCode2 + "'')','d')");
+                command[0] = new SqlCommand("DELETE  FROM QCCentrifiug Where (QCCentrifiug_Id='" + Sql(Id2) + "' and QCCentrifiug_LabCode='" + Sql(LabCode2) + "')");
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Sql(eventname) + "', N'" + Sql(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiug','Where (QCCentrifiug_Id=''" + Sql(Sql(Id2)) + "'' and QCCentrifiug_LabCode=''" + Sql(Sql(LabCode2)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -109,7 +114,7 @@ namespace BLQCCentrifiug
         {
             try
             {
-              return   DLSQLC.DLSQLC.sqlselect("SELECT top(1)QCCentrifiug_InsCode FROM QCCentrifiug Where (QCCentrifiug_LabCode='"+ LabCode + "' and QCCentrifiug_Form='"+ Form + "') order by QCCentrifiug_Id desc").Tables[0].Rows[0]["QCCentrifiug_InsCode"].ToString();
+              return   DLSQLC.DLSQLC.sqlselect("SELECT top(1)QCCentrifiug_InsCode FROM QCCentrifiug Where (QCCentrifiug_LabCode='"+ Sql(LabCode) + "' and QCCentrifiug_Form='"+ Sql(Form) + "') order by QCCentrifiug_Id desc").Tables[0].Rows[0]["QCCentrifiug_InsCode"].ToString();
             }
             catch
             {
@@ -121,7 +126,7 @@ namespace BLQCCentrifiug
             try
             {
                 eventname = "گزارش گیری کل از :";
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM VQCCentrifiug where QCCentrifiug_Form=N'" + QcForm + "'");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM VQCCentrifiug where QCCentrifiug_Form=N'" + Sql(QcForm) + "'");
             }
             catch
             {
@@ -146,7 +151,7 @@ namespace BLQCCentrifiug
             try
             {
                 eventname = "گزارش کارمندی به کد:" + Id2;
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiug Where (QCCentrifiug_Id='" + Id2 + "' and QCCentrifiug_LabCode='" + LabCode2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiug Where (QCCentrifiug_Id='" + Sql(Id2) + "' and QCCentrifiug_LabCode='" + Sql(LabCode2) + "')");
             }
             catch
             {
@@ -158,7 +163,7 @@ namespace BLQCCentrifiug
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiug Where (QCCentrifiug_Id='" + Id2 + "' and QCCentrifiug_LabCode='" + LabCode2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiug Where (QCCentrifiug_Id='" + Sql(Id2) + "' and QCCentrifiug_LabCode='" + Sql(LabCode2) + "')");
             }
             catch
             {
