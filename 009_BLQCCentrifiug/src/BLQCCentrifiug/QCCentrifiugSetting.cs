@@ -22,7 +22,7 @@ namespace BLQCCentrifiug
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO QCCentrifiugSetting (QCCentrifiugSetting_LabCode,QCCentrifiugSetting_DorBias,QCCentrifiugSetting_TimeBias,QCCentrifiugSetting_TempBias) VALUES ('" + LabCode + "',N'" + DorBias + "',N'" + TimeBias + "',N'" + TempBias + "')");
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugSetting','where QCCentrifiugSetting=N''" + LabCode + "''','i')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugSetting','where QCCentrifiugSetting_LabCode=N''" + LabCode + "''','i')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -38,7 +38,7 @@ namespace BLQCCentrifiug
                 eventname = "ویرایش  تنظیمات QCCentrifiug";
                 if (!IsQCCentrifiugSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!DeleteLab(LabCode))
                     {
                         return false;
                     }
@@ -48,9 +48,29 @@ namespace BLQCCentrifiug
                     }
                 }
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE QCCentrifiugSetting SET QCCentrifiugSetting_DorBias='" + DorBias + "',QCCentrifiugSetting_TimeBias='" + TimeBias + "',QCCentrifiugSetting_TempBias='" + TempBias + "' where QCCentrifiugSetting_LabCode=N'" + LabCode + "'");
+                command[0] = new SqlCommand("UPDATE QCCentrifiugSetting SET QCCentrifiugSetting_DorBias=@DorBias,QCCentrifiugSetting_TimeBias=@TimeBias,QCCentrifiugSetting_TempBias=@TempBias where QCCentrifiugSetting_LabCode=@LabCode");
+                command[0].Parameters.AddWithValue("@DorBias", DorBias);
+                command[0].Parameters.AddWithValue("@TimeBias", TimeBias);
+                command[0].Parameters.AddWithValue("@TempBias", TempBias);
+                command[0].Parameters.AddWithValue("@LabCode", LabCode);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugSetting','where QCCentrifiugSetting_LabCode=N''" + LabCode + "''','u')");
+                return DLSQLC.DLSQLC.ExecuteSql(command);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private bool DeleteLab(string LabCode)
+        {
+            try
+            {
+                eventname = "حذف  تنظیمات QCCentrifiug";
+                command = new SqlCommand[1];
+                command[0] = new SqlCommand("DELETE  FROM QCCentrifiugSetting where QCCentrifiugSetting_LabCode=@LabCode");
+                command[0].Parameters.AddWithValue("@LabCode", LabCode);
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -80,7 +100,7 @@ namespace BLQCCentrifiug
             {
                 if (!IsQCCentrifiugSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!DeleteLab(LabCode))
                     {
                         return null;
                     }
