@@ -15,15 +15,20 @@ namespace BLQCCentrifiug
             eventname = "";
         }
 
+        private static string Esc(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
+
         public bool Insert(string OnlineUser, string Id, string QCBId, string LabCode, string Type, string Value1, string Value2, string Bias, string Status)
         {
             try
             {
                 eventname = "اضافه شدن  به کد :" + Id;
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("INSERT INTO QCCentrifiugValue (QCCentrifiugValue_Id,QCCentrifiugValue_QCBId,QCCentrifiugValue_LabCode,QCCentrifiugValue_Type,QCCentrifiugValue_Value1,QCCentrifiugValue_Value2,QCCentrifiugValue_Bias,QCCentrifiugValue_Status) VALUES ('" + Id + "','" + QCBId + "','" + LabCode + "',N'" + Type + "','" + Value1 + "','" + Value2 + "','" + Bias + "',N'" + Status + "')");
-                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Id + "'' and QCCentrifiugValue_LabCode=''" + LabCode + "'' and QCCentrifiugValue_QCBId=''" + QCBId + "'')','i')");
+                command[0] = new SqlCommand("INSERT INTO QCCentrifiugValue (QCCentrifiugValue_Id,QCCentrifiugValue_QCBId,QCCentrifiugValue_LabCode,QCCentrifiugValue_Type,QCCentrifiugValue_Value1,QCCentrifiugValue_Value2,QCCentrifiugValue_Bias,QCCentrifiugValue_Status) VALUES ('" + Esc(Id) + "','" + Esc(QCBId) + "','" + Esc(LabCode) + "',N'" + Esc(Type) + "','" + Esc(Value1) + "','" + Esc(Value2) + "','" + Esc(Bias) + "',N'" + Esc(Status) + "')");
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Esc(Esc(Id)) + "'' and QCCentrifiugValue_LabCode=''" + Esc(Esc(LabCode)) + "'' and QCCentrifiugValue_QCBId=''" + Esc(Esc(QCBId)) + "'')','i')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -38,9 +43,9 @@ namespace BLQCCentrifiug
             {
                 eventname = "ویرایش  به کد:" + Id;
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE QCCentrifiugValue SET QCCentrifiugValue_Id='" + Id + "',QCCentrifiugValue_QCBId='" + QCBId + "',QCCentrifiugValue_LabCode='" + LabCode + "',QCCentrifiugValue_Type=N'" + Type + "',QCCentrifiugValue_Value1='" + Value1 + "',QCCentrifiugValue_Value2='" + Value2 + "',QCCentrifiugValue_Bias='" + Bias + "',QCCentrifiugValue_Status=N'" + Status + "' Where (QCCentrifiugValue_Id='" + Id2 + "' and QCCentrifiugValue_LabCode='" + LabCode2 + "' and QCCentrifiugValue_QCBId='" + QCBId2 + "')");
-                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Id2 + "'' and QCCentrifiugValue_LabCode=''" + LabCode2 + "'' and QCCentrifiugValue_QCBId=''" + QCBId2 + "'')','u')");
+                command[0] = new SqlCommand("UPDATE QCCentrifiugValue SET QCCentrifiugValue_Id='" + Esc(Id) + "',QCCentrifiugValue_QCBId='" + Esc(QCBId) + "',QCCentrifiugValue_LabCode='" + Esc(LabCode) + "',QCCentrifiugValue_Type=N'" + Esc(Type) + "',QCCentrifiugValue_Value1='" + Esc(Value1) + "',QCCentrifiugValue_Value2='" + Esc(Value2) + "',QCCentrifiugValue_Bias='" + Esc(Bias) + "',QCCentrifiugValue_Status=N'" + Esc(Status) + "' Where (QCCentrifiugValue_Id='" + Esc(Id2) + "' and QCCentrifiugValue_LabCode='" + Esc(LabCode2) + "' and QCCentrifiugValue_QCBId='" + Esc(QCBId2) + "')");
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Esc(Esc(Id2)) + "'' and QCCentrifiugValue_LabCode=''" + Esc(Esc(LabCode2)) + "'' and QCCentrifiugValue_QCBId=''" + Esc(Esc(QCBId2)) + "'')','u')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -55,9 +60,9 @@ namespace BLQCCentrifiug
             {
                 eventname = "حذف  به کد:" + Id2;
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM QCCentrifiugValue Where (QCCentrifiugValue_Id='" + Id2 + "' and QCCentrifiugValue_LabCode='" + LabCode2 + "' and QCCentrifiugValue_QCBId='" + QCBId2 + "')");
-                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Id2 + "'' and QCCentrifiugValue_LabCode=''" + LabCode2 + "'' and QCCentrifiugValue_QCBId=''" + QCBId2 + "'')','d')");
+                command[0] = new SqlCommand("DELETE  FROM QCCentrifiugValue Where (QCCentrifiugValue_Id='" + Esc(Id2) + "' and QCCentrifiugValue_LabCode='" + Esc(LabCode2) + "' and QCCentrifiugValue_QCBId='" + Esc(QCBId2) + "')");
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_Id=''" + Esc(Esc(Id2)) + "'' and QCCentrifiugValue_LabCode=''" + Esc(Esc(LabCode2)) + "'' and QCCentrifiugValue_QCBId=''" + Esc(Esc(QCBId2)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -72,9 +77,9 @@ namespace BLQCCentrifiug
             {
                 eventname = "حذف  به کد:" + QCBId2;
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM QCCentrifiugValue Where (QCCentrifiugValue_LabCode='" + LabCode2 + "' and QCCentrifiugValue_QCBId='" + QCBId2 + "')");
-                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_LabCode=''" + LabCode2 + "'' and QCCentrifiugValue_QCBId=''" + QCBId2 + "'')','d')");
+                command[0] = new SqlCommand("DELETE  FROM QCCentrifiugValue Where (QCCentrifiugValue_LabCode='" + Esc(LabCode2) + "' and QCCentrifiugValue_QCBId='" + Esc(QCBId2) + "')");
+                command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCCentrifiugValue','Where (QCCentrifiugValue_LabCode=''" + Esc(Esc(LabCode2)) + "'' and QCCentrifiugValue_QCBId=''" + Esc(Esc(QCBId2)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -111,7 +116,7 @@ namespace BLQCCentrifiug
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiugValue Where (QCCentrifiugValue_Id='" + Id2 + "' and QCCentrifiugValue_LabCode='" + LabCode2 + "' and QCCentrifiugValue_QCBId='" + QCBId2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiugValue Where (QCCentrifiugValue_Id='" + Esc(Id2) + "' and QCCentrifiugValue_LabCode='" + Esc(LabCode2) + "' and QCCentrifiugValue_QCBId='" + Esc(QCBId2) + "')");
             }
             catch
             {
@@ -123,7 +128,7 @@ namespace BLQCCentrifiug
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiugValue Where (QCCentrifiugValue_LabCode='" + LabCode2 + "' and QCCentrifiugValue_QCBId='" + QCBId2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM QCCentrifiugValue Where (QCCentrifiugValue_LabCode='" + Esc(LabCode2) + "' and QCCentrifiugValue_QCBId='" + Esc(QCBId2) + "')");
             }
             catch
             {
