@@ -32,7 +32,7 @@ namespace BLQCDistilledWater
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO QCDistilledWater (QCDistilledWater_Id,QCDistilledWater_LabCode,QCDistilledWater_InsCode,QCDistilledWater_Date,QCDistilledWater_TDS,QCDistilledWater_TdsUnit,QCDistilledWater_Conductivity,QCDistilledWater_ConductivityUnit,QCDistilledWater_SilverNitrate) VALUES (N'" + Esc(Id) + "',N'" + Esc(LabCode) + "',N'" + Esc(InsCode) + "',N'" + Esc(Date) + "',N'" + Esc(TDS) + "',N'" + Esc(TdsUnit) + "',N'" + Esc(Conductivity) + "',N'" + Esc(ConductivityUnit) + "',N'" + Esc(SilverNitrate) + "')");
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) +  "', N'" + Esc(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCDistilledWater',' Where (QCDistilledWater_Id=N''" + EscKey(Id) + "'' and QCDistilledWater_LabCode=N''" + EscKey(LabCode) + "'')','1')");
+                command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCDistilledWater',' Where (QCDistilledWater_Id=N''" + EscKey(Id) + "'' and QCDistilledWater_LabCode=N''" + EscKey(LabCode) + "'')','i')");
                 return (DLSQLC.DLSQLC.ExecuteSql(command));
             }
             catch { return false; }
