@@ -66,7 +66,7 @@ namespace BLQCESRReader
 					command[2]=new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCESRReader','Where (QCESRReader_Id=''"+SqlText(SqlText(Id2))+"'' and QCESRReader_LabCode=''"+ SqlText(SqlText(LabCode2)) +"'')','u')");
 					if (! DLSQLC.DLSQLC.ExecuteSql(command)  )
 						return false; 
-					if (!blQCESRReaderValue.Delete(OnlineUser,LabCode,Id))
+					if (!blQCESRReaderValue.Delete(OnlineUser,LabCode2,Id2))
 						return false;
 					for (int i=0;i<value.Length;i++)
 					{
