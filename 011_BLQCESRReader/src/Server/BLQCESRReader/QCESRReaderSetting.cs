@@ -11,6 +11,18 @@ namespace BLQCESRReader
 		{
 			eventname = "";
 		}
+		private bool DeleteLab(string LabCode)
+		{
+			try
+			{
+				eventname ="حذف  تنظیمات QCESRReader";
+				command =new System.Data.SqlClient.SqlCommand[1];
+				command[0]=new System.Data.SqlClient.SqlCommand("DELETE  FROM QCESRReaderSetting where QCESRReaderSetting_LabCode=N'" + SqlText(LabCode) + "'");
+				return DLSQLC.DLSQLC.ExecuteSql(command);
+			}
+			catch
+			{    return false ; }
+		}
 		private static string SqlText(string value)
 		{
 			return value == null ? null : value.Replace("'", "''");
@@ -22,7 +34,7 @@ namespace BLQCESRReader
 				command=new System.Data.SqlClient.SqlCommand[3];
 				command[0]=new System.Data.SqlClient.SqlCommand("INSERT INTO QCESRReaderSetting (QCESRReaderSetting_LabCode,QCESRReaderSetting_Bias) VALUES ('" + SqlText(LabCode) + "',N'" + SqlText(Bias) + "')");
 				command[1]=new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlText(eventname) + "', N'" + SqlText(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-				command[2]=new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCESRReaderSetting','where QCESRReaderSetting=N''" + SqlText(SqlText(LabCode)) + "''','i')");
+				command[2]=new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCESRReaderSetting','where QCESRReaderSetting_LabCode=N''" + SqlText(SqlText(LabCode)) + "''','i')");
 				return DLSQLC.DLSQLC.ExecuteSql(command);
 			}
 			catch
@@ -36,7 +48,7 @@ namespace BLQCESRReader
 				eventname ="ویرایش  تنظیمات QCESRReader";
 				if (!IsQCESRReaderSetting(LabCode))
 				{
-					if (! Delete())
+					if (! DeleteLab(LabCode))
 						return false;
 					if (!Insert(OnlineUser,LabCode,"5"))
 						return false;
@@ -69,7 +81,7 @@ namespace BLQCESRReader
 			{
 				if (!IsQCESRReaderSetting(LabCode))
 				{
-					if (! Delete())
+					if (! DeleteLab(LabCode))
 						return null;
 					if (!Insert(OnlineUser,LabCode,"5"))
 						return null;
