@@ -25,7 +25,7 @@ namespace BLQCSampler
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES " +
           "        (N'" + SqlText.Escape(eventname) + "', N'" + SqlText.Escape(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES " +
-                "        (0,0,'QCSamplerSetting','where QCSamplerSetting=N''" + SqlText.EscapeTwice(LabCode) + "''','i')");
+                "        (0,0,'QCSamplerSetting','where QCSamplerSetting_LabCode=N''" + SqlText.EscapeTwice(LabCode) + "''','i')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -40,7 +40,7 @@ namespace BLQCSampler
                 eventname = "ویرایش  تنظیمات QCSampler";
                 if(!IsQCSamplerSetting(LabCode))
                 {
-                    if(!   Delete())
+                    if(!   DeleteLab(LabCode))
                     {
                         return false;
                     }
@@ -80,13 +80,29 @@ namespace BLQCSampler
                 return false;
             }
         }
+        private bool DeleteLab(string LabCode)
+        {
+            try
+            {
+                eventname = "حذف  تنظیمات QCSampler";
+
+                command = new SqlCommand[1];
+                command[0] = new SqlCommand("DELETE  FROM QCSamplerSetting where QCSamplerSetting_LabCode=N'" + SqlText.Escape(LabCode) + "'");
+
+                return DLSQLC.DLSQLC.ExecuteSql(command);
+            }
+            catch
+            {
+                return false;
+            }
+        }
         public DataSet GetAllList(string OnlineUser,string LabCode)
         {
             try
             {
                 if (!IsQCSamplerSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!DeleteLab(LabCode))
                     {
                         return null;
                     }
