@@ -36,8 +36,13 @@ namespace BLReminder
         }
         private static SqlCommand CreateEventLogCommand(string Id)
         {
-            SqlCommand cmd = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBilirubinometer',@EventColumnKey,'i')");
-            AddParameter(cmd, "@EventColumnKey", "Where (QCBilirubinometer_Id='" + Escape(Id) + "')");
+            return CreateEventLogCommand(Id, "i");
+        }
+        private static SqlCommand CreateEventLogCommand(string Id, string CommandIndex)
+        {
+            SqlCommand cmd = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Reminder',@EventColumnKey,@EventCommandIndex)");
+            AddParameter(cmd, "@EventColumnKey", "Where (Reminder_Id='" + Escape(Id) + "')");
+            AddParameter(cmd, "@EventCommandIndex", CommandIndex);
             return cmd;
         }
         public bool Insert(string OnlineUser,string Id, string user, string Type, string StartDate, string EndDate, string Time, string Text)
@@ -82,7 +87,7 @@ namespace BLReminder
                 AddParameter(command[0], "@Id2", Id2);
                 command[1]
         = CreateEventCommand(OnlineUser);
-         command[2]= CreateEventLogCommand(Id2);
+         command[2]= CreateEventLogCommand(Id2, "u");
                 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -99,7 +104,7 @@ namespace BLReminder
                 AddParameter(command[0], "@Id2", Id2);
                 command[1]
         = CreateEventCommand(OnlineUser);
-         command[2]= CreateEventLogCommand(Id2);
+         command[2]= CreateEventLogCommand(Id2, "d");
                 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
