@@ -54,7 +54,7 @@ namespace BLRole
                     AddParameter(command[2], "@ColumnKey", " WHERE        (Role_id = '" + Quote(RoleCode.ToString()) + "'  and Role_LabCode=N'" + Quote(LabCode) + "')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false) { return false; }
 
-                    string[] permissionIds = RoleSecurity.Split(',');
+                    string[] permissionIds = RoleSecurity.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     for (int i = 0; i < permissionIds.Length; i++)
                     {
@@ -88,7 +88,7 @@ namespace BLRole
                     AddParameter(command[2], "@ColumnKey", " WHERE        (Role_id = '" + Quote(RoleCode.ToString()) + "'  and Role_LabCode=N'" + Quote(LabCode) + "')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false) { return false; }
 
-                    string[] permissionIds = RoleSecurity.Split(',');
+                    string[] permissionIds = RoleSecurity.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (DeleteRolePermission(RoleCode, LabCode) == false) { return false; }
                     for (int i = 0; i < permissionIds.Length; i++)
@@ -171,8 +171,8 @@ namespace BLRole
                 AddParameter(command[0], "@RoleID", RoleID);
                 AddParameter(command[0], "@PermissionID", PermissionID);
                 AddParameter(command[0], "@LabCode", labCode);
-                command[1] = new SqlCommand(@"INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'RolePermissions',@ColumnKey,'d')");
-                AddParameter(command[1], "@ColumnKey", " WHERE        (RoleID = '" + Quote(RoleID.ToString()) + "'  and LabCode=N'" + Quote(labCode) + "')");
+                command[1] = new SqlCommand(@"INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'RolePermissions',@ColumnKey,'i')");
+                AddParameter(command[1], "@ColumnKey", " WHERE        (RoleID = '" + Quote(RoleID.ToString()) + "'  and PermissionID = N'" + Quote(PermissionID) + "'  and PermissionLabCode=N'" + Quote(labCode) + "')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch { return false; }
@@ -187,7 +187,7 @@ namespace BLRole
                 AddParameter(command[0], "@RoleID", RoleId);
                 AddParameter(command[0], "@LabCode", labCode);
                 command[1] = new SqlCommand(@"INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'RolePermissions',@ColumnKey,'d')");
-                AddParameter(command[1], "@ColumnKey", " WHERE        (RoleID = '" + Quote(RoleId.ToString()) + "'  and LabCode=N'" + Quote(labCode) + "')");
+                AddParameter(command[1], "@ColumnKey", " WHERE        (RoleID = '" + Quote(RoleId.ToString()) + "'  and PermissionLabCode=N'" + Quote(labCode) + "')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch { return false; }
@@ -202,7 +202,7 @@ namespace BLRole
                 AddParameter(command[0], "@LabCode", labCode);
                 AddParameter(command[0], "@PermissionName", permissionName);
                 AddParameter(command[0], "@Description", description);
-                command[1] = new SqlCommand(@"INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Permissions',@ColumnKey,'d')");
+                command[1] = new SqlCommand(@"INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Permissions',@ColumnKey,'i')");
                 AddParameter(command[1], "@ColumnKey", " WHERE        (PermissionName = '" + Quote(permissionName.ToString()) + "'  and LabCode=N'" + Quote(labCode) + "')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -326,7 +326,7 @@ namespace BLRole
             try
             {
                 DataSet data = GetKhasList(RoleCode, LabCode);
-                if (data.Tables[0].Rows.Count == 1)
+                if (data.Tables[0].Rows.Count >= 1)
                 {
                     return true;
                 }
