@@ -74,7 +74,7 @@ namespace BLTBrittin
 
                 if (DLSQLC.DLSQLC.BeginTransaction() == true)
                 {
-                    command[0] = new SqlCommand("UPDATE tbrittin SET TBrittin_Code='" + Code + "',TBrittin_LabCode='" + LabCode + "',TBrittin_insCode='" + insCode + "',TBrittin_Date=N'" + Date + "',TBrittin_Value='" + Value + "',TBrittin_Status=N'" + Status + "' Where (TBrittin_Code='" + Code + "' and TBrittin_LabCode='" + LabCode + "')");
+                    command[0] = new SqlCommand("UPDATE tbrittin SET TBrittin_Code='" + Code + "',TBrittin_LabCode='" + LabCode + "',TBrittin_insCode='" + insCode + "',TBrittin_Date=N'" + Date + "',TBrittin_Value='" + Value + "',TBrittin_Status=N'" + Status + "' Where (TBrittin_Code='" + Code2 + "' and TBrittin_LabCode='" + LabCode + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
                                 "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
 
@@ -253,7 +253,7 @@ namespace BLTBrittin
                 eventname = "ویرایش  به کد:" + TBRCode.ToString();
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("UPDATE TBRStatus SET TBRStatus_LabCode=N'" + LabCode + "',TBRStatus_TBRCode=N'" + TBRCode + "',TBRStatus_Test=N'" + Test + "',TBRStatus_Value=N'" + Value + "',TBRStatus_Status=N'" + 
-                    Status + "',TBRStatus_Reason=N'" + Reason + "',TBRStatus_Result=N'" + Result + "' Where (TBRStatus_TBRCode='" + TBRCode + "' and TBRStatus_LabCode=N'" + LabCode + "' and TBRStatus_Test=N'" + Test + "')");
+                    Status + "',TBRStatus_Reason=N'" + Reason + "',TBRStatus_Result=N'" + Result + "' Where (TBRStatus_TBRCode='" + Code2 + "' and TBRStatus_LabCode=N'" + LabCode2 + "' and TBRStatus_Test=N'" + Test + "')");
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
                     "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
