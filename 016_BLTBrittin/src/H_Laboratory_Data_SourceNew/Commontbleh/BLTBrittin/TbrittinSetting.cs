@@ -14,6 +14,14 @@ namespace BLTBrittin
         {
             eventname = "";
         }
+        private static void AddParam(SqlCommand cmd, string name, string value)
+        {
+            cmd.Parameters.AddWithValue(name, value ?? "");
+        }
+        private static string Quote(string value)
+        {
+            return (value ?? "").Replace("'", "''");
+        }
         public bool Insert(string OnlineUser, string LabCode, string RowCount, string Test, string MinValue, string MaxValue)
         {
             try
@@ -21,11 +29,20 @@ namespace BLTBrittin
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO tbrittinSetting (TBRittinSetting_LabCode,TBRittinSetting_RowCount,TBRittinSetting_Test" +
                     ",TBRittinSetting_MinValue,TBRittinSetting_InputOrder) " +
-                    "VALUES ('" + LabCode + "',N'" + RowCount + "',N'" + Test + "','" + MinValue + "','" + MaxValue + "')");
+                    "VALUES (@LabCode,@RowCount,@Test,@MinValue,@MaxValue)");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@RowCount", RowCount);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@MinValue", MinValue);
+                AddParam(command[0], "@MaxValue", MaxValue);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddParam(command[1], "@EventName", eventname);
+                AddParam(command[1], "@EventUser", OnlineUser);
+                AddParam(command[1], "@EventDate", DateTime.Now.ToShortDateString());
+                AddParam(command[1], "@EventTime", DateTime.Now.ToShortTimeString());
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittinSetting','where TBRittinSetting_LabCode=N''" + LabCode + "''','i')");
+                    "VALUES        (0,0,'tbrittinSetting','where TBRittinSetting_LabCode=N''" + Quote(Quote(LabCode)) + "''','i')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -40,19 +57,28 @@ namespace BLTBrittin
                 eventname = "ویرایش  تنظیمات TBRittin:";
                 if (!IstbrittinSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!DeleteLab(LabCode))
                         return false;
                     if (!Insert(OnlineUser, LabCode, "5", "WBC-RBC-Hb-MCV-Plt", "2.78", "0"))
                         return false;
                 }
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE tbrittinSetting SET TBRittinSetting_RowCount='" + RowCount + "',TBRittinSetting_Test=N'" + Test + "'" +
-                    ",TBRittinSetting_MinValue='" + MinValue + "',TBRittinSetting_InputOrder='" + MaxValue + "' " +
-                    "where TBRittinSetting_LabCode=N'" + LabCode + "'");
+                command[0] = new SqlCommand("UPDATE tbrittinSetting SET TBRittinSetting_RowCount=@RowCount,TBRittinSetting_Test=@Test" +
+                    ",TBRittinSetting_MinValue=@MinValue,TBRittinSetting_InputOrder=@MaxValue " +
+                    "where TBRittinSetting_LabCode=@LabCode");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@RowCount", RowCount);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@MinValue", MinValue);
+                AddParam(command[0], "@MaxValue", MaxValue);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddParam(command[1], "@EventName", eventname);
+                AddParam(command[1], "@EventUser", OnlineUser);
+                AddParam(command[1], "@EventDate", DateTime.Now.ToShortDateString());
+                AddParam(command[1], "@EventTime", DateTime.Now.ToShortTimeString());
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittinSetting','where TBRittinSetting_LabCode=N''" + LabCode + "''','u')");
+                    "VALUES        (0,0,'tbrittinSetting','where TBRittinSetting_LabCode=N''" + Quote(Quote(LabCode)) + "''','u')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
@@ -74,19 +100,34 @@ namespace BLTBrittin
                 return false;
             }
         }
+        private bool DeleteLab(string LabCode)
+        {
+            try
+            {
+                eventname = "حذف  تنظیمات TBRittin:";
+                command = new SqlCommand[1];
+                command[0] = new SqlCommand("DELETE  FROM tbrittinSetting where TBRittinSetting_LabCode=@LabCode");
+                AddParam(command[0], "@LabCode", LabCode);
+                return DLSQLC.DLSQLC.ExecuteSql(command);
+            }
+            catch
+            {
+                return false;
+            }
+        }
         public DataSet GetAllList(string OnlineUser, string LabCode)
         {
             try
             {
                 if (!IstbrittinSetting(LabCode))
                 {
-                    if (!Delete())
+                    if (!DeleteLab(LabCode))
                         return null;
                     if (!Insert(OnlineUser, LabCode, "5", "WBC-RBC-Hb-MCV-Plt", "2.78", "0"))
                         return null;
                 }
                 eventname = "گزارش گیری کل از :";
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittinSetting where TBRittinSetting_LabCode=N'" + LabCode + "'");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittinSetting where TBRittinSetting_LabCode=N'" + Quote(LabCode) + "'");
             }
             catch
             {
@@ -97,7 +138,7 @@ namespace BLTBrittin
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittinSetting where TBRittinSetting_LabCode=N'" + LabCode + "'");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittinSetting where TBRittinSetting_LabCode=N'" + Quote(LabCode) + "'");
             }
             catch
             {
