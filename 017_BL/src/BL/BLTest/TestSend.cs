@@ -80,7 +80,7 @@ namespace BLTest
                     {
                         return false;
                     }
-                    if (!DeleteTest(OnlineUser, LabratoryCode, TID, ToLabratoryCode))
+                    if (!DeleteTest(OnlineUser, LabratoryCode2, TID2, ToLabratoryCode2))
                     {
 
                         return false;
@@ -112,7 +112,7 @@ namespace BLTest
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE TSend SET DeleteDescribtion = N'حذف شده توسط " + SafeSql(OnlineUser) + "' Where (TSend_TID='" + SafeSql(TID2) + "' and TSend_LabratoryCode=N'" + SafeSql(LabratoryCode2) + "' and TSend_TestCode='" + SafeSql(TestCode2) + "' and TSend_ToLabratoryCode=N'" + SafeSql(ToLabratoryCode2) + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE TSend SET DeleteDescribtion = N'حذف شده توسط " + SafeSql(OnlineUser) + "' Where (TSend_TID='" + SafeSql(TID2) + "' and TSend_LabratoryCode=N'" + SafeSql(LabratoryCode2) + "' and TSend_ToLabratoryCode=N'" + SafeSql(ToLabratoryCode2) + "')");
                     command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SafeSql(eventname) + "', N'" + SafeSql(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                     command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'TSend',' Where (TSend_TID=''" + SafeSql(SafeSql(TID2)) + "'' and TSend_LabratoryCode=N''" + SafeSql(SafeSql(LabratoryCode2)) + "'' and TSend_ToLabratoryCode=N''" + SafeSql(SafeSql(ToLabratoryCode2)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
@@ -135,7 +135,7 @@ namespace BLTest
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM TSend Where (TSend_TID='" + SafeSql(TID2) + "' and TSend_LabratoryCode=N'" + SafeSql(LabratoryCode2) + "' and TSend_TestCode='" + SafeSql(TestCode2) + "' and TSend_ToLabratoryCode=N'" + SafeSql(ToLabratoryCode2) + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM TSend Where (TSend_TID='" + SafeSql(TID2) + "' and TSend_LabratoryCode=N'" + SafeSql(LabratoryCode2) + "' and TSend_ToLabratoryCode=N'" + SafeSql(ToLabratoryCode2) + "')");
                     command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SafeSql(eventname) + "', N'" + SafeSql(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                     command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'TSend',' Where (TSend_TID=''" + SafeSql(SafeSql(TID2)) + "'' and TSend_LabratoryCode=N''" + SafeSql(SafeSql(LabratoryCode2)) + "'' and TSend_ToLabratoryCode=N''" + SafeSql(SafeSql(ToLabratoryCode2)) + "'')','d')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
@@ -381,7 +381,7 @@ namespace BLTest
 
             try
             {
-                if (GetKhastListbyTest(testCode, LabratoryCode2).Tables[0].Rows.Count == 1)
+                if (GetKhastListbyTest(testCode, LabratoryCode2).Tables[0].Rows.Count > 0)
                 {
                     return true;
                 }
