@@ -157,7 +157,7 @@ namespace BLTest
             try
             {
                 this.eventname = "گزارش کارمندی به کد:" + code.ToString();
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TestMetude Where (TestMetude_TestCode='" + SqlText.Quote(code) + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TestMetude Where (TestMetude_TestCode='" + SqlText.Quote(code) + "') AND (TestMetude_Id='" + SqlText.Quote(Metude) + "')");
             }
             catch
             {
@@ -171,7 +171,7 @@ namespace BLTest
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TestMetude Where (TestMetude_TestCode='" + SqlText.Quote(Id2) + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TestMetude Where (TestMetude_Id='" + SqlText.Quote(Id2) + "')");
             }
             catch
             {
