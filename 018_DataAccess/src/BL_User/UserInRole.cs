@@ -236,9 +236,10 @@ namespace BLUser
             long max = 0;
             for (int i = 0; i < dshum.Tables[0].Rows.Count; i++)
             {
-                if (System.Convert.ToInt64(dshum.Tables[0].Rows[i][0].ToString()) >= max)
+                long id;
+                if (long.TryParse(dshum.Tables[0].Rows[i][0].ToString(), out id) && id >= max)
                 {
-                    max = System.Convert.ToInt64(dshum.Tables[0].Rows[i][0].ToString()) + 1;
+                    max = id + 1;
                 }
             }
 
