@@ -30,12 +30,16 @@ namespace BLUser
         {
             SqlCommand cmd = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        " +
             "(0,0,'UserAccount',@key,'" + commandIndex + "')");
-            cmd.Parameters.AddWithValue("key", "WHERE        (User_LabCode='" + labCode + "' and User_Username='" + username + "')");
+            cmd.Parameters.AddWithValue("key", "WHERE        (User_LabCode='" + Q(labCode) + "' and User_Username='" + Q(username) + "')");
             return cmd;
         }
         static void AddParameter(SqlCommand cmd, string name, string value)
         {
             cmd.Parameters.AddWithValue(name, value ?? "");
+        }
+        static string Q(string value)
+        {
+            return (value ?? "").Replace("'", "''");
         }
         public string GenerateUserID(string nationalCode, string mobile)
         {
@@ -122,7 +126,7 @@ namespace BLUser
                     command[2] = EventLogCommand(LabCode2, Username2, "u");
                     if (Username != Username2)
                     {
-                        Delete(OnlineUser, LabCode2, Username2);
+                        new UserInRole().Delete(OnlineUser, LabCode2, Username2);
                     }
                     can = DLSQLC.DLSQLC.ExecuteSql(command);
                     if (!can)
@@ -241,7 +245,7 @@ namespace BLUser
         public bool Login(string username, string password)
         {
             eventname = "ورود به سیستم کاربری با نام کاربری :" + username;
-            DataSet ds = DLSQLC.DLSQLC.sqlselect("select * from UserAccount WHERE (User_Username =N'" + username + "' and User_Password=N'" + password + "' and User_WinPermision='True' )");
+            DataSet ds = DLSQLC.DLSQLC.sqlselect("select * from UserAccount WHERE (User_Username =N'" + Q(username) + "' and User_Password=N'" + Q(password) + "' and User_WinPermision='True' )");
             addEvent("login ds=" + ds.Tables[0].Rows.Count.ToString());
             if (ds.Tables[0].Rows.Count != 0 && ds.Tables[0].Rows[0]["User_Username"].ToString().CompareTo(username) == 0)
             {
@@ -254,7 +258,7 @@ namespace BLUser
         public bool OpenLouk(string password)
         {
             eventname = "باز کردن سیستم توسط :" + GetOnlineUser();
-            DataSet ds = DLSQLC.DLSQLC.sqlselect("select * from UserAccount WHERE (User_Username =N'" + GetOnlineUser() + "' and User_Password=N'" + password + "' )");
+            DataSet ds = DLSQLC.DLSQLC.sqlselect("select * from UserAccount WHERE (User_Username =N'" + Q(GetOnlineUser()) + "' and User_Password=N'" + Q(password) + "' )");
             if (ds.Tables[0].Rows.Count != 0 && ds.Tables[0].Rows[0][0].ToString().CompareTo(GetOnlineUser()) == 0)
             {
                 return true;
@@ -272,9 +276,10 @@ namespace BLUser
             eventname = "تغییر رمز کاربری با نام کاربری :" + GetOnlineUser();
             if (this.Login(GetOnlineUser(), oldpassword))
             {
-                return DLSQLC.DLSQLC.ExecuteSql("UPDATE UserAccount SET User_Password = N'" + newpassword + "' WHERE (User_Username = N'" + GetOnlineUser() +
-                "')|INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" +
-                OUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                SqlCommand cmd = new SqlCommand("UPDATE UserAccount SET User_Password = @password WHERE (User_Username = @username)");
+                AddParameter(cmd, "password", newpassword);
+                AddParameter(cmd, "username", GetOnlineUser());
+                return DLSQLC.DLSQLC.ExecuteSql(new SqlCommand[] { cmd, EventCommand(eventname, OUser) });
             }
             return false;
         }
@@ -316,7 +321,14 @@ namespace BLUser
         }
         public bool SaveSetting(string[] setting)
         {
-            return DLSQLC.DLSQLC.ExecuteSql("UPDATE UserSetting SET wallpaper = N'" + setting[0] + "' ,music=N'" + setting[1] + "' ,skin=N'" + setting[2] + "' ,pan=N'" + setting[3] + "' ,mskin=N'" + setting[4] + "' WHERE (Username = N'" + GetOnlineUser() + "')");
+            SqlCommand cmd = new SqlCommand("UPDATE UserSetting SET wallpaper = @wallpaper ,music=@music ,skin=@skin ,pan=@pan ,mskin=@mskin WHERE (Username = @username)");
+            AddParameter(cmd, "wallpaper", setting[0]);
+            AddParameter(cmd, "music", setting[1]);
+            AddParameter(cmd, "skin", setting[2]);
+            AddParameter(cmd, "pan", setting[3]);
+            AddParameter(cmd, "mskin", setting[4]);
+            AddParameter(cmd, "username", GetOnlineUser());
+            return DLSQLC.DLSQLC.ExecuteSql(new SqlCommand[] { cmd });
         }
         public static string GetOnlineUser()
         {
@@ -351,7 +363,7 @@ namespace BLUser
             {
                 eventname = "گزارش کارمندی به کد:" + Username2.ToString();
 
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserAccount Where (User_LabCode='" + LabCode2 + "' and User_Username='" + Username2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserAccount Where (User_LabCode='" + Q(LabCode2) + "' and User_Username='" + Q(Username2) + "')");
             }
             catch
             {
@@ -362,7 +374,7 @@ namespace BLUser
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserAccount Where (User_LabCode='" + LabCode2 + "' and User_Username='" + Username2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserAccount Where (User_LabCode='" + Q(LabCode2) + "' and User_Username='" + Q(Username2) + "')");
             }
             catch
             {
