@@ -12,6 +12,10 @@ namespace BLUser
             eventname = "";
 
         }
+        private static string Q(string s)
+        {
+            return s == null ? null : s.Replace("'", "''");
+        }
         public bool Insert(string OnlineUser, string Id, string LabCode, string Name, string Describtion)
         {
             try
@@ -19,7 +23,7 @@ namespace BLUser
                 eventname = "اضافه شدن  به کد :" + Id.ToString();
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO UserGroup (UserGroup_Id,UserGroup_LabCode,UserGroup_Name,UserGroup_Describtion) "
-                + "VALUES (N'" + Id + "','" + LabCode + "',N'" + Name + "',N'" + Describtion + "')");
+                + "VALUES (N'" + Q(Id) + "','" + Q(LabCode) + "',N'" + Q(Name) + "',N'" + Q(Describtion) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -38,8 +42,8 @@ namespace BLUser
 
                 eventname = "ویرایش  به کد:" + Id.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE UserGroup SET UserGroup_Id=N'" + Id + "',UserGroup_LabCode='" + LabCode + "',UserGroup_Name=N'"
-               + Name + "',UserGroup_Describtion=N'" + Describtion + "' Where (UserGroup_Id=N'" + Id2 + "' and UserGroup_LabCode='" + LabCode2 + "')");
+                command[0] = new SqlCommand("UPDATE UserGroup SET UserGroup_Id=N'" + Q(Id) + "',UserGroup_LabCode='" + Q(LabCode) + "',UserGroup_Name=N'"
+               + Q(Name) + "',UserGroup_Describtion=N'" + Q(Describtion) + "' Where (UserGroup_Id=N'" + Q(Id2) + "' and UserGroup_LabCode='" + Q(LabCode2) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -57,7 +61,7 @@ namespace BLUser
 
                 eventname = "حذف  به کد:" + Id2.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM UserGroup Where (UserGroup_Id=N'" + Id2 + "' and UserGroup_LabCode='" + LabCode2 + "')");
+                command[0] = new SqlCommand("DELETE  FROM UserGroup Where (UserGroup_Id=N'" + Q(Id2) + "' and UserGroup_LabCode='" + Q(LabCode2) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -75,7 +79,7 @@ namespace BLUser
             {
                 eventname = "گزارش گیری کل از :";
                 DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" +
-                OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                Q(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                 return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroup");
             }
             catch
@@ -99,9 +103,9 @@ namespace BLUser
             try
             {
                 eventname = "گزارش کارمندی به کد:" + Id2.ToString();
-                DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" +
-                OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroup Where (UserGroup_Id=N'" + Id2 + "' and UserGroup_LabCode='" + LabCode2 + "')");
+                DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" +
+                Q(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroup Where (UserGroup_Id=N'" + Q(Id2) + "' and UserGroup_LabCode='" + Q(LabCode2) + "')");
             }
             catch
             {
@@ -112,7 +116,7 @@ namespace BLUser
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroup Where (UserGroup_Id=N'" + Id2 + "' and UserGroup_LabCode='" + LabCode2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroup Where (UserGroup_Id=N'" + Q(Id2) + "' and UserGroup_LabCode='" + Q(LabCode2) + "')");
             }
             catch
             {
