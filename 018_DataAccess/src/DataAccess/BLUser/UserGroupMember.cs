@@ -12,6 +12,10 @@ namespace BLUser
             eventname = "";
 
         }
+        private static string Q(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
         public bool Insert(string OnlineUser, string PCode, string LabCode, string GroupId)
         {
             try
@@ -19,7 +23,7 @@ namespace BLUser
                 eventname = "اضافه شدن  به کد :" + PCode.ToString();
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO UserGroupMember (UserGroupMember_PCode,UserGroupMember_LabCode,UserGroupMember_GroupId) "
-                + "VALUES ('" + PCode + "','" + LabCode + "','" + GroupId + "')");
+                + "VALUES ('" + Q(PCode) + "','" + Q(LabCode) + "','" + Q(GroupId) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -38,8 +42,8 @@ namespace BLUser
 
                 eventname = "ویرایش  به کد:" + PCode.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE UserGroupMember SET UserGroupMember_PCode='" + PCode + "',UserGroupMember_LabCode='" + LabCode + "',UserGroupMember_GroupId='" + GroupId + "' "
-               + "Where (UserGroupMember_GroupId='" + GroupId2 + "' and UserGroupMember_LabCode='" + LabCode2 + "' and UserGroupMember_PCode='" + PCode2 + "')");
+                command[0] = new SqlCommand("UPDATE UserGroupMember SET UserGroupMember_PCode='" + Q(PCode) + "',UserGroupMember_LabCode='" + Q(LabCode) + "',UserGroupMember_GroupId='" + Q(GroupId) + "' "
+               + "Where (UserGroupMember_GroupId='" + Q(GroupId2) + "' and UserGroupMember_LabCode='" + Q(LabCode2) + "' and UserGroupMember_PCode='" + Q(PCode2) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -57,7 +61,7 @@ namespace BLUser
 
                 eventname = "حذف  به کد:" + PCode2.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM UserGroupMember Where (UserGroupMember_GroupId='" + GroupId2 + "' and UserGroupMember_LabCode='" + LabCode2 + "' and UserGroupMember_PCode='" + PCode2 + "')");
+                command[0] = new SqlCommand("DELETE  FROM UserGroupMember Where (UserGroupMember_GroupId='" + Q(GroupId2) + "' and UserGroupMember_LabCode='" + Q(LabCode2) + "' and UserGroupMember_PCode='" + Q(PCode2) + "')");
                 command[1] = BLUser.EventCommand(eventname, OnlineUser);
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventCommand,EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (@com,0,0,'','','i')");
                 command[2].Parameters.AddWithValue("com", command[0].CommandText);
@@ -99,9 +103,9 @@ namespace BLUser
             try
             {
                 eventname = "گزارش کارمندی به کد:" + PCode2.ToString();
-                DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" +
-                OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroupMember Where (UserGroupMember_GroupId='" + GroupId2 + "' and UserGroupMember_LabCode='" + LabCode2 + "' and UserGroupMember_PCode='" + PCode2 + "')");
+                DLSQLC.DLSQLC.ExecuteSql("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" +
+                Q(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroupMember Where (UserGroupMember_GroupId='" + Q(GroupId2) + "' and UserGroupMember_LabCode='" + Q(LabCode2) + "' and UserGroupMember_PCode='" + Q(PCode2) + "')");
             }
             catch
             {
@@ -112,7 +116,7 @@ namespace BLUser
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroupMember Where (UserGroupMember_GroupId='" + GroupId2 + "' and UserGroupMember_LabCode='" + LabCode2 + "' and UserGroupMember_PCode='" + PCode2 + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM UserGroupMember Where (UserGroupMember_GroupId='" + Q(GroupId2) + "' and UserGroupMember_LabCode='" + Q(LabCode2) + "' and UserGroupMember_PCode='" + Q(PCode2) + "')");
             }
             catch
             {
