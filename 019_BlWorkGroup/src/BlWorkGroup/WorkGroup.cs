@@ -20,6 +20,11 @@ namespace BlWorkGroup
             
         }
 
+        private static string Q(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
+
         public bool Insert(string OnlineUser, string Code, string LabCode, string Name, string[] wgpersonel)
         {
             try
@@ -28,10 +33,18 @@ namespace BlWorkGroup
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
                     command = new System.Data.SqlClient.SqlCommand[3];
-                    command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO workgroup (WG_Code,WG_LabCode,WG_Name) VALUES (N'" + Code + "','" + LabCode + "',N'" + Name + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO workgroup (WG_Code,WG_LabCode,WG_Name) VALUES (@Code,@LabCode,@Name)");
+                    command[0].Parameters.AddWithValue("@Code", Code);
+                    command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                    command[0].Parameters.AddWithValue("@Name", Name);
 
-                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Code + "'' and WG_LabCode=''" + LabCode + "'')','i')");
+                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                    command[1].Parameters.AddWithValue("@EventName", eventname);
+                    command[1].Parameters.AddWithValue("@EventUser", OnlineUser);
+                    command[1].Parameters.AddWithValue("@EventDate", System.DateTime.Now.ToShortDateString());
+                    command[1].Parameters.AddWithValue("@EventTime", System.DateTime.Now.ToShortTimeString());
+                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup',@ColumnKey,'i')");
+                    command[2].Parameters.AddWithValue("@ColumnKey", "Where (WG_Code=N'" + Q(Code) + "' and WG_LabCode='" + Q(LabCode) + "')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -66,10 +79,14 @@ namespace BlWorkGroup
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET WG_Code=N'" + Code + "',WG_LabCode='" + LabCode + "',WG_Name=N'" + Name + "' Where (WG_Code=N'" + Code2 + "' and WG_LabCode='" + LabCode + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET WG_Code=@Code,WG_LabCode=@LabCode,WG_Name=@Name Where (WG_Code=@Code2 and WG_LabCode=@LabCode)");
+                    command[0].Parameters.AddWithValue("@Code", Code);
+                    command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                    command[0].Parameters.AddWithValue("@Name", Name);
+                    command[0].Parameters.AddWithValue("@Code2", Code2);
 
-                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Code2 + "'' and WG_LabCode=''" + LabCode + "'')','u')");
+                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Q(Q(Code2)) + "'' and WG_LabCode=''" + Q(Q(LabCode)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -104,10 +121,14 @@ namespace BlWorkGroup
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET WG_Code=N'" + Code + "',WG_LabCode='" + LabCode + "',WG_Name=N'" + Name + "' Where (WG_Code=N'" + Code2 + "' and WG_LabCode='" + LabCode + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET WG_Code=@Code,WG_LabCode=@LabCode,WG_Name=@Name Where (WG_Code=@Code2 and WG_LabCode=@LabCode)");
+                    command[0].Parameters.AddWithValue("@Code", Code);
+                    command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                    command[0].Parameters.AddWithValue("@Name", Name);
+                    command[0].Parameters.AddWithValue("@Code2", Code2);
 
-                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Code2 + "'' and WG_LabCode=''" + LabCode + "'')','u')");
+                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Q(Q(Code2)) + "'' and WG_LabCode=''" + Q(Q(LabCode)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -130,10 +151,13 @@ namespace BlWorkGroup
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET DeleteDescribtion = N'حذف شده توسط " + OnlineUser + "' Where (WG_Code=N'" + Code2 + "' and WG_LabCode='" + LabCode2 + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("UPDATE workgroup SET DeleteDescribtion = @Desc Where (WG_Code=@Code2 and WG_LabCode=@LabCode2)");
+                    command[0].Parameters.AddWithValue("@Desc", "حذف شده توسط " + OnlineUser);
+                    command[0].Parameters.AddWithValue("@Code2", Code2);
+                    command[0].Parameters.AddWithValue("@LabCode2", LabCode2);
 
-                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Code2 + "'' and WG_LabCode=''" + LabCode2 + "'')','u')");
+                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Q(Q(Code2)) + "'' and WG_LabCode=''" + Q(Q(LabCode2)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -155,10 +179,12 @@ namespace BlWorkGroup
                 command = new System.Data.SqlClient.SqlCommand[3];
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
-                    command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM workgroup Where (WG_Code=N'" + Code2 + "' and WG_LabCode='" + LabCode2 + "')");
+                    command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM workgroup Where (WG_Code=@Code2 and WG_LabCode=@LabCode2)");
+                    command[0].Parameters.AddWithValue("@Code2", Code2);
+                    command[0].Parameters.AddWithValue("@LabCode2", LabCode2);
 
-                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Code2 + "'' and WG_LabCode=''" + LabCode2 + "'')','d')");
+                    command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                    command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'workgroup','Where (WG_Code=N''" + Q(Q(Code2)) + "'' and WG_LabCode=''" + Q(Q(LabCode2)) + "'')','d')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         return false;
@@ -184,10 +210,14 @@ namespace BlWorkGroup
             {
                 eventname = "اضافه شدن  به کد :" + WGCode.ToString();
                 command = new System.Data.SqlClient.SqlCommand[3];
-                command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO WGPersonel (WGPersonel_WGCode,WGPersonel_Pcode,WGPersonel_LabCode,WGPersonel_Semat) VALUES ('" + WGCode + "','" + Pcode + "','" + LabCode + "',N'" + Semat + "')");
+                command[0] = new System.Data.SqlClient.SqlCommand("INSERT INTO WGPersonel (WGPersonel_WGCode,WGPersonel_Pcode,WGPersonel_LabCode,WGPersonel_Semat) VALUES (@WGCode,@Pcode,@LabCode,@Semat)");
+                command[0].Parameters.AddWithValue("@WGCode", WGCode);
+                command[0].Parameters.AddWithValue("@Pcode", Pcode);
+                command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                command[0].Parameters.AddWithValue("@Semat", Semat);
 
-                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + LabCode + "'' and WGPersonel_Pcode=''" + Pcode + "'' and WGPersonel_WGCode=''" + WGCode + "'')','u')");
+                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + Q(Q(LabCode)) + "'' and WGPersonel_Pcode=''" + Q(Q(Pcode)) + "'' and WGPersonel_WGCode=''" + Q(Q(WGCode)) + "'')','u')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
 
             }
@@ -203,10 +233,17 @@ namespace BlWorkGroup
             {
                 eventname = "ویرایش  به کد:" + WGCode2.ToString();
                 command = new System.Data.SqlClient.SqlCommand[3];
-                command[0] = new System.Data.SqlClient.SqlCommand("UPDATE WGPersonel SET WGPersonel_WGCode='" + WGCode + "',WGPersonel_Pcode='" + Pcode + "',WGPersonel_LabCode='" + LabCode + "',WGPersonel_Semat=N'" + Semat + "' Where (WGPersonel_LabCode='" + LabCode2 + "' and WGPersonel_Pcode='" + Pcode2 + "' and WGPersonel_WGCode='" + WGCode2 + "')");
+                command[0] = new System.Data.SqlClient.SqlCommand("UPDATE WGPersonel SET WGPersonel_WGCode=@WGCode,WGPersonel_Pcode=@Pcode,WGPersonel_LabCode=@LabCode,WGPersonel_Semat=@Semat Where (WGPersonel_LabCode=@LabCode2 and WGPersonel_Pcode=@Pcode2 and WGPersonel_WGCode=@WGCode2)");
+                command[0].Parameters.AddWithValue("@WGCode", WGCode);
+                command[0].Parameters.AddWithValue("@Pcode", Pcode);
+                command[0].Parameters.AddWithValue("@LabCode", LabCode);
+                command[0].Parameters.AddWithValue("@Semat", Semat);
+                command[0].Parameters.AddWithValue("@LabCode2", LabCode2);
+                command[0].Parameters.AddWithValue("@Pcode2", Pcode2);
+                command[0].Parameters.AddWithValue("@WGCode2", WGCode2);
 
-                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + LabCode2 + "'' and WGPersonel_Pcode=''" + Pcode2 + "'' and WGPersonel_WGCode=''" + WGCode2 + "'')','u')");
+                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + Q(Q(LabCode2)) + "'' and WGPersonel_Pcode=''" + Q(Q(Pcode2)) + "'' and WGPersonel_WGCode=''" + Q(Q(WGCode2)) + "'')','u')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
 
             }
@@ -221,10 +258,13 @@ namespace BlWorkGroup
             {
                 eventname = "حذف  به کد:" + WGCode2.ToString();
                 command = new System.Data.SqlClient.SqlCommand[3];
-                command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM WGPersonel Where (WGPersonel_LabCode='" + LabCode2 + "' and WGPersonel_Pcode='" + Pcode2 + "' and WGPersonel_WGCode='" + WGCode2 + "')");
+                command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM WGPersonel Where (WGPersonel_LabCode=@LabCode2 and WGPersonel_Pcode=@Pcode2 and WGPersonel_WGCode=@WGCode2)");
+                command[0].Parameters.AddWithValue("@LabCode2", LabCode2);
+                command[0].Parameters.AddWithValue("@Pcode2", Pcode2);
+                command[0].Parameters.AddWithValue("@WGCode2", WGCode2);
 
-                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + LabCode2 + "'' and WGPersonel_Pcode=''" + Pcode2 + "'' and WGPersonel_WGCode=''" + WGCode2 + "'')','d')");
+                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + Q(Q(LabCode2)) + "'' and WGPersonel_Pcode=''" + Q(Q(Pcode2)) + "'' and WGPersonel_WGCode=''" + Q(Q(WGCode2)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
 
             }
@@ -240,10 +280,10 @@ namespace BlWorkGroup
             {
                 eventname = "حذف  به کد:" + WGCode2.ToString();
                 command = new System.Data.SqlClient.SqlCommand[3];
-                command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM WGPersonel Where (WGPersonel_LabCode='" + LabCode2 + "' and WGPersonel_WGCode='" + WGCode2 + "')");
+                command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM WGPersonel Where (WGPersonel_LabCode='" + Q(LabCode2) + "' and WGPersonel_WGCode='" + Q(WGCode2) + "')");
 
-                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + LabCode2 + "'' and WGPersonel_WGCode=''" + WGCode2 + "'')','d')");
+                command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Q(eventname) + "', N'" + Q(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
+                command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'WGPersonel','Where (WGPersonel_LabCode=N''" + Q(Q(LabCode2)) + "'' and WGPersonel_WGCode=''" + Q(Q(WGCode2)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
 
             }
@@ -299,7 +339,7 @@ namespace BlWorkGroup
             try
             {
                 
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM workgroup Where (WG_Name=N'" + name + "' and WG_LabCode='" + LabCode2 + "' )").Tables[0].Rows[0]["WG_Code"].ToString();
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM workgroup Where (WG_Name=N'" + name.Replace("'", "''") + "' and WG_LabCode='" + LabCode2.Replace("'", "''") + "' )").Tables[0].Rows[0]["WG_Code"].ToString();
             }
             catch
             {
