@@ -818,6 +818,13 @@ namespace DLSQLC
         public static bool EndTransactionAll()
         {
             tranopen = 0;
+            if (BeginTran)
+            {
+                // discard what an unfinished (failed) operation queued; never commit it
+                sqlcommand = null;
+                TCom = new SqlCommand[0];
+                BeginTran = false;
+            }
             return true;
         }
 
@@ -929,7 +936,7 @@ namespace DLSQLC
             }
 
 
-            var dbname = GetDatabaseName();
+            var dbname = string.IsNullOrEmpty(Database_Name) ? GetDatabaseName() : Database_Name;
             IDbConnection conection = new System.Data.SqlClient.SqlConnection(string.Format("Server={1};initial catalog={0};Integrated Security=SSPI", dbname, server));
 
             try
@@ -970,6 +977,12 @@ namespace DLSQLC
             catch (Exception er)
             {
                 Error = er.Message;
+                try
+                {
+                    com.CommandText = "ALTER DATABASE " + QuoteName(dbname) + " SET MULTI_USER";
+                    com.ExecuteNonQuery();
+                }
+                catch { }
                 result = false;
             }
             conection.Close();
@@ -1150,14 +1163,15 @@ namespace DLSQLC
         public static bool DetachDataBase(string Database_Name)
         {
             bool result = false;
-            ChangeToSingleUser();
+            if (string.Equals(Database_Name, GetDatabaseName(), StringComparison.OrdinalIgnoreCase))
+                ChangeToSingleUser();
 
             try
             {
                 closeConection();
                 System.Data.SqlClient.SqlConnection connectio = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog={1};Integrated Security=SSPI;", server, "master"));
                 SqlCommand command = new SqlCommand("", connectio);
-                command.CommandText = "EXEC sys.sp_detach_db @dbname";
+                command.CommandText = "ALTER DATABASE " + QuoteName(Database_Name) + " SET SINGLE_USER with ROLLBACK IMMEDIATE; EXEC sys.sp_detach_db @dbname";
                 command.Parameters.AddWithValue("@dbname", (object)Database_Name ?? DBNull.Value);
                 connectio.Open();
                 command.ExecuteNonQuery();
