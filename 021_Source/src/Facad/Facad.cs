@@ -458,14 +458,15 @@ namespace Facad
 
         public static void SetDbVer(string DBVer)
         {
-            if (!System.IO.File.Exists("dbver.dmc"))
+            string dbVerFile = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "dbver.dmc");
+            if (!System.IO.File.Exists(dbVerFile))
             {
-                System.IO.File.Create("dbver.dmc").Dispose();
-                System.IO.File.WriteAllText("dbver.dmc", DBVer);
+                System.IO.File.Create(dbVerFile).Dispose();
+                System.IO.File.WriteAllText(dbVerFile, DBVer);
             }
             else
             {
-                System.IO.File.WriteAllText("dbver.dmc", DBVer);
+                System.IO.File.WriteAllText(dbVerFile, DBVer);
             }
             DLSQLC.DLSQLC.ExecuteSql("update LabInfo set LabInfo_Dbver=N'" + SqlQuote(DBVer) + "'");
         }
@@ -1045,7 +1046,7 @@ namespace Facad
                     try
                     {
                         Code = (Convert.ToInt64(Code) + 1).ToString();
-                        if (!CheckCode(Code))
+                        if (!CheckCode(Code) && Convert.ToInt64(Code) < 10001)
                         {
                             Code = "10001";
                         }
@@ -1065,7 +1066,7 @@ namespace Facad
                     }
                 }
             }
-            if (!CheckCode(Code))
+            if (!CheckCode(Code) && Convert.ToInt64(Code) < 10001)
             {
                 Code = "10001";
             }
