@@ -347,19 +347,27 @@ namespace QcMain.Forms
         private static bool Check10X(List<double> value, double avg)
         {
             int countPositive = 0;
+            int countNegative = 0;
             foreach (var item in value)
             {
-                if (item > avg)
+                if (item > 0)
                 {
                     countPositive++;
+                    countNegative = 0;
                     if (countPositive == 10) return true;
+                }
+                else if (item < 0)
+                {
+                    countNegative++;
+                    countPositive = 0;
+                    if (countNegative == 10) return true;
                 }
                 else
                 {
-                    countPositive = 0;
+                    countPositive = countNegative = 0;
                 }
             }
-            return countPositive == 10;
+            return countPositive == 10 || countNegative == 10;
         }
 
         protected override bool Save()
