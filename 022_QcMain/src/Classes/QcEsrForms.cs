@@ -11,6 +11,7 @@ namespace QcMain.Forms
         private readonly string _insCode;
         private readonly string _reserveId;
         private double _biasLimit;
+        private bool _biasLoadFailed;
         private FigmaPersianDateField _date;
         private DataGridView _grid;
         private string _code = "";
@@ -59,10 +60,12 @@ namespace QcMain.Forms
             {
                 var ds = Facad.Facad.QCESRReaderSettingGetAllList();
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-                    double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCESRReaderSetting_Bias"]), out _biasLimit);
+                    if (!double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCESRReaderSetting_Bias"]), out _biasLimit))
+                        _biasLoadFailed = true;
             }
             catch
             {
+                _biasLoadFailed = true;
             }
         }
 
@@ -74,12 +77,13 @@ namespace QcMain.Forms
 
             double bias = Math.Abs(value2 - value1) / value2 * 100.0;
             row.Cells["bias"].Value = bias.ToString("N2");
-            PaintStatusCell(row.Cells["status"], bias < _biasLimit ? "Ok" : "Reject");
+            PaintStatusCell(row.Cells["status"], _biasLoadFailed ? "" : (bias < _biasLimit ? "Ok" : "Reject"));
         }
 
         protected override bool Save()
         {
             if (string.IsNullOrWhiteSpace(_insCode)) { Warn("دستگاه مشخص نیست."); return false; }
+            if (_biasLoadFailed) { Warn("تنظیمات Bias بارگذاری نشد."); return false; }
 
             var list = new System.Collections.Generic.List<string>();
             int idx = 0;
