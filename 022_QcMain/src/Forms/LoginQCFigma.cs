@@ -1669,7 +1669,10 @@ namespace QcMain.Forms
             {
                 try
                 {
-                    string mgrId = Facad.Facad.RoleGetKhasListByName("مدیر سیستم").Tables[0].Rows[0]["Role_id"].ToString();
+                    DataSet mgrDs = Facad.Facad.RoleGetKhasListByName("مدیر سیستم");
+                    string mgrId = mgrDs != null && mgrDs.Tables.Count > 0 && mgrDs.Tables[0].Rows.Count > 0
+                        ? mgrDs.Tables[0].Rows[0]["Role_id"].ToString()
+                        : "";
                     if (string.IsNullOrEmpty(mgrId))
                     {
                         mgrId = Facad.Facad.RoleGetNextCode("1");
@@ -1993,7 +1996,7 @@ namespace QcMain.Forms
                 return;
             }
 
-            foreach (UserChip chip in _chips)
+            foreach (UserChip chip in _chips.ToArray())
             {
                 try
                 {
