@@ -315,9 +315,9 @@ namespace QcMain.Forms
             if (_source.Columns.Contains("InLabStatus"))
             {
                 if (scope == 1)
-                    filters.Add("InLabStatus = 1");
+                    filters.Add("(InLabStatus = 1 OR (InLabStatus IS NULL AND StatusLabel = 'فعال'))");
                 else if (scope == 2)
-                    filters.Add("InLabStatus <> 1");
+                    filters.Add("(InLabStatus <> 1 OR (InLabStatus IS NULL AND StatusLabel = 'غیرفعال'))");
             }
             else if (_source.Columns.Contains("StatusLabel"))
             {
