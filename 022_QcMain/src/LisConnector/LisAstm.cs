@@ -150,6 +150,7 @@ namespace QcMain.Lis
         private readonly StringBuilder _message = new StringBuilder();
         private readonly StringBuilder _frame = new StringBuilder();
         private bool _inFrame;
+        private bool _afterEtb;
 
         public event Action<string> Trace;
         public event Action<string> Error;
@@ -170,6 +171,7 @@ namespace QcMain.Lis
                 _message.Clear();
                 _frame.Clear();
                 _inFrame = false;
+                _afterEtb = false;
             }
         }
 
@@ -202,14 +204,17 @@ namespace QcMain.Lis
                     SendControl(0x06); // ACK
                     var body = _frame.ToString();
                     _frame.Clear();
+                    if (_afterEtb && body.Length > 0 && char.IsDigit(body[0])) body = body.Substring(1);
+                    _afterEtb = b == 0x17;
                     if (body.Length > 0)
                     {
                         _message.Append(body);
-                        if (!body.EndsWith("\n") && !body.EndsWith("\r")) _message.Append('\n');
+                        if (!_afterEtb && !body.EndsWith("\n") && !body.EndsWith("\r")) _message.Append('\n');
                     }
                     break;
 
                 case 0x04: // EOT
+                    _afterEtb = false;
                     FinalizeMessage();
                     break;
 
