@@ -58,7 +58,7 @@ namespace QcMain
 
             try
             {
-                System.IO.File.WriteAllText("dbver.dmc", Facad.Facad.getDbVer());
+                System.IO.File.WriteAllText(System.IO.Path.Combine(Application.StartupPath, "dbver.dmc"), Facad.Facad.getDbVer());
             }
             catch
             {
