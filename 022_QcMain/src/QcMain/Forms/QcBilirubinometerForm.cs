@@ -19,6 +19,7 @@ namespace QcMain.Forms
         private readonly string _reserveId;
         private string _code = "";
         private double _biasLimit = 0;
+        private bool _biasLoadFailed;
         private FigmaPersianDateField _date;
         private DataGridView _grid;
         private Label _lblIns;
@@ -162,9 +163,10 @@ namespace QcMain.Forms
             {
                 DataSet ds = Facad.Facad.QCBilirubinometerSettingGetAllList();
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-                    double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCBilirubinometerSetting_Bias"]), out _biasLimit);
+                    if (!double.TryParse(Convert.ToString(ds.Tables[0].Rows[0]["QCBilirubinometerSetting_Bias"]), out _biasLimit))
+                        _biasLoadFailed = true;
             }
-            catch { }
+            catch { _biasLoadFailed = true; }
             if (_grid.Rows.Count == 0)
                 _grid.Rows.Add(new object[] { "", "", "", "" });
         }
@@ -181,6 +183,10 @@ namespace QcMain.Forms
         {
             try
             {
+                row.Cells["bias"].Value = "";
+                row.Cells["status"].Value = "";
+                row.Cells["status"].Style.BackColor = Color.Empty;
+                row.Cells["status"].Style.ForeColor = Color.Empty;
                 double v1;
                 if (!double.TryParse(Convert.ToString(row.Cells["value1"].Value), out v1)) return;
                 double v2;
@@ -188,6 +194,7 @@ namespace QcMain.Forms
                     return;
                 double bias = Math.Abs(v2 - v1) / v2 * 100;
                 row.Cells["bias"].Value = bias.ToString("N2");
+                if (_biasLoadFailed) return;
                 bool ok = bias < _biasLimit;
                 row.Cells["status"].Value = ok ? "Ok" : "Reject";
                 row.Cells["status"].Style.BackColor = ok ? FigmaWindowsTheme.Success : FigmaWindowsTheme.Error;
@@ -201,6 +208,11 @@ namespace QcMain.Forms
             if (string.IsNullOrWhiteSpace(_insCode))
             {
                 MessageBox.Show(this, "دستگاه مشخص نیست.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (_biasLoadFailed)
+            {
+                MessageBox.Show(this, "تنظیمات Bias بارگذاری نشد.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             List<string> rows = new List<string>();
