@@ -161,12 +161,12 @@ namespace QcMain.Forms
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 {
                     DataRow r = ds.Tables[0].Rows[0];
-                    double.TryParse(Convert.ToString(r["QCCentrifiugSetting_DorBias"]), out _dorBias);
-                    double.TryParse(Convert.ToString(r["QCCentrifiugSetting_TimeBias"]), out _timeBias);
-                    double.TryParse(Convert.ToString(r["QCCentrifiugSetting_TempBias"]), out _tempBias);
+                    if (!double.TryParse(Convert.ToString(r["QCCentrifiugSetting_DorBias"]), out _dorBias)) _dorBias = double.NaN;
+                    if (!double.TryParse(Convert.ToString(r["QCCentrifiugSetting_TimeBias"]), out _timeBias)) _timeBias = double.NaN;
+                    if (!double.TryParse(Convert.ToString(r["QCCentrifiugSetting_TempBias"]), out _tempBias)) _tempBias = double.NaN;
                 }
             }
-            catch { }
+            catch { _dorBias = _timeBias = _tempBias = double.NaN; }
             _grid.Rows.Add(new object[] { "کنترل دور", "", "", "", "" });
             _grid.Rows.Add(new object[] { "کنترل زمان", "", "", "", "" });
             _grid.Rows.Add(new object[] { "کنترل دما", "", "", "", "" });
@@ -176,6 +176,10 @@ namespace QcMain.Forms
         {
             try
             {
+                row.Cells["bias"].Value = "";
+                row.Cells["status"].Value = "";
+                row.Cells["status"].Style.BackColor = Color.Empty;
+                row.Cells["status"].Style.ForeColor = Color.Empty;
                 double v1;
                 if (!double.TryParse(Convert.ToString(row.Cells["value1"].Value), out v1)) return;
                 double v2;
@@ -187,6 +191,7 @@ namespace QcMain.Forms
                 double limit = _dorBias;
                 if (vType.IndexOf("زمان", StringComparison.Ordinal) >= 0) limit = _timeBias;
                 else if (vType.IndexOf("دما", StringComparison.Ordinal) >= 0) limit = _tempBias;
+                if (double.IsNaN(limit)) return;
                 bool ok = bias < limit;
                 row.Cells["status"].Value = ok ? "Ok" : "Reject";
                 row.Cells["status"].Style.BackColor = ok ? FigmaWindowsTheme.Success : FigmaWindowsTheme.Error;
