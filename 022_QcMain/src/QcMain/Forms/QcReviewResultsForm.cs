@@ -339,7 +339,7 @@ namespace QcMain.Forms
                 foreach (DataColumn c in _source.Columns)
                 {
                     if (c.DataType == typeof(string) || c.DataType == typeof(object))
-                        parts.Add("Convert([" + c.ColumnName + "], 'System.String') LIKE '%" + q + "%'");
+                        parts.Add("Convert([" + c.ColumnName + "], 'System.String') LIKE '%" + EscapeLike(q) + "%'");
                 }
                 view.RowFilter = parts.Count > 0 ? string.Join(" OR ", parts.ToArray()) : "";
             }
@@ -464,6 +464,17 @@ namespace QcMain.Forms
             if (level.IndexOf("3", StringComparison.OrdinalIgnoreCase) >= 0) return 2;
             if (level.IndexOf("2", StringComparison.OrdinalIgnoreCase) >= 0) return 1;
             return 0;
+        }
+
+        private static string EscapeLike(string s)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (var ch in s)
+            {
+                if (ch == '*' || ch == '%' || ch == '[' || ch == ']') sb.Append('[').Append(ch).Append(']');
+                else sb.Append(ch);
+            }
+            return sb.ToString();
         }
 
         private static string NullStr(DataRow row, string col)
