@@ -20,6 +20,8 @@ namespace QcMain.Controls
 
         private int _stable, _warn, _ooc;
         private bool _controlMode;
+        private bool _manageActions;
+        private bool _showIcon;
 
         private readonly FigmaRoundIcon _iconBox;
         private readonly FigmaRoundIcon _deleteBox;
@@ -158,6 +160,7 @@ namespace QcMain.Controls
             ClearDueBadge();
             SetDetailVisible(false);
             ResetCardTint();
+            _showIcon = false;
             ApplyStatus(data.StableCount, data.WarningCount, data.OutOfControlCount);
             _iconBox.Visible = false;
             ApplyDevicePhoto(null);
@@ -182,10 +185,11 @@ namespace QcMain.Controls
             ClearDueBadge();
             SetDetailVisible(false);
             ResetCardTint();
+            _showIcon = true;
             ApplyStatus(data.StableCount, data.WarningCount, data.OutOfControlCount);
             _iconBox.Visible = true;
             ApplyDevicePhoto(data);
-            Height = (_picDevice != null && _picDevice.Visible) ? 268 : 196;
+            Height = (_picDevice != null && _picDevice.Image != null) ? 268 : 196;
         }
 
         public void BindControl(QcIControlRow row)
@@ -208,6 +212,7 @@ namespace QcMain.Controls
             _btnShow.Text = "ثبت کنترل";
             _btnReview.Visible = true;
             _deleteBox.Visible = true;
+            _manageActions = true;
             _cardFill = QcControlTypeCatalog.CardFillOf(row);
             _cardAccent = QcControlTypeCatalog.CardAccentOf(row);
 
@@ -331,6 +336,7 @@ namespace QcMain.Controls
             {
                 _deleteBox.Visible = visible;
                 _iconBox.Visible = visible;
+                _manageActions = visible;
             }
             else if (!visible)
             {
@@ -443,9 +449,9 @@ namespace QcMain.Controls
             int inner = Width - pad * 2;
             if (_controlMode)
             {
-                int iconSlot = _iconBox.Visible ? (_deleteBox.Visible ? 76 : 40) : 0;
+                int iconSlot = _manageActions ? 76 : 0;
                 _iconBox.Location = new Point(pad, pad + 2);
-                if (_deleteBox.Visible)
+                if (_manageActions)
                 {
                     _deleteBox.Location = new Point(pad + 36, pad + 2);
                     _deleteBox.BringToFront();
@@ -464,7 +470,7 @@ namespace QcMain.Controls
                     nextY += badgeReserve;
                 }
 
-                int detailH = _d3Label.Visible || _d2Label.Visible ? 72 : 28;
+                int detailH = !string.IsNullOrEmpty(_d3Label.Text) || !string.IsNullOrEmpty(_d2Label.Text) ? 72 : 28;
                 _detailHost.SetBounds(pad, nextY, inner, detailH);
                 LayoutDetailRows(inner);
 
@@ -479,7 +485,7 @@ namespace QcMain.Controls
             if (_dueBadge != null)
                 _dueBadge.Visible = false;
             int photoH = 0;
-            if (_picDevice != null && _picDevice.Visible)
+            if (_picDevice != null && _picDevice.Image != null)
             {
                 photoH = 72;
                 _picDevice.SetBounds(pad, pad, inner, photoH);
@@ -492,7 +498,7 @@ namespace QcMain.Controls
                 _deleteBox.Location = new Point(pad + 36, contentTop + 3);
                 _deleteBox.BringToFront();
             }
-            int innerIconSlot = _iconBox.Visible ? (_deleteBox.Visible ? 76 : 40) : 0;
+            int innerIconSlot = _showIcon ? 40 : 0;
             int innerTextLeft = pad + innerIconSlot;
             int innerTextW = Math.Max(40, Width - pad - innerTextLeft);
             _title.SetBounds(innerTextLeft, contentTop, innerTextW, 22);
@@ -544,8 +550,8 @@ namespace QcMain.Controls
                 y += 22;
             };
             place(_d1Label, _d1Value, _d1Label.Visible || !string.IsNullOrEmpty(_d1Label.Text));
-            place(_d2Label, _d2Value, _d2Label.Visible && !string.IsNullOrEmpty(_d2Label.Text));
-            place(_d3Label, _d3Value, _d3Label.Visible && !string.IsNullOrEmpty(_d3Label.Text));
+            place(_d2Label, _d2Value, !string.IsNullOrEmpty(_d2Label.Text));
+            place(_d3Label, _d3Value, !string.IsNullOrEmpty(_d3Label.Text));
         }
 
         private void DetailHost_Paint(object sender, PaintEventArgs e)
