@@ -87,7 +87,18 @@ namespace QcMain.Services
             foreach (DataRow ev in pending.Rows)
             {
                 PackedItem item;
-                if (!TryPack(ev, out item))
+                bool packedOk;
+                try
+                {
+                    packedOk = TryPack(ev, out item);
+                }
+                catch (Exception ex)
+                {
+                    outcome.Ok = false;
+                    outcome.Error = "خواندن صف ارسال نتایج کنترل ناموفق بود. " + ex.Message;
+                    return outcome;
+                }
+                if (!packedOk)
                 {
                     // Malformed/unknown event row — close it so it cannot retry forever.
                     long id;
@@ -368,17 +379,13 @@ namespace QcMain.Services
                 clause = "Where " + clause;
             }
 
-            try
-            {
-                var ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + clause);
-                if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
-                    return null;
-                return ds.Tables[0].Rows[0];
-            }
-            catch
-            {
+            // sqlselect swallows errors and returns an empty DataSet; a read that ran always has a table.
+            var ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + clause);
+            if (ds == null || ds.Tables.Count == 0)
+                throw new InvalidOperationException(DLSQLC.DLSQLC.ErrorHandle());
+            if (ds.Tables[0].Rows.Count == 0)
                 return null;
-            }
+            return ds.Tables[0].Rows[0];
         }
 
         private static Dictionary<string, string> RowValues(DataRow row)
