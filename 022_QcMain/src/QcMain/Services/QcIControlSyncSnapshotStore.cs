@@ -116,14 +116,14 @@ namespace QcMain.Services
             {
                 sql =
                     "SELECT TOP 1 EventlogId FROM EventLog WHERE EventStatus='0' AND (" +
-                    "(EventTableName=N'IControlProgram' AND EventColumnKey LIKE N'%" + c + "%') OR " +
-                    "(EventTableName=N'IControlProgramLevel' AND EventColumnKey LIKE N'%" + c + "%'))";
+                    "(EventTableName=N'IControlProgram' AND EventColumnKey LIKE N'%IControlProgram_Code = N''" + c + "''%') OR " +
+                    "(EventTableName=N'IControlProgramLevel' AND EventColumnKey LIKE N'%IControlProgramLevel_ProgramCode = N''" + c + "''%'))";
             }
             else
             {
                 sql =
                     "SELECT TOP 1 EventlogId FROM EventLog WHERE EventStatus='0' AND EventTableName=N'IControl' " +
-                    "AND EventColumnKey LIKE N'%" + c + "%'";
+                    "AND EventColumnKey LIKE N'%IControl_Code = N''" + c + "''%'";
             }
             try
             {
@@ -146,14 +146,14 @@ namespace QcMain.Services
             {
                 sql =
                     "UPDATE EventLog SET EventStatus=8 WHERE EventStatus='0' AND (" +
-                    "(EventTableName=N'IControlProgram' AND EventColumnKey LIKE N'%" + c + "%') OR " +
-                    "(EventTableName=N'IControlProgramLevel' AND EventColumnKey LIKE N'%" + c + "%'))";
+                    "(EventTableName=N'IControlProgram' AND EventColumnKey LIKE N'%IControlProgram_Code = N''" + c + "''%') OR " +
+                    "(EventTableName=N'IControlProgramLevel' AND EventColumnKey LIKE N'%IControlProgramLevel_ProgramCode = N''" + c + "''%'))";
             }
             else
             {
                 sql =
                     "UPDATE EventLog SET EventStatus=8 WHERE EventStatus='0' AND EventTableName=N'IControl' " +
-                    "AND EventColumnKey LIKE N'%" + c + "%'";
+                    "AND EventColumnKey LIKE N'%IControl_Code = N''" + c + "''%'";
             }
             try
             {
