@@ -23,6 +23,7 @@ namespace QcMain.Forms
         private RadioButton _rdoList;
         private string _selectedIns = "";
         private string _lastIns = "";
+        private string _listIns = "";
 
         public string SelectedInstrumentCode { get { return _selectedIns; } }
 
@@ -69,6 +70,8 @@ namespace QcMain.Forms
 
             _rdoLast = new RadioButton { Dock = DockStyle.Top, Height = 28, RightToLeft = RightToLeft.Yes, Enabled = false };
             _rdoList = new RadioButton { Dock = DockStyle.Top, Height = 28, Text = "انتخاب از لیست", Checked = true, RightToLeft = RightToLeft.Yes };
+            _rdoLast.CheckedChanged += (s, e) => { if (_rdoLast.Checked) _selectedIns = _lastIns; };
+            _rdoList.CheckedChanged += (s, e) => { if (_rdoList.Checked) _selectedIns = _listIns; };
             _lblWarning = new Label
             {
                 Dock = DockStyle.Top,
@@ -125,6 +128,7 @@ namespace QcMain.Forms
                 FigmaWindowsTheme.ApplyGhostButton(btn);
                 btn.Click += (s, e) =>
                 {
+                    _listIns = code;
                     _selectedIns = code;
                     _rdoList.Checked = true;
                     Highlight(btn);
