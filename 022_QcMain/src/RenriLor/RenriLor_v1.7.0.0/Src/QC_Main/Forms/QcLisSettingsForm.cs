@@ -169,7 +169,7 @@ namespace QcMain.Forms
                 Width = 110,
                 Font = FigmaWindowsTheme.Font(9.5f, FontStyle.Regular)
             };
-            _cboCom.DropDown += (s, e) => RefreshPorts(false);
+            _cboCom.DropDown += (s, e) => RefreshPorts(true);
             _txtBaud = ReadOnlyBox(70);
             _txtParity = ReadOnlyBox(70);
             _txtData = ReadOnlyBox(40);
@@ -531,6 +531,7 @@ namespace QcMain.Forms
             string keep = !keepSelection || _cboCom.SelectedItem == null
                 ? (_profile.ComPort ?? "")
                 : Convert.ToString(_cboCom.SelectedItem);
+            if (keep.StartsWith("(")) keep = _profile.ComPort ?? "";   // the "(no port found)" placeholder is no choice
 
             _cboCom.Items.Clear();
             try
