@@ -120,7 +120,11 @@ namespace QcMain.Services
                         continue;
                     }
 
-                    AppendProgramLevelReplace(items, labCode, pcode, hub);
+                    if (!AppendProgramLevelReplace(items, labCode, pcode, hub))
+                    {
+                        programs.Remove(pcode); // levels unread: the event stays pending for the next push
+                        continue;
+                    }
                     appliedIds.Add(eventLogId);
                     appliedTables.Add(canon);
                     continue;
@@ -128,7 +132,15 @@ namespace QcMain.Services
 
                 if (command == "i" || command == "u")
                 {
-                    var row2 = SelectLocalRow(canon, keyClause);
+                    DataRow row2;
+                    try
+                    {
+                        row2 = SelectLocalRow(canon, keyClause);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue; // read failed: the event stays pending
+                    }
                     if (row2 == null)
                     {
                         MarkStatus(eventLogId, 8);
@@ -151,8 +163,8 @@ namespace QcMain.Services
                     if (string.Equals(canon, "IControlProgram", StringComparison.OrdinalIgnoreCase))
                     {
                         var pc = Cell(row2, "IControlProgram_Code");
-                        if (pc.Length > 0 && programs.Add(pc))
-                            AppendProgramLevelReplace(items, labCode, pc, hub);
+                        if (pc.Length > 0 && programs.Add(pc) && !AppendProgramLevelReplace(items, labCode, pc, hub))
+                            programs.Remove(pc); // levels unread: a pending level event of this program is not marked sent
                     }
                     continue;
                 }
@@ -257,7 +269,7 @@ namespace QcMain.Services
         }
 
         /// <summary>سطوح برنامه: snapshot از Facad؛ سطوح hub که محلی نیستند برای حذف سمت سرور.</summary>
-        private static void AppendProgramLevelReplace(
+        private static bool AppendProgramLevelReplace(
             List<object> items,
             string labCode,
             string programCode,
@@ -272,9 +284,14 @@ namespace QcMain.Services
             }
             catch
             {
+                return false;
             }
 
-            if (ds != null && ds.Tables.Count > 0)
+            // sqlselect swallows errors: a failed read has no table. Then nothing is replaced (no server level is deleted).
+            if (ds == null || ds.Tables.Count == 0)
+                return false;
+
+            if (ds.Tables.Count > 0)
             {
                 foreach (DataRow r in ds.Tables[0].Rows)
                 {
@@ -301,7 +318,7 @@ namespace QcMain.Services
                 }
             }
 
-            if (hub == null) return;
+            if (hub == null) return true;
 
             foreach (var inst in hub)
             {
@@ -309,7 +326,7 @@ namespace QcMain.Services
                 if (!QcIControlSyncSnapshotStore.IsProgram(inst.EntityKind)) continue;
                 if (!string.Equals(Nz(inst.Code), programCode, StringComparison.OrdinalIgnoreCase)) continue;
 
-                if (inst.Levels == null) return;
+                if (inst.Levels == null) return true;
                 foreach (var lv in inst.Levels)
                 {
                     if (lv == null) continue;
@@ -331,8 +348,10 @@ namespace QcMain.Services
                     });
                 }
 
-                return;
+                return true;
             }
+
+            return true;
         }
 
         private static string CanonicalTable(string name)
@@ -366,17 +385,13 @@ namespace QcMain.Services
                 !w.StartsWith("WHERE", StringComparison.OrdinalIgnoreCase))
                 w = "Where " + w;
 
-            try
-            {
-                var ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + w);
-                if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
-                    return null;
-                return ds.Tables[0].Rows[0];
-            }
-            catch
-            {
+            // sqlselect swallows errors: a failed read has no table and is not a missing row.
+            var ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + w);
+            if (ds == null || ds.Tables.Count == 0)
+                throw new InvalidOperationException(DLSQLC.DLSQLC.ErrorHandle());
+            if (ds.Tables[0].Rows.Count == 0)
                 return null;
-            }
+            return ds.Tables[0].Rows[0];
         }
 
         private static Dictionary<string, string> RowValues(DataRow row)
