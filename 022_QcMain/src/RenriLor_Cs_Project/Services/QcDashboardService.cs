@@ -800,7 +800,7 @@ WHERE b.QCBio_LabCode = @lab AND b.QCBio_Form = @form
             if (o == null || o == DBNull.Value)
                 return false;
             string s = Convert.ToString(o).Replace('/', '.');
-            return double.TryParse(s, out value);
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         private static string NullStr(object o, string fallback = "")
