@@ -70,7 +70,15 @@ namespace QcMain.Services
 
                 if (cmd == "i" || cmd == "u")
                 {
-                    DataRow local = SelectLocalRow(tableName, where);
+                    DataRow local;
+                    try
+                    {
+                        local = SelectLocalRow(tableName, where);
+                    }
+                    catch
+                    {
+                        continue;
+                    }
                     if (local == null)
                     {
                         MarkStatus(id, 8);
@@ -242,17 +250,13 @@ namespace QcMain.Services
             if (!clause.StartsWith("Where", StringComparison.OrdinalIgnoreCase)
                 && !clause.StartsWith("WHERE", StringComparison.OrdinalIgnoreCase))
                 clause = "Where " + clause;
-            try
-            {
-                DataSet ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + clause);
-                if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
-                    return null;
-                return ds.Tables[0].Rows[0];
-            }
-            catch
-            {
+            // sqlselect swallows errors and returns an empty DataSet; a read that ran always has a table.
+            DataSet ds = DLSQLC.DLSQLC.sqlselect("SELECT * FROM " + table + " " + clause);
+            if (ds == null || ds.Tables.Count == 0)
+                throw new InvalidOperationException(DLSQLC.DLSQLC.ErrorHandle());
+            if (ds.Tables[0].Rows.Count == 0)
                 return null;
-            }
+            return ds.Tables[0].Rows[0];
         }
 
         private static Dictionary<string, string> RowValues(DataRow row)
