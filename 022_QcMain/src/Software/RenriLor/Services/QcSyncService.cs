@@ -25,6 +25,7 @@ namespace QcMain.Services
             "این سیستم در سامانه وب فعال نشده است. هیچ داده‌ای دریافت نشد. پس از فعال‌سازی این رایانه در سامانه وب، دوباره همگام‌سازی کنید.";
         private readonly QcLocalMasterStore _store = new QcLocalMasterStore();
         private readonly QcLocalIdentityStore _identity = new QcLocalIdentityStore();
+        private volatile bool _workGroupSyncFailed;
 
         public QcSyncService(LordetroWebApiClient client)
         {
@@ -64,13 +65,20 @@ namespace QcMain.Services
                 else
                 {
                     ReportProgress(progress, "دریافت فهرست بخش‌ها…");
+                    _workGroupSyncFailed = false;
                     await SyncWorkGroupsIntoAsync(report, progress, skipHeaders: skipWg, skipPersonel: skipWgp).ConfigureAwait(false);
-                    if (!skipWg)
+                    if (_workGroupSyncFailed)
+                    {
+                        catalog.MarkFailed("WorkGroups");
+                        catalog.MarkFailed("WorkGroupPersonel");
+                    }
+
+                    if (!skipWg && !_workGroupSyncFailed)
                     {
                         catalog.Remember("WorkGroups");
                     }
 
-                    if (!skipWgp)
+                    if (!skipWgp && !_workGroupSyncFailed)
                     {
                         catalog.Remember("WorkGroupPersonel");
                     }
@@ -103,6 +111,7 @@ namespace QcMain.Services
                     }
                     catch (Exception ex)
                     {
+                        catalog.MarkFailed("IControls");
                         report.Warnings.Add("همگام‌سازی کنترل دستگاه انجام نشد. " + SafeUserMessage(ex));
                     }
                 }
@@ -136,11 +145,18 @@ namespace QcMain.Services
                         ReportProgress(progress, "دریافت سرم‌های بخش «" + formTitle + "»…");
                         var serumsToken = await _client.GetSerumControlsInLabAsync(formId).ConfigureAwait(false);
                         var serums = MapSerumsInLab(serumsToken, formId);
-                        await LoadSerumTestsParallelAsync(serums, formId, formTitle, report, progress, 2).ConfigureAwait(false);
+                        var serumTestsOk = await LoadSerumTestsParallelAsync(serums, formId, formTitle, report, progress, 2).ConfigureAwait(false);
                         ReportProgress(progress, "همگام‌سازی سرم‌های بخش «" + formTitle + "»…");
                         await SyncSerumsLwwAsync(serums, formId, formTitle, report, progress, 2).ConfigureAwait(false);
                         report.SerumFromServer += serums.Count;
-                        catalog.Remember("SerumInLab", formId);
+                        if (serumTestsOk)
+                        {
+                            catalog.Remember("SerumInLab", formId);
+                        }
+                        else
+                        {
+                            catalog.MarkFailed("SerumInLab", formId);
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -185,6 +201,7 @@ namespace QcMain.Services
                     }
                     catch (Exception ex)
                     {
+                        catalog.MarkFailed("Roles");
                         report.Warnings.Add("دریافت نقش‌ها از سرور انجام نشد. " + SafeUserMessage(ex));
                     }
                 }
@@ -204,6 +221,7 @@ namespace QcMain.Services
                     }
                     catch (Exception ex)
                     {
+                        catalog.MarkFailed("UserInRoles");
                         report.Warnings.Add("دریافت نقش‌های کاربران از سرور انجام نشد؛ کاربران با نقش پیش‌فرض ذخیره شدند. " + SafeUserMessage(ex));
                     }
 
@@ -227,6 +245,7 @@ namespace QcMain.Services
                     }
                     catch (Exception ex)
                     {
+                        catalog.MarkFailed("Personels");
                         report.Warnings.Add("دریافت کاربران از سرور انجام نشد. " + SafeUserMessage(ex));
                     }
                 }
@@ -261,6 +280,7 @@ namespace QcMain.Services
                     }
                     catch (Exception ex)
                     {
+                        catalog.MarkFailed("IWorkers");
                         report.Warnings.Add("دریافت کاربران آموزش‌دیده از سرور انجام نشد. " + SafeUserMessage(ex));
                     }
                 }
@@ -820,12 +840,14 @@ namespace QcMain.Services
             }
         }
 
-        private async Task LoadSerumTestsParallelAsync(List<WebSerumDto> serums, string formId, string formTitle, QcSyncReport report, Action<string> progress, int concurrency)
+        private async Task<bool> LoadSerumTestsParallelAsync(List<WebSerumDto> serums, string formId, string formTitle, QcSyncReport report, Action<string> progress, int concurrency)
         {
             if (serums == null || serums.Count == 0)
             {
-                return;
+                return true;
             }
+
+            var failed = 0;
 
             var total = serums.Count;
             var done = 0;
@@ -847,6 +869,7 @@ namespace QcMain.Services
                         }
                         catch (Exception ex)
                         {
+                            Interlocked.Increment(ref failed);
                             lock (report.Warnings)
                             {
                                 report.Warnings.Add("تست‌های سرم «" + local.Serial + "» بخش «" + formTitle + "» دریافت نشد. " + SafeUserMessage(ex));
@@ -865,6 +888,7 @@ namespace QcMain.Services
             }
 
             await Task.WhenAll(tasks).ConfigureAwait(false);
+            return failed == 0;
         }
 
         private static void ReportProgress(Action<string> progress, string message)
@@ -1038,6 +1062,7 @@ namespace QcMain.Services
             }
             catch (Exception ex)
             {
+                _workGroupSyncFailed = true;
                 report.Warnings.Add("دریافت بخش‌ها از سرور انجام نشد. " + SafeUserMessage(ex));
             }
         }
@@ -1195,6 +1220,7 @@ namespace QcMain.Services
                         }
                         catch (Exception ex)
                         {
+                            _workGroupSyncFailed = true;
                             lock (report.Warnings)
                             {
                                 report.Warnings.Add("دریافت پرسنل بخش «" + (local.Name ?? local.Code) + "» از سرور انجام نشد. " + SafeUserMessage(ex));
