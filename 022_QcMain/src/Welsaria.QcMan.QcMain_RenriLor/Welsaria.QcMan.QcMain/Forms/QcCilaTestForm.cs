@@ -211,7 +211,7 @@ namespace QcMain.Forms
             }
             DataView dv = _source.DefaultView;
             string raw = (_txtSearch != null ? _txtSearch.Text : "").Trim();
-            string esc = raw.Replace("'", "").Replace("[", "").Replace("]", "");
+            string esc = raw.Replace("'", "").Replace("[", "").Replace("]", "").Replace("*", "[*]").Replace("%", "[%]");
             if (!string.IsNullOrEmpty(esc))
             {
                 List<string> parts = new List<string>();
