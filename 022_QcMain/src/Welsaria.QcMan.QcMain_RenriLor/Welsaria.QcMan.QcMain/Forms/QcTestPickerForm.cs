@@ -228,7 +228,7 @@ namespace QcMain.Forms
             }
             DataView dv = _source.DefaultView;
             string raw = (_txtSearch != null ? _txtSearch.Text : "").Trim();
-            string esc = raw.Replace("'", "");
+            string esc = EscapeLike(raw.Replace("'", ""));
             if (!string.IsNullOrEmpty(esc))
             {
                 List<string> parts = new List<string>();
@@ -296,6 +296,19 @@ namespace QcMain.Forms
             if (row == null || row.Table == null || !row.Table.Columns.Contains(name))
                 return "";
             return row[name] == DBNull.Value ? "" : (Convert.ToString(row[name]) ?? "");
+        }
+
+        private static string EscapeLike(string s)
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(s.Length);
+            foreach (char c in s)
+            {
+                if (c == '[' || c == ']' || c == '*' || c == '%')
+                    sb.Append('[').Append(c).Append(']');
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         private static string FirstNonEmpty(string a, string b)
