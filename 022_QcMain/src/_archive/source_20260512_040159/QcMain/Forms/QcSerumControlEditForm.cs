@@ -204,7 +204,10 @@ namespace QcMain.Forms
             // the lab's tests of the serum, then the serum's own tests that the lab has not taken (inactive ones)
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             AddTests(Table(Facad.Facad.SerumControlInLabGetKhastListByTest(_labCode, _item.Serial, _item.Company, _item.FormId)), seen);
+            int taken = _grid.Rows.Count - (_grid.AllowUserToAddRows ? 1 : 0);
             AddTests(Table(Facad.Facad.SerumControlGetKhastListByTest(_item.Serial, _item.Company)), seen);
+            for (int i = taken; i < _grid.Rows.Count; i++)
+                if (!_grid.Rows[i].IsNewRow) _grid.Rows[i].Cells["Active"].Value = false;
         }
 
         private void AddTests(DataTable tests, HashSet<string> seen)
