@@ -1229,7 +1229,15 @@ namespace WSConnector
                 }
                 else if (op == "i" || op == "u")
                 {
-                    var row = SelectLocalRow(table, key);
+                    DataRow row;
+                    try
+                    {
+                        row = SelectLocalRow(table, key);
+                    }
+                    catch (InvalidOperationException) when (!KeyClause.IsMatch(key))
+                    {
+                        row = null; // a key that cannot be read is skipped as before; a well-formed key's failed read ends the send, and its event stays pending
+                    }
                     if (row == null)
                     {
                         // No local row for this key: skip it so it does not block the queue.
@@ -2147,26 +2155,29 @@ namespace WSConnector
         }
 
         // Example: key = "Where (LabCode='x' and PackID=N'123')" -> the local row, if any
+        // sqlselect swallows errors and returns an empty DataSet; a read that ran always has a table (maybe without rows).
+        // A failed read throws, so that it is not taken for a missing row.
         private static DataRow SelectLocalRow(string table, string @where)
         {
-            try
+            var ds = DLSQLC.DLSQLC.sqlselect("SELECT top(1)* FROM [" + table + "] " + @where);
+            if (ds == null || ds.Tables.Count == 0)
             {
-                var ds = DLSQLC.DLSQLC.sqlselect("SELECT top(1)* FROM [" + table + "] " + @where);
-                if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-                {
-                    return ds.Tables[0].Rows[0];
-                }
+                throw new InvalidOperationException("خواندن ردیف محلی ناموفق بود: " + DLSQLC.DLSQLC.ErrorHandle());
             }
-            catch
-            {
-            }
-            return null;
+            return ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
         }
 
         // Whether the laboratory already has a row for this key (Update vs Insert)
         private static bool IsRecord(string table, string @where)
         {
-            return SelectLocalRow(table, @where) != null;
+            try
+            {
+                return SelectLocalRow(table, @where) != null;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         private static long ParseLong(string value)
