@@ -71,7 +71,7 @@ namespace BLQCBiochemistry
                 command[0] = new System.Data.SqlClient.SqlCommand("DELETE  FROM SerumFixData Where (SerumFixData_Id='" + SqlText(Id) + "' And SerumFixData_LabCode='" + SqlText(LabCode) + "')");
                 command[1] = new System.Data.SqlClient.SqlCommand("INSERT INTO  SerumFixDataLog (SerumFixDataLog_Id ,SerumFixDataLog_LabCode ,SerumFixDataLog_FixId ,SerumFixDataLog_User ,SerumFixDataLog_Test ,SerumFixDataLog_Date,SerumFixDataLog_LogText) VALUES ('" + LogGetNextCode() + "',N'" + SqlText(LabCode) + "',N'" + SqlText(Id) + "',N'" + SqlText(OnlineUserName) + "',N'" + SqlText(TestCode) + "',N'" + SqlText(SabtDate) + "',N'حذف اطلاعات')");
                 command[2] = new System.Data.SqlClient.SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlText(eventname) + "', N'" + SqlText(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
-                command[3] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'SerumFixData',' Where (SerumFixData_Id=''" + SqlText(SqlText(Id)) + "'' and SerumFixData_LabCode=''" + SqlText(SqlText(LabCode)) + "'')','u')");
+                command[3] = new System.Data.SqlClient.SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'SerumFixData',' Where (SerumFixData_Id=''" + SqlText(SqlText(Id)) + "'' and SerumFixData_LabCode=''" + SqlText(SqlText(LabCode)) + "'')','d')");
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
             catch
