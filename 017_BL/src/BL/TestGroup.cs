@@ -205,7 +205,7 @@ namespace BLTest
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES " +
                                                 "       (N'" + SqlText.Quote(eventname) + "', N'" + SqlText.Quote(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES " +
-                                                "        (0,0,'TGroupTest',' Where (TGroupTest_Id=N''" + SqlText.QuoteNested(Id2) + "'' and TGroupTest_LabCode=''" + SqlText.QuoteNested(LabCode2) + "'' and TGroupTest_TGroupCode=N''" + SqlText.QuoteNested(TGroupCode2) + "'')" + "','u')");
+                                                "        (0,0,'TGroupTest',' Where (TGroupTest_Id=N''" + SqlText.QuoteNested(Id2) + "'' and TGroupTest_LabCode=''" + SqlText.QuoteNested(LabCode2) + "'' and TGroupTest_TGroupCode=N''" + SqlText.QuoteNested(TGroupCode2) + "'')" + "','d')");
 
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
