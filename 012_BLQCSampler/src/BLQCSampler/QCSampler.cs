@@ -78,7 +78,7 @@ namespace BLQCSampler
                     {
                         return false;
                     }
-                    if (!s.Delete(OnlineUser, LabCode, Id))
+                    if (!s.Delete(OnlineUser, LabCode2, Id2))
                     {
                         return false;
                     }
