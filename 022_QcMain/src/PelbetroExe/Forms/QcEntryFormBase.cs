@@ -272,6 +272,7 @@ namespace QcMain.Forms
         private readonly string _reserveId;
         private readonly string _storedValue;
         private double _threshold;
+        private bool _thresholdLoadFailed;
 
         private FigmaPersianDateField _date;
         private FigmaSegmentTabs _tabs;
@@ -403,7 +404,8 @@ namespace QcMain.Forms
                     System.Data.DataRow row = ds.Tables[0].Rows[0];
                     _tests = Convert.ToString(row["TBRittinSetting_Test"]).Split('-');
                     int.TryParse(Convert.ToString(row["TBRittinSetting_RowCount"]), out _rowCount);
-                    double.TryParse(Convert.ToString(row["TBRittinSetting_MinValue"]), out _threshold);
+                    if (!double.TryParse(Convert.ToString(row["TBRittinSetting_MinValue"]), out _threshold))
+                        _thresholdLoadFailed = true;
                 }
             }
             catch { }
@@ -570,6 +572,11 @@ namespace QcMain.Forms
             if (_tests.Length == 0)
             {
                 Warn("لیست تست‌ها در تنظیمات T-Test خالی است. ابتدا تنظیمات را کامل کنید.");
+                return false;
+            }
+            if (IsTTest && _thresholdLoadFailed)
+            {
+                Warn("حد T-Test در تنظیمات نامعتبر است. ابتدا تنظیمات را کامل کنید.");
                 return false;
             }
             Recalculate();
