@@ -100,8 +100,8 @@ namespace QcMain.Services
             string c = Esc(company);
             string sql =
                 "SELECT TOP 1 EventlogId FROM EventLog WHERE EventStatus='0' AND (" +
-                "(EventTableName IN (N'SerumControlInLab', N'SerumControlinlab') AND EventColumnKey LIKE N'%" + s + "%' AND EventColumnKey LIKE N'%" + c + "%') OR " +
-                "(EventTableName IN (N'SerumControlInLabTest', N'SerumControlinlabTest') AND EventColumnKey LIKE N'%" + s + "%' AND EventColumnKey LIKE N'%" + c + "%'))";
+                "(EventTableName IN (N'SerumControlInLab', N'SerumControlinlab') AND " + KeyLike("SerumControlInLab_Serial", s) + " AND " + KeyLike("SerumControlInLab_Company", c) + ") OR " +
+                "(EventTableName IN (N'SerumControlInLabTest', N'SerumControlinlabTest') AND " + KeyLike("SerumControlInLabTest_SCCode", s) + " AND " + KeyLike("SerumControlInLabTest_Company", c) + "))";
             try
             {
                 DataSet ds = DLSQLC.DLSQLC.sqlselect(sql);
@@ -139,8 +139,8 @@ namespace QcMain.Services
             string c = Esc(company);
             string sql =
                 "UPDATE EventLog SET EventStatus=8 WHERE EventStatus='0' AND (" +
-                "(EventTableName IN (N'SerumControlInLab', N'SerumControlinlab') AND EventColumnKey LIKE N'%" + s + "%' AND EventColumnKey LIKE N'%" + c + "%') OR " +
-                "(EventTableName IN (N'SerumControlInLabTest', N'SerumControlinlabTest') AND EventColumnKey LIKE N'%" + s + "%' AND EventColumnKey LIKE N'%" + c + "%'))";
+                "(EventTableName IN (N'SerumControlInLab', N'SerumControlinlab') AND " + KeyLike("SerumControlInLab_Serial", s) + " AND " + KeyLike("SerumControlInLab_Company", c) + ") OR " +
+                "(EventTableName IN (N'SerumControlInLabTest', N'SerumControlinlabTest') AND " + KeyLike("SerumControlInLabTest_SCCode", s) + " AND " + KeyLike("SerumControlInLabTest_Company", c) + "))";
             try
             {
                 DLSQLC.DLSQLC.ExecuteSql(sql);
@@ -153,6 +153,12 @@ namespace QcMain.Services
         private static string Nz(string v)
         {
             return v != null ? v.Trim() : "";
+        }
+
+        /// <summary>One column's value as the EventLog key holds it: Col='v' or Col=N'v' (v already escaped).</summary>
+        private static string KeyLike(string column, string v)
+        {
+            return "(EventColumnKey LIKE N'%" + column + "=''" + v + "''%' OR EventColumnKey LIKE N'%" + column + "=N''" + v + "''%')";
         }
 
         private static string Esc(string v)
