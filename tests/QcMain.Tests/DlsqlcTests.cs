@@ -58,6 +58,19 @@ namespace QcMain.Tests
             Assert.Equal(2, Count());
         }
 
+        /// <summary>Facad.ResetTransaction after a failed save: what that save queued is dropped, and the next save runs at once.</summary>
+        [Fact]
+        public void EndingAllTransactionsDropsWhatTheyQueued()
+        {
+            Data.BeginTransaction();
+            Data.ExecuteSql(new[] { Insert("نیمه‌کاره") });
+            Assert.True(Data.EndTransactionAll());
+            Assert.Equal(0, Count());
+
+            Assert.True(Data.ExecuteSql(new[] { Insert("بعدی") }), Data.ErrorHandle());
+            Assert.Equal(1, Count());
+        }
+
         [Fact]
         public void SelectsReturnTypedColumns()
         {
