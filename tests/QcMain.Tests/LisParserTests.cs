@@ -47,6 +47,23 @@ namespace QcMain.Tests
             Assert.Equal("13.2", got.Results.Single().Value);
         }
 
+        /// <summary>A result record split over an ETB frame and the next frame comes out whole.</summary>
+        [Fact]
+        public void AstmRecordSplitOverAnEtbFrameIsJoined()
+        {
+            var engine = new AstmSessionEngine(QcLisDeviceCatalog.Find("generic-astm"));
+            engine.WriteControl = b => { };
+            LabMessage got = null;
+            engine.MessageReceived += m => got = m;
+
+            engine.ProcessBytes(new byte[] { 0x05 });
+            engine.ProcessBytes(Frame("1H|\\^&\rP|1||P1\rO|1|^L-9\rR|1|^^^HGB|13", "\x17"));
+            engine.ProcessBytes(Frame("2.2|g/dL\rL|1|N\r"));
+            engine.ProcessBytes(new byte[] { 0x04 });
+
+            Assert.Equal("13.2", got.Results.Single().Value);
+        }
+
         [Fact]
         public void TcpHostReceivesAControlSampleThatBecomesTheDaysBatch()
         {
@@ -87,9 +104,9 @@ namespace QcMain.Tests
             }
         }
 
-        static byte[] Frame(string body)
+        static byte[] Frame(string body, string end = "\x03")
         {
-            var bytes = Encoding.ASCII.GetBytes(body + "\x03");
+            var bytes = Encoding.ASCII.GetBytes(body + end);
             int sum = bytes.Sum(b => (int)b) % 256;
             var all = new System.Collections.Generic.List<byte> { 0x02 };
             all.AddRange(bytes);
