@@ -89,6 +89,12 @@ namespace QcMain.Tests
             Assert.Equal("14040002", Cell(Facad.Facad.QCBilirubinometerGetKhastList("14040001"), "QCBilirubinometer_InsCode"));
             Assert.True(Facad.Facad.QCBilirubinometerDelete("14040001"));
             Assert.Equal(0, T(Facad.Facad.QCBilirubinometerGetKhastList("14040001")).Rows.Count);
+
+            // a laboratory without a setting row gets its default, and another laboratory keeps its bias
+            var setting = new BLQCBilirubinometer.QCBilirubinometerSetting();
+            Assert.True(setting.Update("admin", "14040003", "7"));
+            Assert.Single(T(setting.GetAllList("admin", "14040004")).Rows);
+            Assert.Equal("7", Cell(setting.GetAllList("admin", "14040003"), "QCBilirubinometerSetting_Bias"));
         }
 
         [Fact]
@@ -172,6 +178,8 @@ namespace QcMain.Tests
             Assert.Equal("12.5", Cell(Facad.Facad.QCBiochemistryGetKhastList("14040601", Lab, "S1", "14040600", "1001", "1", "1"), "QCBio_Value"));
             Assert.True(Facad.Facad.QCBiochemistryDelete("14040601"));
             Assert.Equal(0, T(Facad.Facad.QCBiochemistryGetKhastList("14040601", Lab, "S1", "14040600", "1001", "1", "1")).Rows.Count);
+            // the sync sends the delete to the hub
+            Assert.Equal("d", Cell(DLSQLC.DLSQLC.sqlselect("SELECT TOP 1 EventCommandIndex FROM EventLog WHERE EventTableName='QCBiochemistry' ORDER BY EventlogId DESC"), "EventCommandIndex"));
         }
 
         [Fact]
