@@ -77,6 +77,23 @@ namespace QcMain.Tests
 
         /// <summary>The side menu's sync, after the web: a saved role reaches the hub and its EventLog row is marked sent;
         /// a company that the hub's journal holds for this laboratory comes in and is counted in the report.</summary>
+        /// <summary>A control that the hub changed drops its own unsent events, not those of a control whose code holds its code.</summary>
+        [Fact]
+        public void HubChangeCancelsOnlyThatControlsPendingEvents()
+        {
+            Assert.True(Facad.Facad.IControlinsert("14047101", "14047100", "TTest", "1", "daily", "", "1", "", "1"));
+            Assert.True(Facad.Facad.IControlinsert("140471011", "14047100", "TTest", "1", "daily", "", "1", "", "2"));
+            QcIControlSyncSnapshotStore.CancelPendingEventLog("IControl", "14047101");
+            Assert.Equal("8", EventStatus("14047101"));
+            Assert.Equal("0", EventStatus("140471011"));
+        }
+
+        static string EventStatus(string controlCode)
+        {
+            DataSet ds = DLSQLC.DLSQLC.sqlselect("SELECT EventStatus FROM EventLog WHERE EventTableName=N'IControl' AND EventColumnKey LIKE N'%''" + controlCode + "''%'");
+            return Convert.ToString(ds.Tables[0].Rows.Cast<DataRow>().Single()[0]);
+        }
+
         [Fact]
         public void SideMenuSyncExchangesTheEventLogWithTheHub()
         {
