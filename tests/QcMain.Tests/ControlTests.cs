@@ -131,6 +131,22 @@ namespace QcMain.Tests
             }
         }
 
+        /// <summary>Ten precision values in a row below the mean, then ten above, reject the series under 10X.</summary>
+        [Fact]
+        public void PrecisionFormRejectsTenValuesInARowOnOneSideOfTheMean()
+        {
+            Assert.True(Facad.Facad.PercisionSettingUpdate("20", "GLU"));
+            using (var form = new QcPrecisionForm())
+            {
+                form.Show();
+                DataGridView grid = All(form).OfType<DataGridView>().Single(g => g.Columns.Contains("value"));
+                for (int i = 0; i < 20; i++)
+                    grid.Rows[i].Cells["value"].Value = i < 10 ? "9" : "11";
+                typeof(QcPrecisionForm).GetMethod("Recalculate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                Assert.Equal("10X", typeof(QcPrecisionForm).GetField("_ruleCode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
+            }
+        }
+
         [Fact]
         public void DeviceProfileFromTheCardGearListsFiltersAndGoesBack()
         {
