@@ -108,8 +108,8 @@ namespace BLQCBiochemistry
                                 return false;
                             }
                             
-                            string vvv = dd[4] ??  "";
-                            if (!InsertLogTest(OnlineUserName, LogCount.ToString(), LabCode, Id, dd[1], dd[2], "تغییر از : " + dd[3] + " به : " + dd[0] + " - به علت :" + vvv, CurrentDate))
+                            string reason = dd[4] ??  "";
+                            if (!InsertLogTest(OnlineUserName, LogCount.ToString(), LabCode, Id, dd[1], dd[2], "تغییر از : " + dd[3] + " به : " + dd[0] + " - به علت :" + reason, CurrentDate))
                             {
                                 DLSQLC.DLSQLC.EndTransaction(false);
                                 return false;
@@ -677,24 +677,24 @@ ORDER BY QCBio_Date, QCBio_Run, QCBio_Serum";
         public string GetNextCode()
         {
             DataSet ds = GetAllListNext();
-            Int64 str = 0;
+            Int64 max = 0;
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= str)
-                    str = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= max)
+                    max = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
             }
-            return str.ToString();
+            return max.ToString();
         }
          public string GetLogNextCode()
         {
             DataSet ds = GetLogAllListNext();
-            Int64 str = 0;
+            Int64 max = 0;
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= str)
-                    str = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= max)
+                    max = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
             }
-            return str.ToString();
+            return max.ToString();
         }
         public bool IsQCBiochemistry(string Id2, string LabCode2, string Level , string Form)
         {

@@ -941,13 +941,13 @@ namespace BLQCBiochemistry
 
         public string GetNextCode()
         {
-            DataSet dsadd = GetAllListNext();
+            DataSet ds = GetAllListNext();
             Int64 next = 0;
-            for (int i = 0; i < dsadd.Tables[0].Rows.Count; i++)
+            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(dsadd.Tables[0].Rows[i][0].ToString()) >= next)
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= next)
                 {
-                    next = Convert.ToInt64(dsadd.Tables[0].Rows[i][0].ToString()) + 1;
+                    next = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
                 }
             }
             return next.ToString();

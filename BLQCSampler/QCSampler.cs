@@ -20,7 +20,7 @@ namespace BLQCSampler
             {
                 eventname = "اضافه شدن  به کد :" + Id.ToString();
                 command = new SqlCommand[3];
-                QCSamplerValue s = new QCSamplerValue();
+                QCSamplerValue samplerValue = new QCSamplerValue();
 
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
@@ -35,16 +35,16 @@ namespace BLQCSampler
                     {
                         return false;
                     }
-                    if (!s.Delete(OnlineUser,LabCode,Id))
+                    if (!samplerValue.Delete(OnlineUser,LabCode,Id))
                     {
                         return false;
                     }
                     for (int j = 0; j < value.Length; j++)
                     {
-                        string[] s1 = value[j].Split('|');
-                        if (s1[2] != "")
+                        string[] row = value[j].Split('|');
+                        if (row[2] != "")
                         {
-                            if (!s.Insert(OnlineUser, s1[0], Id, LabCode, s1[1], s1[2]))
+                            if (!samplerValue.Insert(OnlineUser, row[0], Id, LabCode, row[1], row[2]))
                             {
                                 return false;
                             }
@@ -64,7 +64,7 @@ namespace BLQCSampler
             {
                 eventname = "ویرایش  به کد:" + Id.ToString();
                 command = new SqlCommand[3];
-                QCSamplerValue s = new QCSamplerValue();
+                QCSamplerValue samplerValue = new QCSamplerValue();
 
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
@@ -78,16 +78,16 @@ namespace BLQCSampler
                     {
                         return false;
                     }
-                    if (!s.Delete(OnlineUser, LabCode2, Id2))
+                    if (!samplerValue.Delete(OnlineUser, LabCode2, Id2))
                     {
                         return false;
                     }
                     for (int j = 0; j < value.Length; j++)
                     {
-                        string[] s1 = value[j].Split('|');
-                        if (s1[2] != "")
+                        string[] row = value[j].Split('|');
+                        if (row[2] != "")
                         {
-                            if (!s.Insert(OnlineUser, s1[0], Id, LabCode, s1[1], s1[2]))
+                            if (!samplerValue.Insert(OnlineUser, row[0], Id, LabCode, row[1], row[2]))
                             {
                                 return false;
                             }

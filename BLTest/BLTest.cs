@@ -227,7 +227,7 @@ namespace BLTest
 				return null;
 			}
 		}
-		private System.Data.DataSet GetAllList2()
+		private System.Data.DataSet GetAllListNext()
 		{
 			try
 			{
@@ -459,7 +459,7 @@ namespace BLTest
 		}
 		public string GetNextCode()
 		{
-			System.Data.DataSet ds=GetAllList2();
+			System.Data.DataSet ds=GetAllListNext();
 			long Code=0;
 			for(int i=0;i<ds.Tables[0].Rows.Count;i++)
 			{

@@ -162,11 +162,11 @@ namespace BLTest
         }
         public string GetNextCode()
         {
-            DataSet DsUsr = GetAllList();
+            DataSet ds = GetAllList();
             Int64 CodeNo = 0;
-            for (int i = 0; i < DsUsr.Tables[0].Rows.Count; i++)
-                if (Convert.ToInt64(DsUsr.Tables[0].Rows[i][0].ToString()) >= CodeNo)
-                    CodeNo = (Convert.ToInt64(DsUsr.Tables[0].Rows[i][0].ToString()) + 1);
+            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= CodeNo)
+                    CodeNo = (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1);
             return CodeNo.ToString();
 
         }

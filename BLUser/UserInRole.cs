@@ -229,15 +229,15 @@ namespace BLUser
 
         public string GetNextCode()
         {
-            System.Data.DataSet dshum;
+            System.Data.DataSet ds;
 
 
-            dshum = GetAllList();
+            ds = GetAllList();
             long max = 0;
-            for (int i = 0; i < dshum.Tables[0].Rows.Count; i++)
+            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
                 long id;
-                if (long.TryParse(dshum.Tables[0].Rows[i][0].ToString(), out id) && id >= max)
+                if (long.TryParse(ds.Tables[0].Rows[i][0].ToString(), out id) && id >= max)
                 {
                     max = id + 1;
                 }

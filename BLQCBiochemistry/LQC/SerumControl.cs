@@ -461,15 +461,15 @@ namespace BLQCBiochemistry
         public string GetNextCode()
         {
             var ds = GetAllListNext();
-            Int64 i = 0;
-            for (int i1 = 0; i1 < ds.Tables[0].Rows.Count; i1++)
+            Int64 next = 0;
+            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(ds.Tables[0].Rows[i1][0].ToString()) >= i)
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= next)
                 {
-                    i = Convert.ToInt64(ds.Tables[0].Rows[i1][0].ToString()) + 1;
+                    next = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
                 }
             }
-            return i.ToString();
+            return next.ToString();
         }
         public bool IsSerumControlByLabCode(string Serial2, string labcode, string Form)
         {
