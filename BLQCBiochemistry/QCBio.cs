@@ -541,8 +541,7 @@ ORDER BY QCBio_Date, QCBio_Run, QCBio_Serum";
                     { "@Form", Form }
                 };
 
-                DataTable table = DLSQLC.DLSQLC.SqlSelect(query, parameters);
-                return table;
+                return DLSQLC.DLSQLC.SqlSelect(query, parameters);
             }
             catch
             {
@@ -574,8 +573,7 @@ ORDER BY QCBio_Date, QCBio_Run, QCBio_Serum";
                     { "@Form", Form }
                 };
 
-                DataTable table = DLSQLC.DLSQLC.SqlSelect(query, parameters);
-                return table;
+                return DLSQLC.DLSQLC.SqlSelect(query, parameters);
             }
             catch
             {

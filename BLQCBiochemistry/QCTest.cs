@@ -145,7 +145,7 @@ namespace BLQCBiochemistry
         public string GetNextCode()
         {
             DataSet List;
-            Int64 Next = Convert.ToInt64(0);
+            Int64 Next = 0;
             List = GetAllList();
             for (int i = 0; i < List.Tables[0].Rows.Count; i++)
             {

@@ -898,13 +898,12 @@ namespace BLQCBiochemistry
         {
             try        
             {
-                bool ret = Convert.ToBoolean(DLSQLC.DLSQLC.sqlselect("SELECT SerumControlTest_Active FROM VSerumControlinlabTest "
+                return Convert.ToBoolean(DLSQLC.DLSQLC.sqlselect("SELECT SerumControlTest_Active FROM VSerumControlinlabTest "
                     + "Where (Laboratory_Code='" + SqlN(LabCode2) + "' and SerumControl_Serial=N'" + SqlN(Serial2)
                     + "' and SerumControlTest_TestCode=N'" + SqlN(Test) + "' and "
                     + "SerumControl_Company=N'" + SqlN(Company) + "' and SerumControl_Form=N'" + SqlN(Form)
                     + "' ) order by SerumControlInLabTest_Order").Tables[0].Rows[0][
                     "SerumControlTest_Active"].ToString());
-                return ret;
             }
             catch
             {

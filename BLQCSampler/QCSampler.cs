@@ -126,8 +126,7 @@ namespace BLQCSampler
         {
             try
             {
-                string s = DLSQLC.DLSQLC.sqlselect("SELECT top(1)QCSampler_InsCode FROM QCSampler Where (QCSampler_LabCode='" + SqlText.Escape(LabCode) + "' and QCSampler_Form='" + SqlText.Escape(Form) + "') order by QCSampler_Id desc").Tables[0].Rows[0]["QCSampler_InsCode"].ToString();
-                return s;
+                return DLSQLC.DLSQLC.sqlselect("SELECT top(1)QCSampler_InsCode FROM QCSampler Where (QCSampler_LabCode='" + SqlText.Escape(LabCode) + "' and QCSampler_Form='" + SqlText.Escape(Form) + "') order by QCSampler_Id desc").Tables[0].Rows[0]["QCSampler_InsCode"].ToString();
             }
             catch
             {
