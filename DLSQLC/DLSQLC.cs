@@ -506,7 +506,7 @@ namespace DLSQLC
         /// اجرا
         /// </summary>
         /// <returns></returns>
-        private static bool Run2()
+        private static bool RunLines()
         {
             bool result = false;
 
@@ -558,7 +558,7 @@ namespace DLSQLC
             return result;
         }
 
-        private static bool Run3()
+        private static bool RunCommands()
         {
             bool result = false;
             try
@@ -764,7 +764,7 @@ namespace DLSQLC
                     sqlcommand = TCom;
                     TCom = new SqlCommand[0];
                     BeginTran = false;
-                    bool r = Run3();
+                    bool r = RunCommands();
                     if (!r)
                     {
                         sqlcommand = TCom;
@@ -798,7 +798,7 @@ namespace DLSQLC
                 TCom       = new SqlCommand[0];
                 BeginTran  = false;
 
-                bool r = Run3();
+                bool r = RunCommands();
                 if (!r)
                 {
                     sqlcommand = TCom;
@@ -836,7 +836,7 @@ namespace DLSQLC
         public static bool CreateBackup(string filename)
         {
             bool result = false;
-            string filename2 = Path.GetFileName(filename);
+            string backupFileName = Path.GetFileName(filename);
             string backupdirectory = "";
 
             try
@@ -860,7 +860,7 @@ namespace DLSQLC
                     conection = new System.Data.SqlClient.SqlConnection(string.Format("Server={1};initial catalog={0};Integrated Security=SSPI", dbName, server));
                     conection.Open();
                     com = conection.CreateCommand();
-                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(filename2) + "' WITH FORMAT";
+                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(backupFileName) + "' WITH FORMAT";
                     com.ExecuteNonQuery();
                 }
                 catch
@@ -868,7 +868,7 @@ namespace DLSQLC
                     conection = new System.Data.SqlClient.SqlConnection(string.Format("Server={1};initial catalog={0};Integrated Security=SSPI", dbName, ".\\sqlexpress"));
                     conection.Open();
                     com = conection.CreateCommand();
-                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(filename2) + "' WITH FORMAT";
+                    com.CommandText = "BACKUP DATABASE " + QuoteName(dbName) + " TO DISK=N'" + QuoteString(backupFileName) + "' WITH FORMAT";
                     try
                     {
                         com.ExecuteNonQuery();
@@ -880,21 +880,21 @@ namespace DLSQLC
                 }
 
 
-                if (File.Exists(backupdirectory + "\\" + filename2))
+                if (File.Exists(backupdirectory + "\\" + backupFileName))
                 {
-                    File.Copy(backupdirectory + "\\" + filename2, filename, true);
-                    File.Delete(backupdirectory + "\\" + filename2);
+                    File.Copy(backupdirectory + "\\" + backupFileName, filename, true);
+                    File.Delete(backupdirectory + "\\" + backupFileName);
                 }
                 else
                 {
-                    string ss = "Microsoft SQL Server";
-                    ss = backupdirectory.Substring(0, backupdirectory.IndexOf(ss) + ss.Length);
+                    string sqlServerFolder = "Microsoft SQL Server";
+                    sqlServerFolder = backupdirectory.Substring(0, backupdirectory.IndexOf(sqlServerFolder) + sqlServerFolder.Length);
 
-                    string[] files = Directory.GetFiles(ss, "*.bak", SearchOption.AllDirectories);
+                    string[] files = Directory.GetFiles(sqlServerFolder, "*.bak", SearchOption.AllDirectories);
 
                     for (int i = 0; i < files.Length; i++)
                     {
-                        if (files[i].IndexOf(filename2) > 0)
+                        if (files[i].IndexOf(backupFileName) > 0)
                         {
                             File.Copy(files[i], filename, true);
                             File.Delete(files[i]);
@@ -922,7 +922,7 @@ namespace DLSQLC
         public static bool RestoreBackup(string filename, string Database_Name)
         {
             bool result = false;
-            string filename2 = Path.GetFileName(filename);
+            string backupFileName = Path.GetFileName(filename);
 
 
             string backupdirectory = "";
@@ -949,7 +949,7 @@ namespace DLSQLC
             IDbCommand com = conection.CreateCommand();
 
             string currentdatabasename = conection.Database;
-            string restorefilename = backupdirectory + "\\" + filename2;
+            string restorefilename = backupdirectory + "\\" + backupFileName;
 
             try
             {
@@ -1029,13 +1029,13 @@ namespace DLSQLC
         private static bool ChangeToSingleUser()
         {
             bool result = false;
-            string DataSource = (string)GetDatabaseName();
+            string dbName = (string)GetDatabaseName();
             try
             {
                 System.Data.SqlClient.SqlConnection connectionaction = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog=master;Integrated Security=SSPI;", server));
                 connectionaction.Open();
                 System.Data.SqlClient.SqlCommand commandaction = new System.Data.SqlClient.SqlCommand();
-                commandaction.CommandText = "ALTER DATABASE " + QuoteName(DataSource) + " SET SINGLE_USER with ROLLBACK IMMEDIATE";
+                commandaction.CommandText = "ALTER DATABASE " + QuoteName(dbName) + " SET SINGLE_USER with ROLLBACK IMMEDIATE";
                 commandaction.Connection = connectionaction;
                 commandaction.ExecuteNonQuery();
                 connectionaction.Close();
@@ -1056,13 +1056,13 @@ namespace DLSQLC
         private static bool ChangeToMultiUser()
         {
             bool result = false;
-            string DataSource = (string)DataBaseName;
+            string dbName = (string)DataBaseName;
             try
             {
                 System.Data.SqlClient.SqlConnection connectionaction = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog=master;Integrated Security=SSPI;", server));
                 connectionaction.Open();
                 System.Data.SqlClient.SqlCommand commandaction = new System.Data.SqlClient.SqlCommand();
-                commandaction.CommandText = "ALTER DATABASE " + QuoteName(DataSource) + " SET MULTI_USER";
+                commandaction.CommandText = "ALTER DATABASE " + QuoteName(dbName) + " SET MULTI_USER";
                 commandaction.Connection = connectionaction;
                 commandaction.ExecuteNonQuery();
                 connectionaction.Close();
@@ -1112,8 +1112,8 @@ namespace DLSQLC
         public static bool AtachDataBase(string Database_Name, string DataBase_Src1, string DataBase_Src2)
         {
             bool result = false;
-            string fd = Path.GetFileName(DataBase_Src1);
-            string fl = Path.GetFileName(DataBase_Src2);
+            string dataFileName = Path.GetFileName(DataBase_Src1);
+            string logFileName = Path.GetFileName(DataBase_Src2);
 
             string DataBaseFile = "";
             try
@@ -1132,8 +1132,8 @@ namespace DLSQLC
                 {
                     if (Path.GetDirectoryName(DataBase_Src1) != DataBaseFile)
                     {
-                        File.Copy(DataBase_Src1, DataBaseFile + "\\" + fd, true);
-                        File.Copy(DataBase_Src2, DataBaseFile + "\\" + fl, true);
+                        File.Copy(DataBase_Src1, DataBaseFile + "\\" + dataFileName, true);
+                        File.Copy(DataBase_Src2, DataBaseFile + "\\" + logFileName, true);
                     }
 
                     System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog={1};Integrated Security=SSPI;", server, "master"));
@@ -1141,8 +1141,8 @@ namespace DLSQLC
                     System.Data.SqlClient.SqlCommand command = con.CreateCommand();
                     command.CommandText = "EXEC sp_attach_db @dbname=@dbname,@filename1=@filename1,@filename2=@filename2";
                     command.Parameters.AddWithValue("@dbname", (object)Database_Name ?? DBNull.Value);
-                    command.Parameters.AddWithValue("@filename1", DataBaseFile + "\\" + fd);
-                    command.Parameters.AddWithValue("@filename2", DataBaseFile + "\\" + fl);
+                    command.Parameters.AddWithValue("@filename1", DataBaseFile + "\\" + dataFileName);
+                    command.Parameters.AddWithValue("@filename2", DataBaseFile + "\\" + logFileName);
                     command.ExecuteNonQuery();
                     result = true;
                 }
@@ -1169,11 +1169,11 @@ namespace DLSQLC
             try
             {
                 closeConection();
-                System.Data.SqlClient.SqlConnection connectio = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog={1};Integrated Security=SSPI;", server, "master"));
-                SqlCommand command = new SqlCommand("", connectio);
+                System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog={1};Integrated Security=SSPI;", server, "master"));
+                SqlCommand command = new SqlCommand("", connection);
                 command.CommandText = "ALTER DATABASE " + QuoteName(Database_Name) + " SET SINGLE_USER with ROLLBACK IMMEDIATE; EXEC sys.sp_detach_db @dbname";
                 command.Parameters.AddWithValue("@dbname", (object)Database_Name ?? DBNull.Value);
-                connectio.Open();
+                connection.Open();
                 command.ExecuteNonQuery();
                 result = true;
             }
@@ -1260,7 +1260,7 @@ namespace DLSQLC
         {
             Command = command;
             CLine = Command.Split(spliter);
-            return Run2();
+            return RunLines();
         }
 
         private static bool SetTCom(SqlCommand[] command)
@@ -1298,7 +1298,7 @@ namespace DLSQLC
             if (!BeginTran)
             {
                 sqlcommand = command;
-                return Run3();
+                return RunCommands();
             }
             else
             {
@@ -1462,9 +1462,9 @@ namespace DLSQLC
                 sqlCommand.CommandType = CommandType.StoredProcedure;
                 for (int i = 0; i < pv.Length; i++)
                 {
-                    SqlParameter parameter2 = new SqlParameter(pn[i], SqlDbType.NVarChar);
-                    parameter2.Value = pv[i].Trim();
-                    sqlCommand.Parameters.Add(parameter2);
+                    SqlParameter parameter = new SqlParameter(pn[i], SqlDbType.NVarChar);
+                    parameter.Value = pv[i].Trim();
+                    sqlCommand.Parameters.Add(parameter);
                 }
                 if (con.State != ConnectionState.Open)
                 {

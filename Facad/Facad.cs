@@ -27,14 +27,14 @@ namespace Facad
         static readonly System.Lazy<BLInstrument.ILisSetting> _ilisSetting = new System.Lazy<BLInstrument.ILisSetting>(() => new BLInstrument.ILisSetting());
         static BLInstrument.ILisSetting ilisSetting => _ilisSetting.Value;
 
-        static readonly System.Lazy<BLPersonel.BLDamage> _d = new System.Lazy<BLPersonel.BLDamage>(() => new BLPersonel.BLDamage());
-        static BLPersonel.BLDamage d => _d.Value;
+        static readonly System.Lazy<BLPersonel.BLDamage> _damage = new System.Lazy<BLPersonel.BLDamage>(() => new BLPersonel.BLDamage());
+        static BLPersonel.BLDamage damage => _damage.Value;
 
-        static readonly System.Lazy<BLPersonel.BLVaccine> _v = new System.Lazy<BLPersonel.BLVaccine>(() => new BLPersonel.BLVaccine());
-        static BLPersonel.BLVaccine v => _v.Value;
+        static readonly System.Lazy<BLPersonel.BLVaccine> _vaccine = new System.Lazy<BLPersonel.BLVaccine>(() => new BLPersonel.BLVaccine());
+        static BLPersonel.BLVaccine vaccine => _vaccine.Value;
 
-        static readonly System.Lazy<BLPersonel.BLEducation> _e = new System.Lazy<BLPersonel.BLEducation>(() => new BLPersonel.BLEducation());
-        static BLPersonel.BLEducation e => _e.Value;
+        static readonly System.Lazy<BLPersonel.BLEducation> _education = new System.Lazy<BLPersonel.BLEducation>(() => new BLPersonel.BLEducation());
+        static BLPersonel.BLEducation education => _education.Value;
 
         static readonly System.Lazy<BLLaboratory.BLLaboratory> _laboratory = new System.Lazy<BLLaboratory.BLLaboratory>(() => new BLLaboratory.BLLaboratory());
         static BLLaboratory.BLLaboratory laboratory => _laboratory.Value;
@@ -495,10 +495,10 @@ namespace Facad
             {
                 if (string.IsNullOrEmpty(LabInfo_Dbver))
                 {
-                    DataTable labbibfo = DLSQLC.DLSQLC.sqlselect("select * from LabInfo").Tables[0];
-                    LabInfo_Dbver = labbibfo.Rows[0]["LabInfo_Dbver"].ToString();
-                    LabOtherInfo = labbibfo.Rows[0]["LabOtherInfo"].ToString();
-                    AutoBackUpDrive = labbibfo.Rows[0]["AutoBackUpDrive"].ToString();
+                    DataTable labInfo = DLSQLC.DLSQLC.sqlselect("select * from LabInfo").Tables[0];
+                    LabInfo_Dbver = labInfo.Rows[0]["LabInfo_Dbver"].ToString();
+                    LabOtherInfo = labInfo.Rows[0]["LabOtherInfo"].ToString();
+                    AutoBackUpDrive = labInfo.Rows[0]["AutoBackUpDrive"].ToString();
                 }
                 return LabInfo_Dbver;
             }
@@ -519,33 +519,33 @@ namespace Facad
 
         static String getWhere()
         {
-            string where11 = "";
+            string labExclusion = "";
             if (GetLabCode() != "1006")
             {
                 if (GetLabRate() == "1")
                 {
-                    where11 = " where Laboratory_Code<>'1006'";
+                    labExclusion = " where Laboratory_Code<>'1006'";
                 }
                 else
                 {
-                    where11 = " and Laboratory_Code<>'1006'";
+                    labExclusion = " and Laboratory_Code<>'1006'";
                 }
             }
             if (GetLabRate() == "2")
             {
-                return " where University_Code = N'" + GetLabUniversityCode() + "'" + where11;
+                return " where University_Code = N'" + GetLabUniversityCode() + "'" + labExclusion;
             }
             else if (GetLabRate() == "3")
             {
-                return " where County_Code = N'" + GetLabCountyCode() + "'" + where11;
+                return " where County_Code = N'" + GetLabCountyCode() + "'" + labExclusion;
             }
             else if (GetLabRate() == "1")
             {
-                return where11;
+                return labExclusion;
             }
             else
             {
-                return " where Laboratory_Code = N'" + GetLabCode() + "'" + where11;
+                return " where Laboratory_Code = N'" + GetLabCode() + "'" + labExclusion;
             }
         }
 
@@ -2550,7 +2550,7 @@ namespace Facad
         /// <returns></returns>
         public static System.Data.DataSet DamageGetAllList()
         {
-            return d.GetAllList(UserGetOnlineUser(), getWhere());
+            return damage.GetAllList(UserGetOnlineUser(), getWhere());
         }
 
         /// <summary>
@@ -2559,7 +2559,7 @@ namespace Facad
         /// <returns></returns>
         public static System.Data.DataSet VaccineGetAllList()
         {
-            return v.GetAllList(UserGetOnlineUser(), getWhere());
+            return vaccine.GetAllList(UserGetOnlineUser(), getWhere());
         }
         /// <summary>
         /// دریافت لیست رخداد های آموزشی
@@ -2567,7 +2567,7 @@ namespace Facad
         /// <returns></returns>
         public static System.Data.DataSet EducationGetAllList()
         {
-            return e.GetAllList(UserGetOnlineUser(), getWhere());
+            return education.GetAllList(UserGetOnlineUser(), getWhere());
         }
         #endregion
 

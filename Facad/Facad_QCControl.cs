@@ -1000,11 +1000,11 @@ namespace Facad
         /// <summary>
         /// دریافت لیست سند های کنترل Centrifiug(تکرار شده)
         /// </summary>
-        /// <param name="QCESRRId"></param>
+        /// <param name="QCCentrifiugId"></param>
         /// <returns></returns>
-        public static System.Data.DataSet QCCentrifiugValueGetList(string QCESRRId)
+        public static System.Data.DataSet QCCentrifiugValueGetList(string QCCentrifiugId)
         {
-            return centrifiugV.GetKhastList(QCESRRId, GetLabCode());
+            return centrifiugV.GetKhastList(QCCentrifiugId, GetLabCode());
         }
         /// <summary>
         /// دریافت کد سند بعدی

@@ -1158,9 +1158,9 @@ namespace WSConnector
                 }
                 Sign = true;
                 sendCount--;
-                int perd = lastPackedCount > 0 ? lastPackedCount : packagesize;
+                int sentInRound = lastPackedCount > 0 ? lastPackedCount : packagesize;
                 scdRoundNo++;
-                scdcomplate += perd;
+                scdcomplate += sentInRound;
                 if (scdTotalAll > 0 && scdcomplate > scdTotalAll) {
                     scdcomplate = scdTotalAll;
                 }
@@ -1168,7 +1168,7 @@ namespace WSConnector
                 MarkSentEventLogIds();
 
                 // Finished: all pending rows were sent or the round limit was reached.
-                if (scdcount <= perd || sendCount < 1)
+                if (scdcount <= sentInRound || sendCount < 1)
                 {
                     int finalTotal = Math.Max(scdTotalAll > 0 ? scdTotalAll : scdcomplate, 1);
                     ReportSendProgress("ارسال تکمیل شد", finalTotal, finalTotal);
@@ -1178,7 +1178,7 @@ namespace WSConnector
                 }
                 ReportSendProgress("ارسال‌شده به مرکز", scdcomplate, Math.Max(scdTotalAll > 0 ? scdTotalAll : scdcount, 1));
 
-                SREventMessage = SREventMessage + "\nمجموعه " + scdRoundNo.ToString() + " با موفقیت ارسال شد (" + perd.ToString() + " رکورد)... \n\n\n";
+                SREventMessage = SREventMessage + "\nمجموعه " + scdRoundNo.ToString() + " با موفقیت ارسال شد (" + sentInRound.ToString() + " رکورد)... \n\n\n";
                 Thread.Sleep(2000);
                 packsize = packagesize;
                 isFirstRound = false;
@@ -1397,11 +1397,11 @@ namespace WSConnector
                     }
                     if (rollbackTable != "")
                     {
-                        DataSet d2 = DLSQLC.DLSQLC.sqlselect("select top(1)EventlogId from EventLog where EventlogId<'" + id + "' and EventTableName=N'" + rollbackTable + "' order by EventlogId desc");
-                        if (d2 != null && d2.Tables.Count > 0 && d2.Tables[0].Rows.Count > 0)
+                        DataSet lastParentEvent = DLSQLC.DLSQLC.sqlselect("select top(1)EventlogId from EventLog where EventlogId<'" + id + "' and EventTableName=N'" + rollbackTable + "' order by EventlogId desc");
+                        if (lastParentEvent != null && lastParentEvent.Tables.Count > 0 && lastParentEvent.Tables[0].Rows.Count > 0)
                         {
-                            string id2 = d2.Tables[0].Rows[0]["EventlogId"].ToString();
-                            DLSQLC.DLSQLC.ExecuteSql("update EventLog set EventStatus='0' where EventlogId <=" + id + " and EventlogId >=" + id2 + " and EventTableName in (" + tablelistEsalat + ")");
+                            string lastParentId = lastParentEvent.Tables[0].Rows[0]["EventlogId"].ToString();
+                            DLSQLC.DLSQLC.ExecuteSql("update EventLog set EventStatus='0' where EventlogId <=" + id + " and EventlogId >=" + lastParentId + " and EventTableName in (" + tablelistEsalat + ")");
                         }
                     }
                 }
@@ -1676,12 +1676,12 @@ namespace WSConnector
                 var data = Post(path, body);
                 SREventMessage += "\nدریافت پاسخ از مرکز...";
 
-                string rsl = Str(data, "result");
-                if (rsl != "1")
+                string result = Str(data, "result");
+                if (result != "1")
                 {
                     Sign = false;
                     getdataSet = null;
-                    SREventMessage = SREventMessage + "\nتراکنش با خطا مواجه شد: " + ResultMessage(rsl) + "\nend";
+                    SREventMessage = SREventMessage + "\nتراکنش با خطا مواجه شد: " + ResultMessage(result) + "\nend";
                     return;
                 }
 
