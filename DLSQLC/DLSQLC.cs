@@ -1029,7 +1029,7 @@ namespace DLSQLC
         private static bool ChangeToSingleUser()
         {
             bool result = false;
-            string dbName = (string)GetDatabaseName();
+            string dbName = GetDatabaseName();
             try
             {
                 System.Data.SqlClient.SqlConnection connectionaction = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog=master;Integrated Security=SSPI;", server));
@@ -1056,7 +1056,7 @@ namespace DLSQLC
         private static bool ChangeToMultiUser()
         {
             bool result = false;
-            string dbName = (string)DataBaseName;
+            string dbName = DataBaseName;
             try
             {
                 System.Data.SqlClient.SqlConnection connectionaction = new System.Data.SqlClient.SqlConnection(string.Format("Server={0};initial catalog=master;Integrated Security=SSPI;", server));

@@ -831,7 +831,7 @@ namespace Facad
             System.Drawing.Rectangle destRect = new System.Drawing.Rectangle(0, 0, destWidth, destHeight);
             System.Drawing.Bitmap b = new System.Drawing.Bitmap(destWidth, destHeight);
             b.SetResolution(imgToResize.HorizontalResolution, imgToResize.VerticalResolution);
-            System.Drawing.Graphics g = System.Drawing.Graphics.FromImage((System.Drawing.Image)b);
+            System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(b);
             g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
@@ -845,7 +845,7 @@ namespace Facad
             }
 
             g.Dispose();
-            return (System.Drawing.Image)b;
+            return b;
         }
 
         #region User
