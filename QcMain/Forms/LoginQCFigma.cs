@@ -58,7 +58,7 @@ namespace QcMain.Forms
         private string[] _securityCode = new string[0];
         private int _roleCode = -1;
         private string _roleId = "";
-        private bool _log;
+        private bool _loggedIn;
         private bool _busy;
         private bool _showAllUsers;
         private DataSet _dsUsers = new DataSet();
@@ -2222,14 +2222,14 @@ namespace QcMain.Forms
 
         private void FinishOk()
         {
-            _log = true;
+            _loggedIn = true;
             DialogResult = DialogResult.OK;
             Close();
         }
 
         private void LoginQCFigma_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!_log)
+            if (!_loggedIn)
             {
                 DialogResult = DialogResult.Cancel;
             }

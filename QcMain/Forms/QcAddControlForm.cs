@@ -32,7 +32,7 @@ namespace QcMain.Forms
         {
             _device = device;
             _existing = existing;
-            Text = existingTitle();
+            Text = DialogTitle();
             RightToLeft = RightToLeft.Yes;
             RightToLeftLayout = false;
             StartPosition = FormStartPosition.CenterParent;
@@ -46,7 +46,7 @@ namespace QcMain.Forms
 
         private void BuildUi()
         {
-            var header = new FigmaModalHeader(existingTitle(), "تنظیمات نقشه کنترل را بررسی و در صورت نیاز اصلاح کنید.", _device?.InstrumentName ?? "");
+            var header = new FigmaModalHeader(DialogTitle(), "تنظیمات نقشه کنترل را بررسی و در صورت نیاز اصلاح کنید.", _device?.InstrumentName ?? "");
 
             var footer = BuildFooter();
             var body = BuildBody();
@@ -55,7 +55,7 @@ namespace QcMain.Forms
             Controls.Add(header);
         }
 
-        private string existingTitle() => _existing != null ? "ویرایش نقشه کیفیت" : "افزودن نقشه کیفیت";
+        private string DialogTitle() => _existing != null ? "ویرایش نقشه کیفیت" : "افزودن نقشه کیفیت";
 
         private Panel BuildBody()
         {

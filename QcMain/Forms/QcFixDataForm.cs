@@ -337,12 +337,12 @@ namespace QcMain.Forms
 
             _target = Convert.ToDouble(Convert.ToString(row["SerumControlTest_Target"]));
             _tea = Convert.ToDouble(Convert.ToString(row["QCTest_TE"]));
-            double tmp = Convert.ToDouble(Convert.ToString(row["SerumControlTest_2SD"]));
+            double twoSd = Convert.ToDouble(Convert.ToString(row["SerumControlTest_2SD"]));
             string form = Convert.ToString(row["SerumControl_SD"]);
-            _sd = form == "3" ? tmp / 3d : (form == "1" ? tmp : tmp / 2d);
+            _sd = form == "3" ? twoSd / 3d : (form == "1" ? twoSd : twoSd / 2d);
 
-            try { _min = Convert.ToDouble(Convert.ToString(row["SerumControlTest_Min"])); } catch { _min = _target - tmp; }
-            try { _max = Convert.ToDouble(Convert.ToString(row["SerumControlTest_Max"])); } catch { _max = _target + tmp; }
+            try { _min = Convert.ToDouble(Convert.ToString(row["SerumControlTest_Min"])); } catch { _min = _target - twoSd; }
+            try { _max = Convert.ToDouble(Convert.ToString(row["SerumControlTest_Max"])); } catch { _max = _target + twoSd; }
             return true;
         }
 
@@ -393,14 +393,14 @@ namespace QcMain.Forms
             double mean = Math.Round(Facad.Facad.Average(vals), 2);
             double sd = Math.Round(Facad.Facad.StandardDeviation(vals), 2);
             double cv = mean != 0 ? Math.Round(sd / mean * 100d, 2) : 0;
-            double bias2 = Math.Round(biasSum / vals.Count, 2);
-            double tae = Math.Round(bias2 + 2d * cv, 2);
-            double sm = cv != 0 ? Math.Round((_tea - bias2) / cv, 2) : 0;
+            double meanBias = Math.Round(biasSum / vals.Count, 2);
+            double tae = Math.Round(meanBias + 2d * cv, 2);
+            double sm = cv != 0 ? Math.Round((_tea - meanBias) / cv, 2) : 0;
 
             StringBuilder sb = new StringBuilder();
             sb.Append("Target: ").Append(_target).Append("    Max: ").Append(_max)
               .Append("    Min: ").Append(_min).Append("    SD: ").Append(Math.Round(_sd, 4))
-              .Append("    CV=").Append(cv).Append("    Bias=").Append(bias2).AppendLine();
+              .Append("    CV=").Append(cv).Append("    Bias=").Append(meanBias).AppendLine();
             sb.Append("TAE=").Append(tae).Append("    TEa=").Append(_tea).Append("    SM=").Append(sm);
             _lblStats.Text = sb.ToString();
         }

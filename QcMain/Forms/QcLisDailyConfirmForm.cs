@@ -229,13 +229,13 @@ namespace QcMain.Forms
 
         private string SourceText()
         {
-            var sb = _device?.InstrumentName ?? "";
+            var deviceName = _device?.InstrumentName ?? "";
             var msg = _batch != null ? _batch.Message : null;
-            if (msg == null) return sb;
+            if (msg == null) return deviceName;
             var src = new List<string>();
             if (!string.IsNullOrWhiteSpace(msg.DeviceName)) src.Add(msg.DeviceName.Trim());
             if (!string.IsNullOrWhiteSpace(msg.SourceFile)) src.Add(Path.GetFileName(msg.SourceFile));
-            return src.Count == 0 ? sb : sb + "  ·  منبع: " + string.Join(" / ", src);
+            return src.Count == 0 ? deviceName : deviceName + "  ·  منبع: " + string.Join(" / ", src);
         }
 
         private Panel BuildFooter()

@@ -30,7 +30,7 @@ namespace QcMain.Forms
         private FigmaComboBox _cboJournalMachine;
         private Label _lblMachineHint;
         private IList<string> _detectedList = new List<string>();
-        private int _detectedMachines;
+        private int _detectedMachineCount;
         private readonly bool _hasSaved;
         private Label _lblMachineCheck;
         private CheckBox _chkMachineConfirm;
@@ -339,7 +339,7 @@ namespace QcMain.Forms
 
             _cboJournalMachine.Clear();
             _cboJournalMachine.Add(new QcNamedItem("", "(بدون فیلتر — همه دستگاه‌ها)"));
-            _detectedMachines = 0;
+            _detectedMachineCount = 0;
 
             if (reader == null || !reader.SupportsMachineFilter)
             {
@@ -362,7 +362,7 @@ namespace QcMain.Forms
                 finally { Cursor.Current = cur; }
             }
 
-            _detectedMachines = machines.Count;
+            _detectedMachineCount = machines.Count;
             _detectedList = machines;
             foreach (var m in machines)
                 _cboJournalMachine.Add(new QcNamedItem(m, m));
@@ -686,7 +686,7 @@ namespace QcMain.Forms
                 MessageBox.Show(this, "پوشه ژورنال را انتخاب کنید.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
-            if (_profile.Mode == QcLisReceiveMode.LabJournal && _detectedMachines > 1 && string.IsNullOrWhiteSpace(_profile.JournalMachine))
+            if (_profile.Mode == QcLisReceiveMode.LabJournal && _detectedMachineCount > 1 && string.IsNullOrWhiteSpace(_profile.JournalMachine))
             {
                 MessageBox.Show(this,
                     "در پوشه ژورنال داده چند دستگاه وجود دارد؛ «دستگاه در ژورنال» را برای همین دستگاه انتخاب کنید.",
