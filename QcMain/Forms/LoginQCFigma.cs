@@ -2464,9 +2464,8 @@ namespace QcMain.Forms
                 Rectangle r = _wrap.ClientRectangle;
                 if (glow.HasValue)
                 {
-                    Rectangle gr = r;
                     using (var glowBrush = new SolidBrush(glow.Value))
-                    using (GraphicsPath gp = FigmaWindowsTheme.RoundedRect(gr, 10))
+                    using (GraphicsPath gp = FigmaWindowsTheme.RoundedRect(r, 10))
                     {
                         g.FillPath(glowBrush, gp);
                     }
