@@ -454,9 +454,9 @@ namespace QcMain.Forms
             _pnlUsersClip.Controls.Add(_flpUsers);
             _pnlUsersClip.Resize += (s, e) => LayoutUserCards();
 
-            grid.Controls.Add(WrapCentered(_btnPrevUsers, 28), 0, 0);
+            grid.Controls.Add(WrapCentered(_btnPrevUsers, LoginChrome.NavBtnSize), 0, 0);
             grid.Controls.Add(_pnlUsersClip, 1, 0);
-            grid.Controls.Add(WrapCentered(_btnNextUsers, 28), 2, 0);
+            grid.Controls.Add(WrapCentered(_btnNextUsers, LoginChrome.NavBtnSize), 2, 0);
             host.Controls.Add(grid);
             host.Controls.Add(_lblUsersHeader);
             return host;
@@ -478,7 +478,7 @@ namespace QcMain.Forms
 
         private static FigmaRoundedButton CircleChevron(bool pointRight)
         {
-            const int size = 28;
+            const int size = LoginChrome.NavBtnSize;
             return new FigmaRoundedButton
             {
                 Size = new Size(size, size),
@@ -805,7 +805,7 @@ namespace QcMain.Forms
             return new FigmaRoundedButton
             {
                 Text = text,
-                Height = 48,
+                Height = LoginChrome.ButtonH,
                 Dock = DockStyle.Top,
                 BackColor = LoginChrome.Primary,
                 ForeColor = Color.White,

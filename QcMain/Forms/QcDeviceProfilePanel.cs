@@ -373,7 +373,7 @@ namespace QcMain.Forms
         {
             switch (_tabs.SelectedIndex)
             {
-                case 1:
+                case WorkersTab:
                     _btnAdd.Text = "افزودن کاربر";
                     ApplyAddControlGlyph(showPlus: true);
                     _search.Cue = "جستجوی نام یا کد پرسنل...";
@@ -462,7 +462,7 @@ namespace QcMain.Forms
             int tab = _tabs != null ? _tabs.SelectedIndex : 0;
             string q = Query();
             int count;
-            if (tab == 1)
+            if (tab == WorkersTab)
                 count = BindWorkers(q);
             else if (tab == 2)
                 count = BindLis(q);
@@ -475,7 +475,7 @@ namespace QcMain.Forms
             FigmaTableGrid.ClearAutoSelection(_grid);
             if (empty)
             {
-                if (tab == 1)
+                if (tab == WorkersTab)
                     _empty.Text = "کاربر آموزش\u200Cدیده\u200Cای برای این دستگاه ثبت نشده است.";
                 else if (tab == 2)
                     _empty.Text = "نگاشت تستی برای این دستگاه ثبت نشده است. دریافت LIS از «تنظیمات دریافت» تنظیم می\u200Cشود.";
@@ -561,7 +561,7 @@ namespace QcMain.Forms
                 return;
             }
             int tab = _tabs.SelectedIndex;
-            if (tab == 1)
+            if (tab == WorkersTab)
             {
                 using (var dlg = new QcAddWorkerForm(_device.InstrumentCode, _device.InstrumentName, null))
                 {
@@ -635,7 +635,7 @@ namespace QcMain.Forms
             if (_grid.CurrentRow == null)
                 return;
             int tab = _tabs.SelectedIndex;
-            if (tab == 1)
+            if (tab == WorkersTab)
             {
                 var row = _grid.CurrentRow.DataBoundItem as QcIWorkerRow;
                 if (row == null) return;
@@ -689,7 +689,7 @@ namespace QcMain.Forms
             string title = "حذف";
             string question;
             string subject = null;
-            if (tab == 1)
+            if (tab == WorkersTab)
             {
                 question = "این کاربر از برنامه دستگاه حذف شود؟";
                 var worker = _grid.CurrentRow.DataBoundItem as QcIWorkerRow;
@@ -711,7 +711,7 @@ namespace QcMain.Forms
             try
             {
                 Facad.Facad.ResetTransaction();
-                if (tab == 1)
+                if (tab == WorkersTab)
                 {
                     var row = _grid.CurrentRow.DataBoundItem as QcIWorkerRow;
                     if (row != null) Facad.Facad.IWorkerDelete(row.Code);

@@ -33,7 +33,7 @@ namespace QcMain.Forms
         private int _rowCount = 20;
         private double _avgValue;
         private double _sdValue;
-        private string _ruleCode = "بدون خطا";
+        private string _ruleCode = NoError;
         private string _ruleDescription = "";
 
         public QcPrecisionForm() : base("Precision", "دقت‌سنجی بر پایه اندازه‌گیری‌های تکراری", "دقت‌سنجی", new Size(940, 680))
