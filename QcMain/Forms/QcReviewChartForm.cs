@@ -2176,7 +2176,7 @@ namespace QcMain.Forms
                 _serumText.ForeColor = Darken(_accent, 0.8f);
                 if (!vi)
                 {
-                    SerumCombo = new FigmaComboBox { Dock = DockStyle.Right, Width = MinCardHeight, Height = 40, Visible = false, AccentColor = _accent };
+                    SerumCombo = new FigmaComboBox { Dock = DockStyle.Right, Width = 380, Height = 40, Visible = false, AccentColor = _accent };
                     serumHost.Controls.Add(SerumCombo);
                 }
                 serumHost.Controls.Add(_serumText);
