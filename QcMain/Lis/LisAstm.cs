@@ -189,23 +189,23 @@ namespace QcMain.Lis
         {
             switch (b)
             {
-                case 0x05: // ENQ
-                    SendControl(0x06); // ACK
+                case AstmProtocol.ENQ:
+                    SendControl(AstmProtocol.ACK);
                     break;
 
-                case 0x02: // STX
+                case AstmProtocol.STX:
                     _inFrame = true;
                     _frame.Clear();
                     break;
 
-                case 0x03: // ETX
-                case 0x17: // ETB
+                case AstmProtocol.ETX:
+                case AstmProtocol.ETB:
                     _inFrame = false;
-                    SendControl(0x06); // ACK
+                    SendControl(AstmProtocol.ACK);
                     var body = _frame.ToString();
                     _frame.Clear();
                     if (_afterEtb && body.Length > 0 && char.IsDigit(body[0])) body = body.Substring(1);
-                    _afterEtb = b == 0x17;
+                    _afterEtb = b == AstmProtocol.ETB;
                     if (body.Length > 0)
                     {
                         _message.Append(body);
@@ -213,21 +213,21 @@ namespace QcMain.Lis
                     }
                     break;
 
-                case 0x04: // EOT
+                case AstmProtocol.EOT:
                     _afterEtb = false;
                     FinalizeMessage();
                     break;
 
-                case 0x06: // ACK
-                case 0x15: // NAK
+                case AstmProtocol.ACK:
+                case AstmProtocol.NAK:
                     break; // پاسخ‌های تصادفی نادیده
 
                 default:
                     // داخل فریم فقط کاراکترهای قابل چاپ، TAB و CR/LF نگه داشته می‌شوند.
                     if (_inFrame)
                     {
-                        if (b == 0x0A) _frame.Append('\n');
-                        else if (b == 0x0D) _frame.Append('\r');
+                        if (b == AstmProtocol.LF) _frame.Append('\n');
+                        else if (b == AstmProtocol.CR) _frame.Append('\r');
                         else if (b >= 0x20 || b == 0x09) _frame.Append((char)b);
                     }
                     break;

@@ -188,7 +188,7 @@ namespace QcMain.Models
                         parts.Add(QcLevelDisplay.Format(lid));
                     return string.Join("، ", parts);
                 }
-                return string.IsNullOrWhiteSpace(Level) ? "همه سطوح" : QcLevelDisplay.Format(Level);
+                return string.IsNullOrWhiteSpace(Level) ? QcControlTypeCatalog.AllLevelsTitle : QcLevelDisplay.Format(Level);
             }
         }
 

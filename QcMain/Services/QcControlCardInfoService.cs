@@ -50,7 +50,7 @@ namespace QcMain.Services
             if (row == null)
                 return "—";
             var levelText = row.LevelText;
-            if (string.IsNullOrWhiteSpace(levelText) || levelText == "همه سطوح")
+            if (string.IsNullOrWhiteSpace(levelText) || levelText == QcControlTypeCatalog.AllLevelsTitle)
             {
                 if (!string.IsNullOrWhiteSpace(row.Level))
                     return QcLevelDisplay.Format(row.Level);

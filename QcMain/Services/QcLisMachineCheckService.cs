@@ -24,7 +24,7 @@ namespace QcMain.Services
 
         public bool NeedsConfirm
         {
-            get { return Match != default(QcLisMachineMatch) || HasDuplicate; }
+            get { return Match != QcLisMachineMatch.Match || HasDuplicate; }
         }
 
         public string Describe()
