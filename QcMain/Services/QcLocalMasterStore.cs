@@ -493,7 +493,7 @@ namespace QcMain.Services
                 foreach (DataRow row in localState.Tables[0].Rows)
                 {
                     var code = QcInstrumentVisibility.NormalizeCode(
-                        row["Instrument_Code"] as IFormattable is IFormattable f
+                        row["Instrument_Code"] is IFormattable f
                             ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture)
                             : Convert.ToString(row["Instrument_Code"], System.Globalization.CultureInfo.InvariantCulture));
                     var delDesc = row["DeleteDescribtion"] == DBNull.Value
