@@ -14,7 +14,7 @@ namespace QcMain.Controls
             RightToLeft = RightToLeft.Yes;
             Padding = new Padding(24, 16, 24, 16);
 
-            var title_ = new Label
+            var titleLabel = new Label
             {
                 Text = title,
                 Font = FigmaWindowsTheme.Font(14, FontStyle.Bold),
@@ -25,9 +25,9 @@ namespace QcMain.Controls
                 BackColor = Color.Transparent,
                 RightToLeft = RightToLeft.Yes
             };
-            FigmaWindowsTheme.ApplyRtlLabel(title_);
-            title_.ForeColor = FigmaWindowsTheme.TextPrimary;
-            title_.Padding = new Padding(0);
+            FigmaWindowsTheme.ApplyRtlLabel(titleLabel);
+            titleLabel.ForeColor = FigmaWindowsTheme.TextPrimary;
+            titleLabel.Padding = new Padding(0);
 
             var sub = new Label
             {
@@ -46,7 +46,7 @@ namespace QcMain.Controls
             sub.Padding = new Padding(0);
 
             Controls.Add(sub);
-            Controls.Add(title_);
+            Controls.Add(titleLabel);
 
             Paint += (s, e) =>
             {

@@ -101,7 +101,7 @@ namespace QcMain.Lis
                 try
                 {
                     bool any = false;
-                    HashSet<string> usedWrappers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    HashSet<string> usedMachines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (string txt in FindAll(folder, stamp + ".txt"))
                     {
                         string wrapper = Path.ChangeExtension(txt, ".xml");
@@ -111,16 +111,16 @@ namespace QcMain.Lis
                             continue;
                         }
 
-                        if (!usedWrappers.Add(fileMachine ?? ""))
+                        if (!usedMachines.Add(fileMachine ?? ""))
                         {
                             // دو فایل با پوشش پدر/پسر برای یک دستگاه — فقط یکی
                             continue;
                         }
 
-                        IList<LabMessage> day1 = ReadDailyLog(txt, day, fileMachine, expectedMachine);
-                        result.AddRange(day1);
+                        IList<LabMessage> dayMessages = ReadDailyLog(txt, day, fileMachine, expectedMachine);
+                        result.AddRange(dayMessages);
                         any = true;
-                        Log(log, Path.GetFileName(txt) + " (" + (fileMachine ?? "دستگاه نامشخص") + "): " + day1.Count + " نمونه");
+                        Log(log, Path.GetFileName(txt) + " (" + (fileMachine ?? "دستگاه نامشخص") + "): " + dayMessages.Count + " نمونه");
                     }
 
                     if (any)
@@ -131,9 +131,9 @@ namespace QcMain.Lis
                     string preview = FindLatestAutoSave(folder, stamp, expectedMachine);
                     if (preview != null)
                     {
-                        IList<LabMessage> day1 = ReadAutoSave(preview, day);
-                        result.AddRange(day1);
-                        Log(log, Path.GetFileName(preview) + " (AutoSave): " + day1.Count + " نمونه");
+                        IList<LabMessage> dayMessages = ReadAutoSave(preview, day);
+                        result.AddRange(dayMessages);
+                        Log(log, Path.GetFileName(preview) + " (AutoSave): " + dayMessages.Count + " نمونه");
                     }
                 }
                 catch (Exception ex)

@@ -9,47 +9,47 @@ namespace QcMain.Lis
     {
         public static QcLisMachineMatch Compare(string journalMachine, IEnumerable<string> deviceTexts, out string reason)
         {
-            string rule = Normalize(journalMachine);
+            string journal = Normalize(journalMachine);
             string device = Normalize(string.Join(" ", (deviceTexts ?? new string[0]).Where(t => !string.IsNullOrWhiteSpace(t))));
             reason = "";
 
-            if (rule.Length == 0)
+            if (journal.Length == 0)
             {
                 reason = "نام دستگاه ژورنال مشخص نیست.";
                 return QcLisMachineMatch.Unknown;
             }
 
-            var brandRules = BrandsIn(rule);
+            var brandJournal = BrandsIn(journal);
             var brandDevice = BrandsIn(device);
-            var modelRules = ModelsIn(rule);
+            var modelJournal = ModelsIn(journal);
             var modelDevice = ModelsIn(device);
 
-            bool brandBothKnown = brandRules.Count > 0 && brandDevice.Count > 0;
-            bool sameBrand = brandBothKnown && brandRules.Intersect(brandDevice).Any();
-            bool modelBothKnown = modelRules.Count > 0 && modelDevice.Count > 0;
-            var sameModels = modelRules.Intersect(modelDevice).ToList();
+            bool brandBothKnown = brandJournal.Count > 0 && brandDevice.Count > 0;
+            bool sameBrand = brandBothKnown && brandJournal.Intersect(brandDevice).Any();
+            bool modelBothKnown = modelJournal.Count > 0 && modelDevice.Count > 0;
+            var sameModels = modelJournal.Intersect(modelDevice).ToList();
 
             if (brandBothKnown && !sameBrand)
             {
-                reason = "برند دستگاه ژورنال «" + string.Join("، ", brandRules) + "» است ولی مشخصات این دستگاه «" + string.Join("، ", brandDevice) + "» را نشان می‌دهد.";
+                reason = "برند دستگاه ژورنال «" + string.Join("، ", brandJournal) + "» است ولی مشخصات این دستگاه «" + string.Join("، ", brandDevice) + "» را نشان می‌دهد.";
                 return QcLisMachineMatch.Mismatch;
             }
 
             if (sameModels.Count > 0)
             {
-                reason = "مدل " + string.Join("، ", sameModels) + (sameBrand ? " و برند " + string.Join("، ", brandRules.Intersect(brandDevice)) : "") + " در هر دو یکی است.";
+                reason = "مدل " + string.Join("، ", sameModels) + (sameBrand ? " و برند " + string.Join("، ", brandJournal.Intersect(brandDevice)) : "") + " در هر دو یکی است.";
                 return QcLisMachineMatch.Match;
             }
 
             if (modelBothKnown)
             {
-                reason = "مدل دستگاه ژورنال «" + string.Join("، ", modelRules) + "» است ولی در مشخصات این دستگاه مدل «" + string.Join("، ", modelDevice) + "» ثبت شده است.";
+                reason = "مدل دستگاه ژورنال «" + string.Join("، ", modelJournal) + "» است ولی در مشخصات این دستگاه مدل «" + string.Join("، ", modelDevice) + "» ثبت شده است.";
                 return QcLisMachineMatch.Mismatch;
             }
 
             if (sameBrand)
             {
-                reason = "برند " + string.Join("، ", brandRules.Intersect(brandDevice)) + " در هر دو یکی است؛ مدل قابل مقایسه نبود.";
+                reason = "برند " + string.Join("، ", brandJournal.Intersect(brandDevice)) + " در هر دو یکی است؛ مدل قابل مقایسه نبود.";
                 return QcLisMachineMatch.Match;
             }
 

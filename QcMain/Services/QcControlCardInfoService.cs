@@ -69,10 +69,10 @@ namespace QcMain.Services
                 if (string.IsNullOrWhiteSpace(level))
                     level = "1";
 
-                var wizard = device.QcFormId ?? QcFormMetadata.ToFormId(device.WizardType);
+                var formId = device.QcFormId ?? QcFormMetadata.ToFormId(device.WizardType);
                 var def = row.IsProgram && !string.IsNullOrWhiteSpace(row.Code)
-                    ? Facad.Facad.SerumControlInLabGetDefualtSerumControl(level, device.InstrumentCode, wizard, row.Code)
-                    : Facad.Facad.SerumControlInLabGetDefualtSerumControl(level, device.InstrumentCode, wizard);
+                    ? Facad.Facad.SerumControlInLabGetDefualtSerumControl(level, device.InstrumentCode, formId, row.Code)
+                    : Facad.Facad.SerumControlInLabGetDefualtSerumControl(level, device.InstrumentCode, formId);
                 if (string.IsNullOrWhiteSpace(def) || def.IndexOf('|') < 0)
                     return;
 
@@ -85,7 +85,7 @@ namespace QcMain.Services
                 try
                 {
                     var list = Facad.Facad.SerumControlInLabGetKhastList(
-                        Facad.Facad.GetLabCode(), lot, company, wizard);
+                        Facad.Facad.GetLabCode(), lot, company, formId);
                     if (list != null && list.Tables.Count > 0 && list.Tables[0].Rows.Count > 0)
                         materialName = Convert.ToString(list.Tables[0].Rows[0]["SerumControl_Name"] ?? "").Trim();
                 }

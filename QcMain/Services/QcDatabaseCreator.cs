@@ -52,20 +52,21 @@ namespace QcMain.Services
             }
 
             bool ok;
+            string version;
             Cursor old = Cursor.Current;
             Cursor.Current = Cursors.WaitCursor;
-            try { ok = DbInstaller.Create(connectionString, out dir, out detail); }
+            try { ok = DbInstaller.Create(connectionString, out version, out detail); }
             finally { Cursor.Current = old; }
 
             Facad.Facad.addEvent("Database creation " + (ok ? "succeeded" : "failed") + ": " + server + " / " + database +
-                " " + dir + " " + detail);
+                " " + version + " " + detail);
             if (!ok)
             {
                 Show(owner, "ساخت پایگاه داده انجام نشد.\n\n" + detail, MessageBoxIcon.Error);
                 return false;
             }
 
-            Show(owner, "پایگاه داده «" + database + "» با نسخه " + dir + " ساخته شد.",
+            Show(owner, "پایگاه داده «" + database + "» با نسخه " + version + " ساخته شد.",
                 MessageBoxIcon.Information);
             return true;
         }

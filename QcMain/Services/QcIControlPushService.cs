@@ -132,16 +132,16 @@ namespace QcMain.Services
 
                 if (command == "i" || command == "u")
                 {
-                    DataRow row2;
+                    DataRow localRow;
                     try
                     {
-                        row2 = SelectLocalRow(canon, keyClause);
+                        localRow = SelectLocalRow(canon, keyClause);
                     }
                     catch (InvalidOperationException)
                     {
                         continue; // read failed: the event stays pending
                     }
-                    if (row2 == null)
+                    if (localRow == null)
                     {
                         MarkStatus(eventLogId, 8);
                         invalidSkipped++;
@@ -153,7 +153,7 @@ namespace QcMain.Services
                         eventLogId,
                         eventTableName = canon,
                         commandIndex = "u",
-                        columns = RowValues(row2),
+                        columns = RowValues(localRow),
                         keys = (Dictionary<string, string>)null
                     });
                     appliedIds.Add(eventLogId);
@@ -162,7 +162,7 @@ namespace QcMain.Services
                     // برنامهٔ تازه/ویرایش‌شده: سطوح آن را هم بفرست (سطوح قبلی حذف + جایگزین).
                     if (string.Equals(canon, "IControlProgram", StringComparison.OrdinalIgnoreCase))
                     {
-                        var pc = Cell(row2, "IControlProgram_Code");
+                        var pc = Cell(localRow, "IControlProgram_Code");
                         if (pc.Length > 0 && programs.Add(pc) && !AppendProgramLevelReplace(items, labCode, pc, hub))
                             programs.Remove(pc); // levels unread: a pending level event of this program is not marked sent
                     }

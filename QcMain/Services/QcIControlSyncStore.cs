@@ -56,10 +56,10 @@ namespace QcMain.Services
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.Code))
                     continue;
-                string code = QcIControlSyncSnapshotStore.IsProgram(item.EntityKind)
+                string prefix = QcIControlSyncSnapshotStore.IsProgram(item.EntityKind)
                     ? "P"
                     : "L";
-                serverCodes.Add(code + "|" + Normalize(item.Code));
+                serverCodes.Add(prefix + "|" + Normalize(item.Code));
             }
 
             Facad.Facad.SetSyncWriteMode(true);

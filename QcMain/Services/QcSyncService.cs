@@ -491,7 +491,7 @@ namespace QcMain.Services
             report.IControlsFromServer = hubItems.Count;
 
             var store = new QcIControlSyncStore();
-            var localWinCodes = new List<WebInstrumentControlDto>();
+            var localWinControls = new List<WebInstrumentControlDto>();
             foreach (var item in hubItems)
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.Code))
@@ -522,11 +522,11 @@ namespace QcMain.Services
                     && string.Equals(savedHash, hubHash, StringComparison.OrdinalIgnoreCase)
                     && hasPending)
                 {
-                    localWinCodes.Add(item);
+                    localWinControls.Add(item);
                 }
             }
 
-            if (localWinCodes.Count > 0)
+            if (localWinControls.Count > 0)
             {
                 ReportProgress(progress, "ارسال تغییرات محلی کنترل دستگاه…");
                 var pusher = new QcIControlPushService(_client);
@@ -1122,16 +1122,16 @@ namespace QcMain.Services
             try
             {
                 ReportProgress(progress, "بررسی تغییرات سرور…");
-                var hash = await _client.GetMasterCatalogHashesAsync().ConfigureAwait(false);
-                if (hash == null || hash.Count == 0)
+                var hashes = await _client.GetMasterCatalogHashesAsync().ConfigureAwait(false);
+                if (hashes == null || hashes.Count == 0)
                 {
                     report.Notes.Add("کاتالوگ تغییرات خالی بود؛ همگام‌سازی کامل انجام می‌شود.");
                     return gate;
                 }
 
-                gate.Load(hash);
+                gate.Load(hashes);
                 var dsCanSkip = 0;
-                foreach (var entry in hash)
+                foreach (var entry in hashes)
                 {
                     if (entry == null)
                     {
