@@ -675,24 +675,24 @@ ORDER BY QCBio_Date, QCBio_Run, QCBio_Serum";
         public string GetNextCode()
         {
             DataSet ds = GetAllListNext();
-            Int64 max = 0;
+            Int64 next = 0;
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= max)
-                    max = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= next)
+                    next = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
             }
-            return max.ToString();
+            return next.ToString();
         }
          public string GetLogNextCode()
         {
             DataSet ds = GetLogAllListNext();
-            Int64 max = 0;
+            Int64 next = 0;
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= max)
-                    max = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
+                if (Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) >= next)
+                    next = Convert.ToInt64(ds.Tables[0].Rows[i][0].ToString()) + 1;
             }
-            return max.ToString();
+            return next.ToString();
         }
         public bool IsQCBiochemistry(string Id2, string LabCode2, string Level , string Form)
         {

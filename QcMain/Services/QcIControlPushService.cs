@@ -287,11 +287,7 @@ namespace QcMain.Services
                 return false;
             }
 
-            // sqlselect swallows errors: a failed read has no table. Then nothing is replaced (no server level is deleted).
-            if (ds == null || ds.Tables.Count == 0)
-                return false;
-
-            if (ds.Tables.Count > 0)
+            if (ds != null && ds.Tables.Count > 0)
             {
                 foreach (DataRow r in ds.Tables[0].Rows)
                 {
@@ -317,6 +313,8 @@ namespace QcMain.Services
                     });
                 }
             }
+            else
+                return false; // sqlselect swallows errors: a failed read has no table, and no server level is deleted
 
             if (hub == null) return true;
 
