@@ -20,23 +20,27 @@ namespace BLInstrument
 
         public bool insert(string OnlineUser, string Code, string Labcode,string ICode, string CallDate, string RejectDate, string SafeName,  string ServiceDate, string ServiceMan,string ServiceManTel, string Describtion, string ReturnDate, string UserAgreeType, string UserAgreePName,string [] value)
         {
+            bool began = false;
             try
             {
                 eventname = "ثبت سرویس تجهیزات به کد " + Code.ToString() + " برای دستگاهی به کد:" + ICode.ToString();
                 if(DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO Repair (Repair_Code,Repair_LabCode,Repair_ICode, Repair_CallDate, Repair_RejectDate, Repair_SafeName, Repair_ServiceDate, Repair_ServiceMan,Repair_ServiceManTel, Repair_Describtion, Repair_ReturnDate, Repair_UserAgreeType,Repair_UserAgreePName) VALUES        (N'" + Safe(Code) + "',N'" + Safe(Labcode) + "',N'" + Safe(ICode) + "', N'" + Safe(CallDate) + "', N'" + Safe(RejectDate) + "', N'" + Safe(SafeName) + "', N'" + Safe(ServiceDate) + "', N'" + Safe(ServiceMan) + "', N'" + Safe(ServiceManTel) + "', N'" + Safe(Describtion) + "', N'" + Safe(ReturnDate) + "', N'" + Safe(UserAgreeType) + "', N'" + Safe(UserAgreePName) + "')");
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Safe(eventname) + "', N'" + Safe(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Repair','WHERE        (Repair_Code = N''" + Safe(Safe(Code)) + "'' and Repair_LabCode=N''" + Safe(Safe(Labcode)) + "'')','i')");
                 if (DLSQLC.DLSQLC.ExecuteSql(command)==false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
 
                 }
 
                 if(DeleteValue(OnlineUser,Labcode,Code)==false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
                 }
 
@@ -49,6 +53,7 @@ namespace BLInstrument
                     {
                         if (InsertValue(OnlineUser, i.ToString(), Code, Labcode, val[0],val[1]) == false)
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
                     }
@@ -58,16 +63,23 @@ namespace BLInstrument
                 }
                 return DLSQLC.DLSQLC.EndTransaction();
             }
-            catch { return false; }
+            catch
+            {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                return false;
+            }
 
         }
 
         public bool Update(string OnlineUser, string Code, string ICode, string CallDate, string RejectDate, string SafeName, string ServiceDate, string ServiceMan, string ServiceManTel, string Describtion, string ReturnDate, string UserAgreeType, string UserAgreePName, string[] value,string Code2,string Labcode)
         {
+            bool began = false;
             try
             {
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                 eventname = "ویرایش سرویس تجهیزات به کد " + Code2.ToString() + " برای دستگاهی به کد:" + ICode.ToString();
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("UPDATE       Repair SET               Repair_Code = N'" + Safe(Code) + "', Repair_CallDate = N'" + Safe(CallDate) + "', Repair_RejectDate = N'" + Safe(RejectDate) + "', Repair_SafeName = N'" + Safe(SafeName) + "', Repair_ServiceDate = N'" + Safe(ServiceDate) + "', Repair_ServiceMan = N'" + Safe(ServiceMan) + "', Repair_ServiceManTel = N'" + Safe(ServiceManTel) + "', Repair_Describtion = N'" + Safe(Describtion) + "', Repair_ReturnDate = N'" + Safe(ReturnDate) + "', Repair_UserAgreeType = N'" + Safe(UserAgreeType) + "', Repair_UserAgreePName = N'" + Safe(UserAgreePName) + "', Repair_ICode=N'" + Safe(ICode) + "' WHERE        (Repair_Code = N'" + Safe(Code2) + "' and Repair_LabCode=N'" + Safe(Labcode) + "')");
@@ -75,11 +87,13 @@ namespace BLInstrument
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Repair','WHERE        (Repair_Code = N''" + Safe(Safe(Code2)) + "'' and Repair_LabCode=N''" + Safe(Safe(Labcode)) + "'')','u')");
                 if (DLSQLC.DLSQLC.ExecuteSql(command)==false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
 
                 }
                 if (DeleteValue(OnlineUser, Labcode, Code) == false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
                 }
                 for (int i = 0; i < value.Length; i++)
@@ -91,6 +105,7 @@ namespace BLInstrument
                     {
                         if (InsertValue(OnlineUser, i.ToString(), Code, Labcode, val[0], val[1]) == false)
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
                     }
@@ -99,28 +114,37 @@ namespace BLInstrument
                 }
                 return DLSQLC.DLSQLC.EndTransaction();
             }
-            catch { return false; }
+            catch
+            {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                return false;
+            }
 
         }
 
         public bool DeleteLogical(string OnlineUser, string Code, string Labcode)
         {
+            bool began = false;
             try
             {
                 eventname = "حذف دستگاهی به کد:" + Code.ToString();
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("UPDATE Repair SET DeleteDescribtion = N'حذف شده توسط " + Safe(OnlineUser) + "' WHERE        (Repair_Code = N'" + Safe(Code) + "' and Repair_LabCode=N'" + Safe(Labcode) + "')");
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Safe(eventname) + "', N'" + Safe(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Repair','WHERE        (Repair_Code = N''" + Safe(Safe(Code)) + "'' and Repair_LabCode=N''" + Safe(Safe(Labcode)) + "'')','u')");
                 if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
 
                 }
                 if (DeleteValue(OnlineUser, Labcode, Code) == false)
                 {
+                    DLSQLC.DLSQLC.EndTransaction(false);
                     return false;
                 }
              }
@@ -128,28 +152,37 @@ namespace BLInstrument
 
 
             }
-            catch { return false; }
+            catch
+            {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                return false;
+            }
 
 
         }
         public bool Delete(string OnlineUser, string Code, string Labcode)
         {
+            bool began = false;
             try
             {
                 eventname = "حذف سرویس تجهیزات به کد " + Code.ToString();
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     command = new SqlCommand[3];
                     command[0] = new SqlCommand("DELETE FROM Repair WHERE        (Repair_Code = N'" + Safe(Code) + "' and Repair_LabCode=N'" + Safe(Labcode) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Safe(eventname) + "', N'" + Safe(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'Repair','WHERE        (Repair_Code = N''" + Safe(Safe(Code)) + "'' and Repair_LabCode=N''" + Safe(Safe(Labcode)) + "'')','d')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
 
                     }
                     if (DeleteValue(OnlineUser, Labcode, Code) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
@@ -157,7 +190,12 @@ namespace BLInstrument
                 return DLSQLC.DLSQLC.EndTransaction();
 
             }
-            catch { return false; }
+            catch
+            {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
+                return false;
+            }
 
 
         }

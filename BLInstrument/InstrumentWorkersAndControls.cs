@@ -636,8 +636,9 @@ namespace BLInstrument
                             "INSERT INTO IControlProgramLevel (IControlProgramLevel_ProgramCode,IControlProgramLevel_LabCode,IControlProgramLevel_Level,IControlProgramLevel_Active) VALUES (@code,@lab,@level,@active)");
                         ins.Parameters.AddWithValue("@code", programCode ?? "");
                         ins.Parameters.AddWithValue("@lab", labCode ?? "");
-                        ins.Parameters.AddWithValue("@level", lvl.Trim());
-                        ins.Parameters.AddWithValue("@active", active ?? "1");
+                        string[] levelActive = lvl.Split('|'); // "level" or "level|active", a level's own active flag
+                        ins.Parameters.AddWithValue("@level", levelActive[0].Trim());
+                        ins.Parameters.AddWithValue("@active", levelActive.Length > 1 ? levelActive[1] : active ?? "1");
                         commands.Add(ins);
                     }
                 }

@@ -36,13 +36,13 @@ namespace BLPersonel
             }
         }
         //update
-        public bool Update(string OnlineUser, string PCode, string LabCode, string Name, string Des, byte[] Image)
+        public bool Update(string OnlineUser, string PCode, string LabCode, string Name, string Des, byte[] Image, string LabCode2, string Name2, string Des2)
         {
             try
             {
                 eventname = "ویرایش  به کد:" + PCode.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE PersonelDoc SET PersonelDoc_PCode=N'" + Esc(PCode) + "',PersonelDoc_LabCode=N'" + Esc(LabCode) + "',PersonelDoc_Name=N'" + Esc(Name) + "',PersonelDoc_Des=N'" + Esc(Des) + "',PersonelDoc_Image=@Image Where (PersonelDoc_PCode=N'" + Esc(PCode) + "'And PersonelDoc_LabCode=N'" + Esc(LabCode) + "' And PersonelDoc_Name=N'" + Esc(Name) + "' And PersonelDoc_Des=N'" + Esc(Des) + "')");
+                command[0] = new SqlCommand("UPDATE PersonelDoc SET PersonelDoc_PCode=N'" + Esc(PCode) + "',PersonelDoc_LabCode=N'" + Esc(LabCode) + "',PersonelDoc_Name=N'" + Esc(Name) + "',PersonelDoc_Des=N'" + Esc(Des) + "',PersonelDoc_Image=@Image Where (PersonelDoc_PCode=N'" + Esc(PCode) + "'And PersonelDoc_LabCode=N'" + Esc(LabCode2) + "' And PersonelDoc_Name=N'" + Esc(Name2) + "' And PersonelDoc_Des=N'" + Esc(Des2) + "')");
                 command[0].Parameters.AddWithValue("Image", Image);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + Esc(eventname) + "', N'" + Esc(OnlineUser) + "', N'" + System.DateTime.Now.ToShortDateString() + "','" + System.DateTime.Now.ToShortTimeString() + "')");
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'','','i')");

@@ -90,7 +90,7 @@ namespace BLQCBiochemistry
                     string UpDes = "ویرایش شده توسط " + OnlineUserName;
                     command[0] = new SqlCommand("UPDATE QCBiochemistry SET QCBio_Id=N'" + SqlValue(Id) + "',QCBio_LabCode='" + SqlValue(LabCode) + "',QCBio_InsSerial='" + SqlValue(InsSerial) + "',QCBio_Date=N'" + SqlValue(Date) + "',QCBio_Serum=N'" + SqlValue(Serum) + "',QCBio_SerumCompany=N'" + SqlValue(serumCompany)  + "',QCBio_Run=N'" + SqlValue(Run)+ "',QCBio_KitCode=N'" + SqlValue(KitCode) + "',QCBio_Form=N'" + SqlValue(Form) + "',UpdateDescribtion=N'" + SqlValue(UpDes) + "' Where (QCBio_Id=N'" + SqlValue(Id2) + "' and QCBio_LabCode='" + SqlValue(LabCode2) + "')");
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) VALUES        (N'" + SqlValue(eventname) + "', N'" + SqlValue(OnlineUser) + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
-                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode)) + "'')','i')");
+                    command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) VALUES        (0,0,'QCBiochemistry',' Where (QCBio_Id=''" + SqlValue(SqlValue(Id)) + "'' and QCBio_LabCode=''" + SqlValue(SqlValue(LabCode)) + "'')','u')");
                     if (!DLSQLC.DLSQLC.ExecuteSql(command))
                     {
                         DLSQLC.DLSQLC.EndTransaction(false);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using DLSQLC;
@@ -14,9 +15,25 @@ namespace BLTBrittin
         {
             eventname = "";
         }
+        private static void AddParam(SqlCommand cmd, string name, string value)
+        {
+            cmd.Parameters.AddWithValue(name, value ?? "");
+        }
+        private static string Quote(string value)
+        {
+            return (value ?? "").Replace("'", "''");
+        }
+        private void AddEventParams(SqlCommand cmd, string OnlineUser)
+        {
+            AddParam(cmd, "@EventName", eventname);
+            AddParam(cmd, "@EventUser", OnlineUser);
+            AddParam(cmd, "@EventDate", DateTime.Now.ToShortDateString());
+            AddParam(cmd, "@EventTime", DateTime.Now.ToShortTimeString());
+        }
 
         public bool Insert(string OnlineUser, string Code, string LabCode, string insCode, string Date, string Value, string Status, string[] tvalue, string[] svalue)
         {
+            bool began = false;
             try
             {
                 eventname = "اضافه شدن  به کد :" + Code.ToString();
@@ -24,13 +41,21 @@ namespace BLTBrittin
 
                 if (DLSQLC.DLSQLC.BeginTransaction() == true)
                 {
+                    began = true;
                     command[0] = new SqlCommand("INSERT INTO tbrittin (TBrittin_Code,TBrittin_LabCode,TBrittin_insCode,TBrittin_Date,TBrittin_Value,TBrittin_Status) " +
-                                            "VALUES ('" + Code + "',N'" + LabCode + "',N'" + insCode + "',N'" + Date + "','" + Value + "',N'" + Status +"')");
+                                            "VALUES (@Code,@LabCode,@insCode,@Date,@Value,@Status)");
+                    AddParam(command[0], "@Code", Code);
+                    AddParam(command[0], "@LabCode", LabCode);
+                    AddParam(command[0], "@insCode", insCode);
+                    AddParam(command[0], "@Date", Date);
+                    AddParam(command[0], "@Value", Value);
+                    AddParam(command[0], "@Status", Status);
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                                "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                                "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                    AddEventParams(command[1], OnlineUser);
 
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                                "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Code + "'' and TBrittin_LabCode=''" + LabCode + "'')','i')");
+                                "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Quote(Quote(Code)) + "'' and TBrittin_LabCode=''" + Quote(Quote(LabCode)) + "'')','i')");
 
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                         return false;
@@ -62,11 +87,14 @@ namespace BLTBrittin
             }
             catch
             {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false;
             }
         }
         public bool Update(string OnlineUser, string Code, string LabCode, string insCode, string Date, string Value, string Status, string[] tvalue, string[] svalue, string Code2)
         {
+            bool began = false;
             try
             {
                 eventname = "ویرایش  به کد:" + Code.ToString();
@@ -74,12 +102,21 @@ namespace BLTBrittin
 
                 if (DLSQLC.DLSQLC.BeginTransaction() == true)
                 {
-                    command[0] = new SqlCommand("UPDATE tbrittin SET TBrittin_Code='" + Code + "',TBrittin_LabCode='" + LabCode + "',TBrittin_insCode='" + insCode + "',TBrittin_Date=N'" + Date + "',TBrittin_Value='" + Value + "',TBrittin_Status=N'" + Status + "' Where (TBrittin_Code='" + Code2 + "' and TBrittin_LabCode='" + LabCode + "')");
+                    began = true;
+                    command[0] = new SqlCommand("UPDATE tbrittin SET TBrittin_Code=@Code,TBrittin_LabCode=@LabCode,TBrittin_insCode=@insCode,TBrittin_Date=@Date,TBrittin_Value=@Value,TBrittin_Status=@Status Where (TBrittin_Code=@Code2 and TBrittin_LabCode=@LabCode)");
+                    AddParam(command[0], "@Code", Code);
+                    AddParam(command[0], "@LabCode", LabCode);
+                    AddParam(command[0], "@insCode", insCode);
+                    AddParam(command[0], "@Date", Date);
+                    AddParam(command[0], "@Value", Value);
+                    AddParam(command[0], "@Status", Status);
+                    AddParam(command[0], "@Code2", Code2);
                     command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                                "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                                "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                    AddEventParams(command[1], OnlineUser);
 
                     command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                                "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Code2 + "'' and TBrittin_LabCode=''" + LabCode + "'')','u')");
+                                "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Quote(Quote(Code2)) + "'' and TBrittin_LabCode=''" + Quote(Quote(LabCode)) + "'')','u')");
 
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                         return false;
@@ -112,6 +149,8 @@ namespace BLTBrittin
             }
             catch
             {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false;
             }
 
@@ -122,13 +161,17 @@ namespace BLTBrittin
             {
                 eventname = "حذف  به کد:" + Code.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE tbrittin SET DeleteDescribtion = N'حذف شده توسط " + OnlineUser + "' Where (TBrittin_Code='" + Code + "' and TBrittin_LabCode='" + LabCode + "')");
+                command[0] = new SqlCommand("UPDATE tbrittin SET DeleteDescribtion = @Desc Where (TBrittin_Code=@Code and TBrittin_LabCode=@LabCode)");
+                AddParam(command[0], "@Desc", "حذف شده توسط " + OnlineUser);
+                AddParam(command[0], "@Code", Code);
+                AddParam(command[0], "@LabCode", LabCode);
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Code + "'' and TBrittin_LabCode=''" + LabCode + "'')','u')");
+                    "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Quote(Quote(Code)) + "'' and TBrittin_LabCode=''" + Quote(Quote(LabCode)) + "'')','u')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -143,13 +186,16 @@ namespace BLTBrittin
             {
                 eventname = "حذف  به کد:" + Code.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM tbrittin Where (TBrittin_Code='" + Code + "' and TBrittin_LabCode='" + LabCode + "')");
+                command[0] = new SqlCommand("DELETE  FROM tbrittin Where (TBrittin_Code=@Code and TBrittin_LabCode=@LabCode)");
+                AddParam(command[0], "@Code", Code);
+                AddParam(command[0], "@LabCode", LabCode);
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Code + "'' and TBrittin_LabCode=''" + LabCode + "'')','d')");
+                    "VALUES        (0,0,'tbrittin',' Where (TBrittin_Code=''" + Quote(Quote(Code)) + "'' and TBrittin_LabCode=''" + Quote(Quote(LabCode)) + "'')','d')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -167,12 +213,20 @@ namespace BLTBrittin
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO tbrittinValue (TBrittinValue_LabCode,TBrittinValue_TBCode,TBrittinValue_Pcode" +
                     ",TBrittinValue_Test,TBrittinValue_Value1,TBrittinValue_Value2,TBrittinValue_Order) " +
-                    "VALUES ('" + LabCode + "','" + TBCode + "',N'" + Pcode + "',N'" + Test + "','" + Value1 + "','" + Value2 + "','" + order + "')");
+                    "VALUES (@LabCode,@TBCode,@Pcode,@Test,@Value1,@Value2,@order)");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@TBCode", TBCode);
+                AddParam(command[0], "@Pcode", Pcode);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@Value1", Value1);
+                AddParam(command[0], "@Value2", Value2);
+                AddParam(command[0], "@order", order);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + TBCode + "'' and TBrittinValue_LabCode=N''" + LabCode + "'' and TBrittinValue_Pcode=N''" + Pcode + "'' and TBrittinValue_Test=N''"+Test+"''','i')");
+                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + Quote(Quote(TBCode)) + "'' and TBrittinValue_LabCode=N''" + Quote(Quote(LabCode)) + "'' and TBrittinValue_Pcode=N''" + Quote(Quote(Pcode)) + "'' and TBrittinValue_Test=N''" + Quote(Quote(Test)) + "''','i')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -187,14 +241,21 @@ namespace BLTBrittin
             {
                 eventname = "ویرایش  به کد:" + TBCode.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE tbrittinValue SET TBrittinValue_LabCode='" + LabCode + "',TBrittinValue_TBCode='" + TBCode + "'" +
-                    ",TBrittinValue_Pcode=N'" + Pcode + "',TBrittinValue_Test=N'" + Test + "',TBrittinValue_Value1='" + Value1 + "',TBrittinValue_Value2='" + Value2 + "' " +
-                    "where (TBrittinValue_TBCode='" + TBCode + "' and TBrittinValue_LabCode=N'" + LabCode + "' and TBrittinValue_Pcode=N'" + Pcode + "' and TBrittinValue_Test=N'" + Test + "')");
+                command[0] = new SqlCommand("UPDATE tbrittinValue SET TBrittinValue_LabCode=@LabCode,TBrittinValue_TBCode=@TBCode" +
+                    ",TBrittinValue_Pcode=@Pcode,TBrittinValue_Test=@Test,TBrittinValue_Value1=@Value1,TBrittinValue_Value2=@Value2 " +
+                    "where (TBrittinValue_TBCode=@TBCode and TBrittinValue_LabCode=@LabCode and TBrittinValue_Pcode=@Pcode and TBrittinValue_Test=@Test)");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@TBCode", TBCode);
+                AddParam(command[0], "@Pcode", Pcode);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@Value1", Value1);
+                AddParam(command[0], "@Value2", Value2);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + TBCode + "'' and TBrittinValue_LabCode=N''" + LabCode + "'' and TBrittinValue_Pcode=N''" + Pcode + "'' and TBrittinValue_Test=N''"+Test+"''','u')");
+                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + Quote(Quote(TBCode)) + "'' and TBrittinValue_LabCode=N''" + Quote(Quote(LabCode)) + "'' and TBrittinValue_Pcode=N''" + Quote(Quote(Pcode)) + "'' and TBrittinValue_Test=N''" + Quote(Quote(Test)) + "''','u')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -209,13 +270,16 @@ namespace BLTBrittin
             {
                 eventname = "حذف  به کد:" + tbcode.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM tbrittinValue Where (TBrittinValue_TBCode='" + tbcode + "' and TBrittinValue_LabCode=N'" + LabCode + "')");
+                command[0] = new SqlCommand("DELETE  FROM tbrittinValue Where (TBrittinValue_TBCode=@tbcode and TBrittinValue_LabCode=@LabCode)");
+                AddParam(command[0], "@tbcode", tbcode);
+                AddParam(command[0], "@LabCode", LabCode);
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + tbcode + "'' and TBrittinValue_LabCode=N''" + LabCode + "''','d')");
+                    "VALUES        (0,0,'tbrittinValue','where TBrittinValue_TBCode=''" + Quote(Quote(tbcode)) + "'' and TBrittinValue_LabCode=N''" + Quote(Quote(LabCode)) + "''','d')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -232,12 +296,20 @@ namespace BLTBrittin
                 eventname = "اضافه شدن  به کد :" + TBRCode.ToString();
                 command = new SqlCommand[3];
                 command[0] = new SqlCommand("INSERT INTO TBRStatus (TBRStatus_LabCode,TBRStatus_TBRCode,TBRStatus_Test,TBRStatus_Value,TBRStatus_Status,TBRStatus_Reason,TBRStatus_Result) " +
-                    "VALUES (N'" + LabCode + "',N'" + TBRCode + "',N'" + Test + "',N'" + Value + "',N'" + Status + "',N'" + Reason + "',N'" + Result + "')");
+                    "VALUES (@LabCode,@TBRCode,@Test,@Value,@Status,@Reason,@Result)");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@TBRCode", TBRCode);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@Value", Value);
+                AddParam(command[0], "@Status", Status);
+                AddParam(command[0], "@Reason", Reason);
+                AddParam(command[0], "@Result", Result);
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + TBRCode + "'' and TBRStatus_LabCode=N''" + LabCode + "'' and TBRStatus_Test=N''" + Test + "''','i')");
+                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + Quote(Quote(TBRCode)) + "'' and TBRStatus_LabCode=N''" + Quote(Quote(LabCode)) + "'' and TBRStatus_Test=N''" + Quote(Quote(Test)) + "''','i')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -252,14 +324,24 @@ namespace BLTBrittin
             {
                 eventname = "ویرایش  به کد:" + TBRCode.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("UPDATE TBRStatus SET TBRStatus_LabCode=N'" + LabCode + "',TBRStatus_TBRCode=N'" + TBRCode + "',TBRStatus_Test=N'" + Test + "',TBRStatus_Value=N'" + Value + "',TBRStatus_Status=N'" + 
-                    Status + "',TBRStatus_Reason=N'" + Reason + "',TBRStatus_Result=N'" + Result + "' Where (TBRStatus_TBRCode='" + Code2 + "' and TBRStatus_LabCode=N'" + LabCode2 + "' and TBRStatus_Test=N'" + Test + "')");
+                command[0] = new SqlCommand("UPDATE TBRStatus SET TBRStatus_LabCode=@LabCode,TBRStatus_TBRCode=@TBRCode,TBRStatus_Test=@Test,TBRStatus_Value=@Value,TBRStatus_Status=" +
+                    "@Status,TBRStatus_Reason=@Reason,TBRStatus_Result=@Result Where (TBRStatus_TBRCode=@Code2 and TBRStatus_LabCode=@LabCode2 and TBRStatus_Test=@Test)");
+                AddParam(command[0], "@LabCode", LabCode);
+                AddParam(command[0], "@TBRCode", TBRCode);
+                AddParam(command[0], "@Test", Test);
+                AddParam(command[0], "@Value", Value);
+                AddParam(command[0], "@Status", Status);
+                AddParam(command[0], "@Reason", Reason);
+                AddParam(command[0], "@Result", Result);
+                AddParam(command[0], "@Code2", Code2);
+                AddParam(command[0], "@LabCode2", LabCode2);
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + TBRCode + "'' and TBRStatus_LabCode=N''" + LabCode + "'' and TBRStatus_Test=N''" + Test + "''','u')");
+                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + Quote(Quote(TBRCode)) + "'' and TBRStatus_LabCode=N''" + Quote(Quote(LabCode)) + "'' and TBRStatus_Test=N''" + Quote(Quote(Test)) + "''','u')");
                
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -274,13 +356,16 @@ namespace BLTBrittin
             {
                 eventname = "حذف  به کد:" + Code2.ToString();
                 command = new SqlCommand[3];
-                command[0] = new SqlCommand("DELETE  FROM TBRStatus Where (TBRStatus_TBRCode=N'" + Code2 + "' and TBRStatus_LabCode=N'" + LabCode2 + "')");
+                command[0] = new SqlCommand("DELETE  FROM TBRStatus Where (TBRStatus_TBRCode=@Code2 and TBRStatus_LabCode=@LabCode2)");
+                AddParam(command[0], "@Code2", Code2);
+                AddParam(command[0], "@LabCode2", LabCode2);
 
                 command[1] = new SqlCommand("INSERT INTO Event   (EventName, EventUser, EventDate, EventTime) " +
-                    "VALUES        (N'" + eventname + "', N'" + OnlineUser + "', N'" + DateTime.Now.ToShortDateString() + "','" + DateTime.Now.ToShortTimeString() + "')");
+                    "VALUES        (@EventName, @EventUser, @EventDate, @EventTime)");
+                AddEventParams(command[1], OnlineUser);
 
                 command[2] = new SqlCommand("INSERT INTO EventLog   (EventType,EventStatus,EventTableName,EventColumnKey,EventCommandIndex) " +
-                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + Code2 + "'' and TBRStatus_LabCode=N''" + LabCode2 + "''','d')");
+                    "VALUES        (0,0,'TBRStatus','where TBRStatus_TBRCode=''" + Quote(Quote(Code2)) + "'' and TBRStatus_LabCode=N''" + Quote(Quote(LabCode2)) + "''','d')");
 
                 return DLSQLC.DLSQLC.ExecuteSql(command);
             }
@@ -293,7 +378,8 @@ namespace BLTBrittin
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TBRStatus where TBRStatus_TBRCode='" + TBRcode + "' and TBRStatus_LabCode=N'" + LabCode + "' and TBRStatus_Test=N'" + Test + "' ");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM TBRStatus where TBRStatus_TBRCode=@TBRcode and TBRStatus_LabCode=@LabCode and TBRStatus_Test=@Test ",
+                    new List<SqlParameter> { new SqlParameter("@TBRcode", TBRcode ?? ""), new SqlParameter("@LabCode", LabCode ?? ""), new SqlParameter("@Test", Test ?? "") });
             }
             catch
             {
@@ -323,7 +409,8 @@ namespace BLTBrittin
             try
             {
                 eventname = "گزارش گیری کل از :";
-                return DLSQLC.DLSQLC.sqlselect("SELECT TBrittin_Date,TBrittinValue_Pcode,TBrittinValue_Test,TBrittinValue_Value1 FROM VtbrittinValue where TBrittin_Code='"+ TBRcode + "' and Laboratory_Code=N'"+ LabCode + "' and TBrittin_Date=N'"+ Date + "' ");
+                return DLSQLC.DLSQLC.sqlselect("SELECT TBrittin_Date,TBrittinValue_Pcode,TBrittinValue_Test,TBrittinValue_Value1 FROM VtbrittinValue where TBrittin_Code=@TBRcode and Laboratory_Code=@LabCode and TBrittin_Date=@Date ",
+                    new List<SqlParameter> { new SqlParameter("@TBRcode", TBRcode ?? ""), new SqlParameter("@LabCode", LabCode ?? ""), new SqlParameter("@Date", Date ?? "") });
             }
             catch
             {
@@ -335,7 +422,8 @@ namespace BLTBrittin
            try
            {
                eventname = "گزارش گیری کل از :";
-               return DLSQLC.DLSQLC.sqlselect("SELECT * FROM VtbrittinValue where TBrittin_Code='" + TBRcode + "' and Laboratory_Code=N'" + LabCode + "' and TBrittin_Date=N'" + Date + "'  order by TBrittinValue_Order");
+               return DLSQLC.DLSQLC.sqlselect("SELECT * FROM VtbrittinValue where TBrittin_Code=@TBRcode and Laboratory_Code=@LabCode and TBrittin_Date=@Date  order by TBrittinValue_Order",
+                   new List<SqlParameter> { new SqlParameter("@TBRcode", TBRcode ?? ""), new SqlParameter("@LabCode", LabCode ?? ""), new SqlParameter("@Date", Date ?? "") });
            }
            catch
            {
@@ -360,7 +448,8 @@ namespace BLTBrittin
             try
             {
                 eventname = "گزارش گیری کل از :";
-                return DLSQLC.DLSQLC.sqlselect("SELECT TBrittin_Date,TBrittinValue_Pcode,TBrittinValue_Test,TBrittinValue_Value2 FROM VtbrittinValue where TBrittin_Code='" + TBRcode + "' and Laboratory_Code=N'" + LabCode + "' and TBrittin_Date=N'" + Date + "'");
+                return DLSQLC.DLSQLC.sqlselect("SELECT TBrittin_Date,TBrittinValue_Pcode,TBrittinValue_Test,TBrittinValue_Value2 FROM VtbrittinValue where TBrittin_Code=@TBRcode and Laboratory_Code=@LabCode and TBrittin_Date=@Date",
+                    new List<SqlParameter> { new SqlParameter("@TBRcode", TBRcode ?? ""), new SqlParameter("@LabCode", LabCode ?? ""), new SqlParameter("@Date", Date ?? "") });
             }
             catch
             {
@@ -371,7 +460,8 @@ namespace BLTBrittin
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT top(1)*  FROM tbrittin  where TBrittin_LabCode='" + LabCode + "' order by TBrittin_Code desc");
+                return DLSQLC.DLSQLC.sqlselect("SELECT top(1)*  FROM tbrittin  where TBrittin_LabCode=@LabCode order by TBrittin_Code desc",
+                    new List<SqlParameter> { new SqlParameter("@LabCode", LabCode ?? "") });
             }
             catch
             {
@@ -383,7 +473,8 @@ namespace BLTBrittin
             try
             {
                 eventname = "گزارش کارمندی به کد:" + Code2.ToString();
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM Vtbrittin Where (TBrittin_Code='" + Code2 + "' and TBrittin_Value='"+Value+"' and Laboratory_Code='" + LabCode +"' )");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM Vtbrittin Where (TBrittin_Code=@Code2 and TBrittin_Value=@Value and Laboratory_Code=@LabCode )",
+                    new List<SqlParameter> { new SqlParameter("@Code2", Code2 ?? ""), new SqlParameter("@Value", Value ?? ""), new SqlParameter("@LabCode", LabCode ?? "") });
             }
             catch
             {
@@ -394,7 +485,8 @@ namespace BLTBrittin
         {
             try
             {
-                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittin Where (TBrittin_Code='" + Code2 + "' and TBrittin_Value='" + Value + "' and TBrittin_LabCode='" + LabCode + "')");
+                return DLSQLC.DLSQLC.sqlselect("SELECT * FROM tbrittin Where (TBrittin_Code=@Code2 and TBrittin_Value=@Value and TBrittin_LabCode=@LabCode)",
+                    new List<SqlParameter> { new SqlParameter("@Code2", Code2 ?? ""), new SqlParameter("@Value", Value ?? ""), new SqlParameter("@LabCode", LabCode ?? "") });
             }
             catch
             {

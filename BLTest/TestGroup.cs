@@ -24,10 +24,12 @@ namespace BLTest
         /* Insert TestGroup Info To Db */
         public bool Insert(string OnlineUser, string Code, string LabCode, string Name,string [] testlist)
         {
+            bool began = false;
             try
             {
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     this.eventname = "اضافه شدن  به کد :" + Code.ToString();
                     command = new SqlCommand[3];
                     command[0] = new SqlCommand("INSERT INTO TGroup (TGroup_Code,TGroup_LabCode,TGroup_Name) VALUES " +
@@ -38,11 +40,13 @@ namespace BLTest
                                                     "        (0,0,'TGroup','  Where (TGroup_Code=N''" + SqlText.QuoteNested(Code) + "'' and TGroup_LabCode=''" + SqlText.QuoteNested(LabCode) + "'')" + "','i')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
                     if (DeleteTest(OnlineUser, LabCode, Code) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
@@ -51,6 +55,7 @@ namespace BLTest
                         string [] tmp = testlist[i].Split('|');
                         if (InsertTest(OnlineUser,i.ToString (),Code,LabCode , tmp[0] ,tmp[1] ) == false)
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
 
@@ -63,6 +68,8 @@ namespace BLTest
             }
             catch (Exception melError)
             {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false;
             }
         }
@@ -70,10 +77,12 @@ namespace BLTest
         /*update TestGroup Info To Db */
         public bool Update(string OnlineUser, string Code, string LabCode, string Name, string[] testlist,string Code2, string LabCode2)
         {
+            bool began = false;
             try
             {
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     this.eventname = "ویرایش  به کد:" + Code.ToString();
                     command = new SqlCommand[3];
                     command[0] = new SqlCommand("UPDATE TGroup SET TGroup_Code=N'"
@@ -86,10 +95,12 @@ namespace BLTest
                                                     "        (0,0,'TGroup','  Where (TGroup_Code=N''" + SqlText.QuoteNested(Code) + "'' and TGroup_LabCode=''" + SqlText.QuoteNested(LabCode) + "'')" + "','u')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
                     if (DeleteTest(OnlineUser, LabCode2, Code2) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
@@ -99,6 +110,7 @@ namespace BLTest
                         string[] tmp = testlist[i].Split('|');
                         if (InsertTest(OnlineUser, i.ToString(), Code, LabCode, tmp[0], tmp[1]) == false)
                         {
+                            DLSQLC.DLSQLC.EndTransaction(false);
                             return false;
                         }
 
@@ -109,6 +121,8 @@ namespace BLTest
             }
             catch
             {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false;
             }
         }
@@ -116,10 +130,12 @@ namespace BLTest
         /*delete TestGroup Info From Db */
         public bool Delete(string OnlineUser, string Code2, string LabCode2)
         {
+            bool began = false;
             try
             {
                 if (DLSQLC.DLSQLC.BeginTransaction())
                 {
+                    began = true;
                     this.eventname = "حذف  به کد:" + Code2.ToString();
                     command = new SqlCommand[3];
                     command[0] = new SqlCommand("DELETE  FROM TGroup Where (TGroup_Code=N'" + SqlText.Quote(Code2) +
@@ -130,10 +146,12 @@ namespace BLTest
                                                     "        (0,0,'TGroup','  Where (TGroup_Code=N''" + SqlText.QuoteNested(Code2) + "'' and TGroup_LabCode=''" + SqlText.QuoteNested(LabCode2) + "'')" + "','d')");
                     if (DLSQLC.DLSQLC.ExecuteSql(command) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
                     if (DeleteTest(OnlineUser,LabCode2, Code2) == false)
                     {
+                        DLSQLC.DLSQLC.EndTransaction(false);
                         return false;
                     }
 
@@ -142,6 +160,8 @@ namespace BLTest
             }
             catch
             {
+                if (began)
+                    DLSQLC.DLSQLC.EndTransaction(false);
                 return false;
             }
         }

@@ -314,7 +314,7 @@ namespace BlWorkGroup
             try
             {
 
-                return DLSQLC.DLSQLC.sqlselect("SELECT top(1)* FROM workgroup Where (WG_LabCode='" + LabCode + "') order by WG_Code desc");
+                return DLSQLC.DLSQLC.sqlselect("SELECT top(1)* FROM workgroup Where (WG_LabCode='" + LabCode + "') order by LEN(WG_Code) desc, WG_Code desc");
             }
             catch
             {

@@ -92,7 +92,7 @@ ORDER BY b.QCBio_Date DESC, b.QCBio_Id DESC";
 
                             double sd = Math.Max(0.0001, max - min);
 
-                            double z = Math.Abs(value - target) / (sd / 4.0);
+                            double z = Math.Abs(value - target) / (sd / 6.0);
                             if (value < min || value > max || z >= 3.0)
                             {
                                 items.Add(MakeAction(QcActionSeverity.Critical, reader, value));
@@ -615,7 +615,7 @@ WHERE b.QCBio_LabCode = @lab AND b.QCBio_Form = @form
                 target = (min + max) / 2.0;
 
             double sd = Math.Max(0.0001, max - min);
-            double z = Math.Abs(value - target) / (sd / 4.0);
+            double z = Math.Abs(value - target) / (sd / 6.0);
 
             if (value < min || value > max || z >= 3.0)
                 return 2;

@@ -161,7 +161,7 @@ namespace QcMain.Services
                 {
                     if (lv == null || string.IsNullOrWhiteSpace(lv.Level))
                         continue;
-                    lines.Add(lv.Level.Trim());
+                    lines.Add(lv.Level.Trim() + "|" + NormalizeActive(lv.Active));
                 }
             }
             try

@@ -158,7 +158,8 @@ namespace QcMain.Services
         /// <summary>One column's value as the EventLog key holds it: Col='v' or Col=N'v' (v already escaped).</summary>
         private static string KeyLike(string column, string v)
         {
-            return "(EventColumnKey LIKE N'%" + column + "=''" + v + "''%' OR EventColumnKey LIKE N'%" + column + "=N''" + v + "''%')";
+            v = v.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_").Replace("[", "![");
+            return "(EventColumnKey LIKE N'%" + column + "=''" + v + "''%' ESCAPE '!' OR EventColumnKey LIKE N'%" + column + "=N''" + v + "''%' ESCAPE '!')";
         }
 
         private static string Esc(string v)

@@ -76,7 +76,7 @@ namespace QcMain.Tests
                 DataGridView[] runs = All(form).OfType<DataGridView>().Where(g => g.Columns.Contains("pcode")).OrderBy(g => g.Columns["pcode"].ReadOnly).ToArray();
                 for (int r = 0; r < 5; r++)
                 {
-                    runs[0].Rows[r].Cells["pcode"].Value = "S" + r;
+                    runs[0].Rows[r].Cells["pcode"].Value = r == 4 ? "S'4" : "S" + r;
                     for (int c = 1; c < runs[0].Columns.Count; c++)
                     {
                         runs[0].Rows[r].Cells[c].Value = (10 + r).ToString();
@@ -92,6 +92,7 @@ namespace QcMain.Tests
             DataTable values = Facad.Facad.tbrittinValueGetAllList(code, Facad.Facad.GetLabCode(), date).Tables[0];
             Assert.Equal(25, values.Rows.Count);
             Assert.Equal("11.1", values.Select("TBrittinValue_Pcode = 'S1' and TBrittinValue_Test = 'WBC'").Single()["TBrittinValue_Value2"]);
+            Assert.Equal("14", values.Select("TBrittinValue_Pcode = 'S''4' and TBrittinValue_Test = 'WBC'").Single()["TBrittinValue_Value1"]);
             // differences 0, 0.1, 0, 0.1, 0: t = √5 · 0.04 / 0.0548 = 1.63 for every test
             Assert.Equal("1.63", Facad.Facad.tbrittinGetTBRStatus(code, Facad.Facad.GetLabCode(), "Hb").Tables[0].Rows[0]["TBRStatus_Value"]);
         }

@@ -30,10 +30,10 @@ namespace QcMain.Tests
                 Assert.True(Facad.Facad.Instrumentinsert(ins[0], "SN", "1", ins[1], "", "", "", "", "", "0", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", ins[2], "", D, D, "", "", "", D, D, "", ""));
                 Assert.True(Facad.Facad.IControlinsert(ins[0] + "1", ins[0], "TTest", "1", "daily", "", "1", "", "1"));
             }
-            string[] tests = { "1001|1|mg/dL|100|90|110|10|2|1|True|1", "1002|1|mg/dL|200|180|220|20|2|1|True|2" };
+            string[] tests = { "1001|1|mg/dL|100|90|110|10|2|1|True|1", "1002|1|mg/dL|200|180|220|20|2|1|True|2", "1003|1|mg/dL|100|90|110|10|2|1|True|3" };
             Assert.True(Facad.Facad.SerumControlInsert("L-3101", "1", "Lyphochek", "7", "Liquid", D, "1499/12/29", "2", "True", tests, "1", ""));
             Assert.True(Facad.Facad.QCBiochemistryInsert(Facad.Facad.QCBiochemistryGetNextCode("1"), "14043101", Facad.Facad.GetDateTimeNow(),
-                new[] { "100|1001|1||", "250|1002|1||" }, "L-3101", "7", "", "1", "1"));
+                new[] { "100|1001|1||", "250|1002|1||", "108|1003|1||" }, "L-3101", "7", "", "1", "1"));
 
             // the connection the program runs on, as Program.Main leaves it in QcConnectionStore
             typeof(QcMainFormFigma).Assembly.GetType("QcMain.Services.QcConnectionStore").GetProperty("Current").SetValue(null, _db.Connection);
@@ -44,9 +44,11 @@ namespace QcMain.Tests
                 var cards = All(form).OfType<FigmaDeviceCard>().ToList();
                 Assert.Equal(devices.Select(d => d.InstrumentCode), cards.Select(c => c.BoundDevice.InstrumentCode));
                 Assert.Contains(devices, d => d.OutOfControlCount > 0);
+                Assert.Contains(devices, d => d.WarningCount > 0); // 108 in 90–110: near the range's edge
 
                 var shown = All(form).OfType<FigmaStatCard>().Select(c => string.Join("|", All(c).OfType<Label>().Select(l => l.Text))).ToList();
                 Assert.Contains(FigmaDigits(devices.Sum(d => d.StableCount)), shown[0]);
+                Assert.Contains(FigmaDigits(devices.Sum(d => d.WarningCount)), shown[1]);
                 Assert.Contains(FigmaDigits(devices.Sum(d => d.OutOfControlCount)), shown[2]);
             }
             QcSessionAccess.Clear();

@@ -142,6 +142,20 @@ namespace QcMain.Tests
             Assert.Equal(0, T(Facad.Facad.InstrumentGetKhastListByCode("14040301", Lab)).Rows.Count);
         }
 
+        /// <summary>A save that fails once it has begun its transaction ends it: the next save reaches the database.</summary>
+        [Fact]
+        public void AFailedSaveEndsItsTransaction()
+        {
+            // a service line or a group's test without its '|' separator
+            Assert.False(Facad.Facad.IRepairinsert("14041601", "14040301", Date, "", "", Date, "", "", "", "", "", "", new[] { "قطعه" }));
+            Assert.True(Facad.Facad.WorkGroupInsert("14041601", Lab, "سرولوژی"));
+            Assert.False(new BLTest.TestGroup().Insert("", "14041602", Lab, "Lipids", new[] { "1005" }));
+            Assert.True(Facad.Facad.WorkGroupInsert("14041602", Lab, "لیپید"));
+            Assert.False(new BLTest.TestGroup().Update("", "14041603", Lab, "Lipids", new[] { "1005" }, "14041603", Lab));
+            Assert.True(Facad.Facad.WorkGroupInsert("14041603", Lab, "ایمنی"));
+            Assert.Equal(3, T(Facad.Facad.workgroupGetAllList(Lab)).Select("WG_Code IN ('14041601', '14041602', '14041603')").Length);
+        }
+
         [Fact]
         public void Laboratory()
         {

@@ -50,6 +50,8 @@ namespace QcMain.Tests
                 Table("UserRole", new JObject { ["UserRole_UserName"] = meli, ["UserRole_RoleId"] = "1", ["UserRole_LabCode"] = lab });
                 Table("SerumControl", new JObject { ["SerumControl_Serial"] = "L-6002", ["SerumControl_Company"] = "7", ["SerumControl_Name"] = "Liquichek", ["SerumControl_Level"] = "2" });
                 Table("SerumControlInLab", new JObject { ["SerumControlInLab_Serial"] = "L-6002", ["SerumControlInLab_Company"] = "7", ["SerumControlInLab_LabCode"] = lab, ["SerumControlInLab_Form"] = "1", ["SerumControlInLab_StartDate"] = "1405/01/01", ["SerumControlInLab_EndDate"] = "1499/12/29" });
+                Table("IControlProgram", new JObject { ["IControlProgram_Code"] = "14046101", ["IControlProgram_ICode"] = "14046100", ["IControlProgram_LabCode"] = lab, ["IControlProgram_Name"] = "Lyphochek" });
+                Table("IControlProgramLevel", new JObject { ["IControlProgramLevel_ProgramCode"] = "14046101", ["IControlProgramLevel_LabCode"] = lab, ["IControlProgramLevel_Level"] = "2", ["IControlProgramLevel_Active"] = "0" });
                 Table("SerumControlInLabTest", new JObject { ["SerumControlInLabTest_SCCode"] = "L-6002", ["SerumControlInLabTest_Company"] = "7", ["SerumControlInLabTest_LabCode"] = lab, ["SerumControlInLabTest_TestCode"] = "1001", ["SerumControlInLabTest_Metude"] = "1", ["SerumControlInLabTest_Target"] = "250", ["SerumControlInLabTest_2SD"] = "20", ["SerumControlInLabTest_Active"] = "True" });
 
                 using (var api = new LordetroWebApiClient())
@@ -68,6 +70,8 @@ namespace QcMain.Tests
                 DataRow test = Facad.Facad.SerumControlInLabGetKhastListByTest(lab, "L-6002", "7", "1").Tables[0].Rows.Cast<DataRow>().Single();
                 Assert.Equal("1001", test["SerumControlTest_TestCode"].ToString());
                 Assert.Equal("250", test["SerumControlTest_Target"].ToString());
+                // the program's level keeps the hub's inactive flag
+                Assert.Equal("0", Facad.Facad.IControlProgramGetLevels("14046101").Tables[0].Rows.Cast<DataRow>().Single()["IControlProgramLevel_Active"].ToString());
             }
             finally
             {
@@ -77,20 +81,26 @@ namespace QcMain.Tests
 
         /// <summary>The side menu's sync, after the web: a saved role reaches the hub and its EventLog row is marked sent;
         /// a company that the hub's journal holds for this laboratory comes in and is counted in the report.</summary>
-        /// <summary>A control that the hub changed drops its own unsent events, not those of a control whose code holds its code.</summary>
+        /// <summary>A control that the hub changed drops its own unsent events, not those of a control whose code holds its code;
+        /// a serum's, not those of a serum whose serial its own matches as a LIKE pattern.</summary>
         [Fact]
         public void HubChangeCancelsOnlyThatControlsPendingEvents()
         {
             Assert.True(Facad.Facad.IControlinsert("14047101", "14047100", "TTest", "1", "daily", "", "1", "", "1"));
             Assert.True(Facad.Facad.IControlinsert("140471011", "14047100", "TTest", "1", "daily", "", "1", "", "2"));
             QcIControlSyncSnapshotStore.CancelPendingEventLog("IControl", "14047101");
-            Assert.Equal("8", EventStatus("14047101"));
-            Assert.Equal("0", EventStatus("140471011"));
+            Assert.Equal("8", EventStatus("IControl", "14047101"));
+            Assert.Equal("0", EventStatus("IControl", "140471011"));
+            Assert.True(Facad.Facad.SerumControlInLabInsert("L_7101", "7", "1", "1405/01/01", "1499/12/29", "False", new string[0], "1", ""));
+            Assert.True(Facad.Facad.SerumControlInLabInsert("LX7101", "7", "1", "1405/01/01", "1499/12/29", "False", new string[0], "1", ""));
+            QcSerumSyncSnapshotStore.CancelPendingEventLog("L_7101", "7");
+            Assert.Equal("8", EventStatus("SerumControlInLab", "L_7101"));
+            Assert.Equal("0", EventStatus("SerumControlInLab", "LX7101"));
         }
 
-        static string EventStatus(string controlCode)
+        static string EventStatus(string table, string code)
         {
-            DataSet ds = DLSQLC.DLSQLC.sqlselect("SELECT EventStatus FROM EventLog WHERE EventTableName=N'IControl' AND EventColumnKey LIKE N'%''" + controlCode + "''%'");
+            DataSet ds = DLSQLC.DLSQLC.sqlselect("SELECT EventStatus FROM EventLog WHERE EventTableName=N'" + table + "' AND CHARINDEX(N'''" + code + "''', EventColumnKey) > 0");
             return Convert.ToString(ds.Tables[0].Rows.Cast<DataRow>().Single()[0]);
         }
 
