@@ -92,6 +92,7 @@ ORDER BY b.QCBio_Date DESC, b.QCBio_Id DESC";
 
                             double sd = Math.Max(0.0001, max - min);
 
+                            // Min–Max spans ±3 SD: from 2 SD a reading nears its edge (warning), past it is out of control
                             double z = Math.Abs(value - target) / (sd / 6.0);
                             if (value < min || value > max || z >= 3.0)
                             {
@@ -615,6 +616,7 @@ WHERE b.QCBio_LabCode = @lab AND b.QCBio_Form = @form
                 target = (min + max) / 2.0;
 
             double sd = Math.Max(0.0001, max - min);
+            // Min–Max spans ±3 SD: from 2 SD a reading nears its edge (warning), past it is out of control
             double z = Math.Abs(value - target) / (sd / 6.0);
 
             if (value < min || value > max || z >= 3.0)
