@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using DLSQLC;
+using static BLTBrittin.TbrittinSetting;
 
 namespace BLTBrittin
 {
@@ -14,14 +15,6 @@ namespace BLTBrittin
         public TBrittin()
         {
             eventname = "";
-        }
-        private static void AddParam(SqlCommand cmd, string name, string value)
-        {
-            cmd.Parameters.AddWithValue(name, value ?? "");
-        }
-        private static string Quote(string value)
-        {
-            return (value ?? "").Replace("'", "''");
         }
         private void AddEventParams(SqlCommand cmd, string OnlineUser)
         {

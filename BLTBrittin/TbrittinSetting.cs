@@ -14,11 +14,11 @@ namespace BLTBrittin
         {
             eventname = "";
         }
-        private static void AddParam(SqlCommand cmd, string name, string value)
+        internal static void AddParam(SqlCommand cmd, string name, string value)
         {
             cmd.Parameters.AddWithValue(name, value ?? "");
         }
-        private static string Quote(string value)
+        internal static string Quote(string value)
         {
             return (value ?? "").Replace("'", "''");
         }
